@@ -6,6 +6,7 @@
  * it and reports through AlpineShaky.OnRested. RestAt forces a final pose, and LateUpdate blends
  * to it. Init must run first, because Fall and Freeze use the Rigidbody it fetches.
  */
+using DontTouchTheGround.Network;
 using Photon.Pun;
 using UnityEngine;
 

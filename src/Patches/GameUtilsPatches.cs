@@ -22,7 +22,7 @@ internal static class GameUtilsPatches
             __instance.gameObject.AddComponent<DontTouchTheGround.Network.DontTouchTheGroundNetwork>();
         }
 
-        if (DontTouchTheGroundRun.IsActive)
+        if (ModState.Active)
         {
             DontTouchTheGround.Compat.HardcoreModeBridge.ForceOff(false);
         }

@@ -1,0 +1,578 @@
+// Stand-in for the game loading a level (namespace StandIn): GameWorld.Reset clears the world's statics, MapBuilder.Build makes one small map.
+using System.Collections.Generic;
+using UnityEngine;
+
+namespace StandIn
+{
+    /// <summary>
+    /// The world's static state.
+    /// </summary>
+    public static class GameWorld
+    {
+        /// <summary>
+        /// Forgets every world singleton and static list and the run's settings.
+        /// </summary>
+        public static void Reset()
+        {
+            Zorro.Core.Singleton<MapHandler>.ClearInstance();
+            Zorro.Core.Singleton<MountainProgressHandler>.ClearInstance();
+            Zorro.Core.SingletonAsset<ItemDatabase>.Instance = null;
+            Peak.VoidBiome.instance = null;
+            Peak.VoidBiome.VoidBiomeActive = false;
+            LavaRising.ALL_LAVA.Clear();
+            RunSettings.Clear();
+            GameUtils.instance = null;
+            GUIManager.instance = null;
+            DayNightManager.instance = null;
+            RootsWind.instance = null;
+            Ascents.nightColdRate = 0.01f;
+        }
+    }
+
+    /// <summary>
+    /// Which biome stands in each variable slot of the map, and what else the level holds.
+    /// </summary>
+    public sealed class MapOptions
+    {
+        /// <summary>Segment 1: Tropics or Roots.</summary>
+        public Biome.BiomeType Tropics = Biome.BiomeType.Tropics;
+        /// <summary>Segment 2: Alpine or Mesa.</summary>
+        public Biome.BiomeType Alpine = Biome.BiomeType.Alpine;
+        /// <summary>Segment 3 (the Caldera): Volcano, or Gloom / GloomRegion.</summary>
+        public Biome.BiomeType Caldera = Biome.BiomeType.Volcano;
+        /// <summary>Segment 4 (TheKiln): Kiln, Citadel, Tower or Volcano.</summary>
+        public Biome.BiomeType Kiln = Biome.BiomeType.Kiln;
+        /// <summary>Build the Void (Nadir) with its spawn point.</summary>
+        public bool Void;
+        /// <summary>The run goes to the Void (VoidBiome.VoidBiomeActive).</summary>
+        public bool VoidActive;
+        /// <summary>Stone1 rocks on each segment's ground.</summary>
+        public int RocksPerSegment = 3;
+        /// <summary>Spawn the local Character on the asked biome's ground.</summary>
+        public bool SpawnLocal = true;
+    }
+
+    /// <summary>
+    /// Handles on what MapBuilder.Build made.
+    /// </summary>
+    public sealed class BuiltMap
+    {
+        public MapHandler Map;
+        public MapHandler.MapSegment[] Segments;
+        /// <summary>The Biome component of each segment, by segment index.</summary>
+        public Biome[] Biomes;
+        /// <summary>Each segment's ground (Terrain layer), by segment index.</summary>
+        public BoxCollider[] Grounds;
+        /// <summary>Each segment's Stone1 rocks, by segment index.</summary>
+        public List<BoxCollider>[] Rocks;
+        public Campfire[] Campfires;
+        public SpawnPoint SpawnPoint;
+        public Peak.VoidBiome Void;
+        public BoxCollider VoidGround;
+        public MountainProgressHandler Progress;
+        public GameUtils GameUtils;
+        public Camera Camera;
+        public Character Local;
+        /// <summary>The segment the local character stands on (-1 in the Void).</summary>
+        public int LocalSegment;
+        public Vector3 LocalFeet;
+        /// <summary>The Kiln's rising lava (or Citadel fog), when segment 4 has one.</summary>
+        public LavaRising RisingLava;
+        /// <summary>The shelf-mushroom item and what it leaves ("0_Items/" + its name).</summary>
+        public GameObject ShelfItem;
+        public GameObject ShelfPrefab;
+
+        /// <summary>The first segment with that biome, or -1.</summary>
+        public int SegmentOf(Biome.BiomeType biome)
+        {
+            for (int i = 0; i < Segments.Length; i++)
+            {
+                if (Segments[i].biome == biome)
+                {
+                    return i;
+                }
+            }
+            return -1;
+        }
+
+        public BoxCollider GroundOf(Biome.BiomeType biome)
+        {
+            int i = SegmentOf(biome);
+            return i < 0 ? (biome == Biome.BiomeType.Void ? VoidGround : null) : Grounds[i];
+        }
+
+        public List<BoxCollider> RocksOf(Biome.BiomeType biome)
+        {
+            int i = SegmentOf(biome);
+            return i < 0 ? new List<BoxCollider>() : Rocks[i];
+        }
+    }
+
+    /// <summary>
+    /// Builds one small level as the game would load it:
+    /// Map (MapHandler) / Biome_&lt;biome&gt; (Biome) / Segment_&lt;segment&gt; (the segment parent)
+    /// with "Ground" on the Terrain layer and "Rock n" tagged Stone1 on the Default layer; the
+    /// campfires under Map/Campfires (at the top of their segment); the beach SpawnPoint; the
+    /// camera, GameUtils, GUIManager and DayNightManager; the named art placeholders; and the local
+    /// Character standing on the ground of the asked biome.
+    /// </summary>
+    public static class MapBuilder
+    {
+        /// <summary>Ground of each segment: a box this wide and deep, its top at the segment's origin.</summary>
+        public static readonly Vector3 GroundSize = new Vector3(80f, 2f, 80f);
+        public static readonly Vector3 RockSize = new Vector3(4f, 3f, 4f);
+        /// <summary>Where the local character stands from its segment's origin: clear of rocks, temple and campfire.</summary>
+        public static readonly Vector3 StandOffset = new Vector3(-20f, 0f, -20f);
+
+        /// <summary>
+        /// Where segment i's ground top centre lies: each segment higher and further on.
+        /// </summary>
+        public static Vector3 SegmentOrigin(int index)
+        {
+            return new Vector3(0f, 100f * index, 300f * index);
+        }
+
+        /// <summary>
+        /// Builds the map with the asked biome in its slot (Shore 0; Tropics/Roots 1; Alpine/Mesa 2;
+        /// Volcano/Gloom/GloomRegion 3; Kiln/Citadel/Tower 4; Peak 5; Void builds the Void) and
+        /// the local character on its ground.
+        /// </summary>
+        public static BuiltMap Build(Biome.BiomeType biome, MapOptions options = null)
+        {
+            options = options ?? new MapOptions();
+            switch (biome)
+            {
+                case Biome.BiomeType.Tropics:
+                case Biome.BiomeType.Roots:
+                    options.Tropics = biome;
+                    break;
+                case Biome.BiomeType.Alpine:
+                case Biome.BiomeType.Mesa:
+                    options.Alpine = biome;
+                    break;
+                case Biome.BiomeType.Gloom:
+                case Biome.BiomeType.GloomRegion:
+                    options.Caldera = biome;
+                    break;
+                case Biome.BiomeType.Kiln:
+                case Biome.BiomeType.Citadel:
+                case Biome.BiomeType.Tower:
+                    options.Kiln = biome;
+                    break;
+                case Biome.BiomeType.Void:
+                    options.Void = true;
+                    break;
+            }
+            Biome.BiomeType[] order =
+            {
+                Biome.BiomeType.Shore, options.Tropics, options.Alpine, options.Caldera, options.Kiln, Biome.BiomeType.Peak,
+            };
+
+            var built = new BuiltMap
+            {
+                Segments = new MapHandler.MapSegment[order.Length],
+                Biomes = new Biome[order.Length],
+                Grounds = new BoxCollider[order.Length],
+                Rocks = new List<BoxCollider>[order.Length],
+                Campfires = new Campfire[order.Length],
+            };
+            Art art = CreateArt();
+            BuildServices(built);
+
+            var mapObject = new GameObject("Map");
+            built.Map = mapObject.AddComponent<MapHandler>();
+            var campfires = new GameObject("Campfires");
+            campfires.transform.SetParent(mapObject.transform, false);
+            for (int i = 0; i < order.Length; i++)
+            {
+                BuildSegment(built, i, order[i], mapObject.transform, campfires.transform, art, options);
+            }
+            built.Map.segments = built.Segments;
+
+            var spawn = new GameObject("SpawnPoint");
+            spawn.transform.SetParent(built.Segments[0].segmentParent.transform, false);
+            spawn.transform.position = SegmentOrigin(0) + new Vector3(0f, 0f, -30f);
+            built.SpawnPoint = spawn.AddComponent<SpawnPoint>();
+
+            BuildProgress(built);
+            if (options.Void)
+            {
+                BuildVoid(built, options, art);
+            }
+            BuildShelf(built);
+
+            built.LocalSegment = biome == Biome.BiomeType.Void ? -1 : built.SegmentOf(biome);
+            built.LocalFeet = built.LocalSegment < 0 && built.Void != null
+                ? built.Void.GetSpawnPosition(0)
+                : SegmentOrigin(System.Math.Max(built.LocalSegment, 0)) + StandOffset;
+            built.Map.currentSegment = System.Math.Max(built.LocalSegment, 0);
+            if (options.SpawnLocal)
+            {
+                built.Local = Characters.Spawn(built.LocalFeet, true);
+            }
+            return built;
+        }
+
+        private static void BuildSegment(BuiltMap built, int index, Biome.BiomeType type, Transform map,
+            Transform campfires, Art art, MapOptions options)
+        {
+            Vector3 origin = SegmentOrigin(index);
+            var biomeObject = new GameObject("Biome_" + type);
+            biomeObject.transform.SetParent(map, false);
+            biomeObject.transform.position = origin;
+            Biome biome = biomeObject.AddComponent<Biome>();
+            biome.biomeType = type;
+
+            var parent = new GameObject("Segment_" + (Segment)index);
+            parent.transform.SetParent(biomeObject.transform, false);
+            int terrain = LayerMask.NameToLayer("Terrain");
+            bool hot = type == Biome.BiomeType.Volcano;
+            Material groundMaterial = type == Biome.BiomeType.Peak ? art.PeakGrass : NewMaterial("M_Ground_" + type, art.Shader);
+            built.Grounds[index] = Box("Ground", parent.transform, origin - new Vector3(0f, GroundSize.y / 2f, 0f), GroundSize,
+                terrain, "Untagged", groundMaterial);
+
+            var rocks = new List<BoxCollider>();
+            Material rockMaterial = hot ? art.HotRock : NewMaterial("M_Rock_" + type, art.Shader);
+            for (int r = 0; r < options.RocksPerSegment; r++)
+            {
+                float angle = Mathf.PI * 2f * r / options.RocksPerSegment;
+                Vector3 at = origin + new Vector3(Mathf.Cos(angle) * 15f, RockSize.y / 2f, Mathf.Sin(angle) * 15f);
+                BoxCollider rock = Box("Rock " + (r + 1), parent.transform, at, RockSize, 0, "Stone1", rockMaterial);
+                if (hot)
+                {
+                    // The game's own hot rocks.
+                    CollisionModifier modifier = rock.gameObject.AddComponent<CollisionModifier>();
+                    modifier.applyEffects = true;
+                    modifier.statusType = CharacterAfflictions.STATUSTYPE.Hot;
+                    modifier.damage = 0.05f;
+                    modifier.cooldown = 1f;
+                }
+                rocks.Add(rock);
+            }
+            built.Rocks[index] = rocks;
+
+            var campfireObject = new GameObject("Campfire_" + (Segment)index);
+            campfireObject.transform.SetParent(campfires, false);
+            campfireObject.transform.position = origin + new Vector3(0f, 0f, 35f);
+            built.Campfires[index] = campfireObject.AddComponent<Campfire>();
+            Box("Logs", campfireObject.transform, campfireObject.transform.position + new Vector3(0f, 0.25f, 0f),
+                new Vector3(2f, 0.5f, 2f), 0, "Untagged", NewMaterial("M_Campfire", art.Shader));
+
+            BuildBiomeProps(built, index, type, biomeObject.transform, parent.transform, origin, art);
+
+            built.Biomes[index] = biome;
+            built.Segments[index] = new MapHandler.MapSegment
+            {
+                biome = type,
+                segmentParent = parent,
+                segmentCampfire = campfireObject,
+                dayNightProfile = ScriptableObject.CreateInstance<DayNightProfile>(),
+            };
+        }
+
+        /// <summary>
+        /// What the code looks for in some biomes: storms, lava, condors, gloom and the Citadel's
+        /// temple siblings.
+        /// </summary>
+        private static void BuildBiomeProps(BuiltMap built, int index, Biome.BiomeType type, Transform biome,
+            Transform parent, Vector3 origin, Art art)
+        {
+            switch (type)
+            {
+                case Biome.BiomeType.Tropics:
+                    Storm(biome, origin, StormVisual.StormType.Phantom);
+                    break;
+                case Biome.BiomeType.Roots:
+                    new GameObject("RootsWind").AddComponent<RootsWind>().transform.SetParent(biome, false);
+                    break;
+                case Biome.BiomeType.Alpine:
+                    Storm(biome, origin, StormVisual.StormType.Snowstorm);
+                    Box("RockCold", parent, origin + new Vector3(30f, 1f, -30f), new Vector3(2f, 2f, 2f), 0, "Untagged", art.ColdRock);
+                    break;
+                case Biome.BiomeType.Gloom:
+                case Biome.BiomeType.GloomRegion:
+                    var field = new GameObject("GloomField");
+                    field.transform.SetParent(biome, false);
+                    field.AddComponent<StatusFieldGloom>().fieldRadius = 30f;
+                    break;
+            }
+            if (type == Biome.BiomeType.Volcano)
+            {
+                AddLava(parent, origin, index == (int)Segment.TheKiln);
+                if (index == (int)Segment.Caldera)
+                {
+                    var nest = new GameObject("CondorNest");
+                    nest.transform.SetParent(parent, false);
+                    nest.transform.position = origin + new Vector3(-30f, 5f, 0f);
+                    var condorObject = new GameObject("Condor");
+                    condorObject.transform.SetParent(biome, false);
+                    condorObject.transform.position = origin + new Vector3(-30f, 30f, 0f);
+                    condorObject.AddComponent<Photon.Pun.PhotonView>();
+                    Condor condor = condorObject.AddComponent<Condor>();
+                    condor.nest = nest;
+                    condor.carryTrigger = new GameObject("CarryTrigger");
+                    condor.carryTrigger.transform.SetParent(condorObject.transform, false);
+                    condor.carryTrigger.AddComponent<SphereCollider>().isTrigger = true;
+                    var eruptions = new GameObject("EruptionSpawner");
+                    eruptions.transform.SetParent(biome, false);
+                    eruptions.AddComponent<Photon.Pun.PhotonView>();
+                    eruptions.AddComponent<EruptionSpawner>();
+                }
+            }
+            if (index != (int)Segment.TheKiln || type == Biome.BiomeType.Volcano)
+            {
+                return;
+            }
+            // The Kiln slot's rising field, and the Citadel's temple beside the segment parent.
+            var rising = new GameObject(type == Biome.BiomeType.Tower ? "CitadelFog" : "RisingLava");
+            rising.transform.SetParent(biome, false);
+            rising.transform.position = origin - new Vector3(0f, 20f, 0f);
+            rising.AddComponent<Photon.Pun.PhotonView>();
+            built.RisingLava = rising.AddComponent<LavaRising>();
+            built.RisingLava.requiredSegment = Segment.TheKiln;
+            built.RisingLava.risingFieldType = type == Biome.BiomeType.Tower
+                ? LavaRising.RisingFieldType.Citadel
+                : LavaRising.RisingFieldType.Water;
+            built.RisingLava.startHeight = origin.y - 20f;
+            built.RisingLava.endHeight = origin.y + 100f;
+
+            var temple = new GameObject("Gloom Temple");
+            temple.transform.SetParent(biome, false);
+            temple.transform.position = origin;
+            var model = new GameObject("Temple_Model");
+            model.transform.SetParent(temple.transform, false);
+            // An outer wall ring (four walls) around an inner column.
+            float r = 30f;
+            Material wall = NewMaterial("M_Temple_Wall", art.Shader);
+            Box("Wall N", model.transform, origin + new Vector3(0f, 20f, r), new Vector3(2f * r, 40f, 2f), 0, "Untagged", wall);
+            Box("Wall S", model.transform, origin + new Vector3(0f, 20f, -r), new Vector3(2f * r, 40f, 2f), 0, "Untagged", wall);
+            Box("Wall E", model.transform, origin + new Vector3(r, 20f, 0f), new Vector3(2f, 40f, 2f * r), 0, "Untagged", wall);
+            Box("Wall W", model.transform, origin + new Vector3(-r, 20f, 0f), new Vector3(2f, 40f, 2f * r), 0, "Untagged", wall);
+            Box("Column", model.transform, origin + new Vector3(0f, 20f, 0f), new Vector3(6f, 40f, 6f), 0, "Untagged", wall);
+        }
+
+        private static void Storm(Transform biome, Vector3 origin, StormVisual.StormType type)
+        {
+            var zone = new GameObject(type + "Zone");
+            zone.transform.SetParent(biome, false);
+            zone.transform.position = origin + new Vector3(0f, 10f, 0f);
+            zone.AddComponent<WindChillZone>().windActive = true;
+            var visual = new GameObject("StormVisual");
+            visual.transform.SetParent(zone.transform, false);
+            visual.AddComponent<StormVisual>().stormType = type;
+        }
+
+        private static void AddLava(Transform parent, Vector3 origin, bool kiln)
+        {
+            var lava = new GameObject("Lava");
+            lava.transform.SetParent(parent, false);
+            lava.transform.position = origin - new Vector3(0f, 10f, 0f);
+            lava.AddComponent<Lava>().isKiln = kiln;
+            var collider = lava.AddComponent<BoxCollider>();
+            collider.size = new Vector3(200f, 1f, 200f);
+            collider.isTrigger = true;
+        }
+
+        /// <summary>
+        /// The mountain's progress points: each campfire, then the summit above the Peak ground.
+        /// </summary>
+        private static void BuildProgress(BuiltMap built)
+        {
+            var progress = new GameObject("MountainProgress");
+            built.Progress = progress.AddComponent<MountainProgressHandler>();
+            var points = new List<Transform>();
+            for (int i = 0; i < built.Campfires.Length - 1; i++)
+            {
+                points.Add(built.Campfires[i].transform);
+            }
+            var summit = new GameObject("Summit");
+            summit.transform.SetParent(progress.transform, false);
+            summit.transform.position = SegmentOrigin(built.Segments.Length - 1) + new Vector3(0f, 1f, 0f);
+            points.Add(summit.transform);
+            built.Progress.progressPoints = points.ToArray();
+        }
+
+        private static void BuildVoid(BuiltMap built, MapOptions options, Art art)
+        {
+            Vector3 origin = new Vector3(0f, -200f, 0f);
+            var root = new GameObject("VoidBiome");
+            root.transform.position = origin;
+            built.Void = root.AddComponent<Peak.VoidBiome>();
+            Peak.VoidBiome.VoidBiomeActive = options.VoidActive;
+            built.VoidGround = Box("Ground", root.transform, origin - new Vector3(0f, GroundSize.y / 2f, 0f), GroundSize,
+                LayerMask.NameToLayer("Terrain"), "Untagged", NewMaterial("M_Ground_Void", art.Shader));
+            var spawn = new GameObject("VoidSpawn");
+            spawn.transform.SetParent(root.transform, false);
+            spawn.transform.position = origin;
+            built.Void.spawnPoints = new[] { spawn.transform };
+            var gate = new GameObject("GoalGate");
+            gate.transform.SetParent(root.transform, false);
+            gate.transform.position = origin + new Vector3(0f, 0f, 35f);
+            built.Void.goalGate = gate.transform;
+            var wall = new GameObject("InvisWall");
+            wall.transform.SetParent(root.transform, false);
+            wall.AddComponent<VoidInvisWall>();
+            Box("Collider", wall.transform, origin + new Vector3(0f, 20f, -40f), new Vector3(80f, 40f, 1f), 0, "Untagged",
+                NewMaterial("M_InvisWall", art.Shader)).GetComponent<MeshRenderer>().enabled = false;
+            var vine = new GameObject("JungleVine");
+            vine.transform.SetParent(root.transform, false);
+            vine.AddComponent<JungleVine>();
+            Box("VineSegment", vine.transform, origin + new Vector3(10f, 5f, 0f), new Vector3(0.5f, 10f, 0.5f), 0, "Untagged",
+                NewMaterial("M_Vine", art.Shader));
+        }
+
+        /// <summary>
+        /// The shelf-mushroom item (an Item with a ShelfShroom) in the ItemDatabase, and the shelf it
+        /// leaves, both prefab assets: the item under "0_Items/ShelfShroom", the shelf under
+        /// "0_Items/ShelfShroomSpawn" (what Resources.Load and PhotonNetwork.Instantiate find).
+        /// </summary>
+        private static void BuildShelf(BuiltMap built)
+        {
+            var shelf = new GameObject("ShelfShroomSpawn");
+            var box = shelf.AddComponent<BoxCollider>();
+            box.size = new Vector3(2f, 0.4f, 2f);
+            Engine.AddResource("0_Items/" + shelf.name, shelf);
+            built.ShelfPrefab = shelf;
+
+            var item = new GameObject("ShelfShroom");
+            Item itemComponent = item.AddComponent<Item>();
+            item.AddComponent<ShelfShroom>().instantiateOnBreak = shelf;
+            Engine.AddResource("0_Items/" + item.name, item);
+            built.ShelfItem = item;
+            ItemDatabase database = Zorro.Core.SingletonAsset<ItemDatabase>.Instance;
+            database.itemLookup[(ushort)database.itemLookup.Count] = itemComponent;
+        }
+
+        /// <summary>
+        /// The camera, GameUtils (with its PhotonView), GUIManager and DayNightManager, once each.
+        /// </summary>
+        private static void BuildServices(BuiltMap built)
+        {
+            if (MainCamera.instance == null)
+            {
+                var camera = new GameObject("MainCamera");
+                camera.tag = "MainCamera";
+                camera.AddComponent<Camera>();
+                camera.AddComponent<MainCamera>();
+            }
+            built.Camera = MainCamera.instance.cam;
+            if (GameUtils.instance == null)
+            {
+                var utils = new GameObject("GameUtils");
+                utils.AddComponent<Photon.Pun.PhotonView>();
+                utils.AddComponent<GameUtils>();
+            }
+            built.GameUtils = GameUtils.instance;
+            if (GUIManager.instance == null)
+            {
+                var gui = new GameObject("GUIManager");
+                GUIManager manager = gui.AddComponent<GUIManager>();
+                var heat = new GameObject("HeatSVFX");
+                heat.transform.SetParent(gui.transform, false);
+                manager.heatSVFX = heat.AddComponent<ScreenVFX>();
+                manager.heatSVFX.renderer = heat.AddComponent<MeshRenderer>();
+                manager.heatSVFX.renderer.sharedMaterial = new Material(Shader.Find("Screen/Heat")) { name = "M_HeatVFX" };
+                heat.SetActive(false);
+            }
+            if (DayNightManager.instance == null)
+            {
+                new GameObject("DayNightManager").AddComponent<DayNightManager>();
+            }
+            if (GamefeelHandler.instance == null)
+            {
+                new GameObject("GamefeelHandler").AddComponent<GamefeelHandler>();
+            }
+        }
+
+        /// <summary>
+        /// The art the code looks up by name: blank placeholders of those names.
+        /// </summary>
+        private sealed class Art
+        {
+            public Shader Shader;
+            public Material HotRock;
+            public Material ColdRock;
+            public Material PeakGrass;
+        }
+
+        private static Art CreateArt()
+        {
+            var art = new Art { Shader = Shader.Find("W/Peak_Rock") };
+            art.HotRock = NewMaterial("M_Rock_Volcano_Hot", art.Shader);
+            NewMaterial("M_Rock_Volcano_Hot_Bridge", art.Shader);
+            art.ColdRock = NewMaterial("M_Rock_ice_Cold", art.Shader);
+            NewMaterial("M_Rock_ice", art.Shader);
+            art.PeakGrass = NewMaterial("M_Peak_Grass", art.Shader);
+            Shader fog = Shader.Find("W/Fog");
+            NewMaterial("FogSurface", fog);
+            NewMaterial("FogDepth Fade", fog);
+
+            var effects = new GameObject("Effects");
+            foreach (string name in new[] { "GloomSmoke", "Gloom Clouds" })
+            {
+                var smoke = new GameObject(name);
+                smoke.transform.SetParent(effects.transform, false);
+                smoke.AddComponent<ParticleSystem>();
+                smoke.AddComponent<ParticleSystemRenderer>().sharedMaterial = NewMaterial(name, Shader.Find("Particles/Smoke"));
+            }
+
+            var sounds = new GameObject("Sounds");
+            sounds.transform.SetParent(effects.transform, false);
+            foreach (string name in new[] { "Au_SandLion_Loop1", "Au_Earth_Rumble", "Au_RunLoop_Grass" })
+            {
+                AudioSource source = sounds.AddComponent<AudioSource>();
+                source.clip = AudioClip.Create(name, 44100, 1, 44100, false);
+            }
+            SFX_Instance sandLion = ScriptableObject.CreateInstance<SFX_Instance>();
+            sandLion.name = "SFXI SandLion 1";
+            return art;
+        }
+
+        private static Material NewMaterial(string name, Shader shader)
+        {
+            return new Material(shader) { name = name };
+        }
+
+        /// <summary>
+        /// A box: BoxCollider, MeshFilter with a box mesh of the same bounds, MeshRenderer.
+        /// </summary>
+        private static BoxCollider Box(string name, Transform parent, Vector3 center, Vector3 size, int layer, string tag,
+            Material material)
+        {
+            var go = new GameObject(name);
+            go.transform.SetParent(parent, false);
+            go.transform.position = center;
+            go.layer = layer;
+            go.tag = tag;
+            var collider = go.AddComponent<BoxCollider>();
+            collider.size = size;
+            go.AddComponent<MeshFilter>().sharedMesh = BoxMesh(name, size);
+            go.AddComponent<MeshRenderer>().sharedMaterial = material;
+            return collider;
+        }
+
+        private static Mesh BoxMesh(string name, Vector3 size)
+        {
+            Vector3 e = size * 0.5f;
+            var vertices = new List<Vector3>();
+            for (int i = 0; i < 8; i++)
+            {
+                vertices.Add(new Vector3((i & 1) == 0 ? -e.x : e.x, (i & 2) == 0 ? -e.y : e.y, (i & 4) == 0 ? -e.z : e.z));
+            }
+            var triangles = new List<int>
+            {
+                0, 2, 1, 1, 2, 3, // -z
+                4, 5, 6, 5, 7, 6, // +z
+                0, 1, 4, 1, 5, 4, // -y
+                2, 6, 3, 3, 6, 7, // +y
+                0, 4, 2, 2, 4, 6, // -x
+                1, 3, 5, 3, 7, 5, // +x
+            };
+            var mesh = new Mesh { name = name };
+            mesh.SetVertices(vertices);
+            mesh.SetTriangles(triangles, 0);
+            mesh.RecalculateBounds();
+            return mesh;
+        }
+    }
+}

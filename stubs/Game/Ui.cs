@@ -1,0 +1,183 @@
+// Stand-in for the game's UI, run settings and screen helpers (global namespace): the custom-run options window, RunSettings, GameUtils, GUIManager.
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using UnityEngine;
+using UnityEngine.UI;
+
+/// <summary>
+/// The game's always-present helper object; its GameObject carries a PhotonView.
+/// </summary>
+public partial class GameUtils : Photon.Pun.MonoBehaviourPunCallbacks
+{
+    public static GameUtils instance;
+
+    /// <summary>
+    /// Players who joined the room, in order.
+    /// </summary>
+    public List<Photon.Realtime.Player> joinedPlayers = new List<Photon.Realtime.Player>();
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Awake()
+    {
+        instance = this;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public override void OnPlayerEnteredRoom(Photon.Realtime.Player newPlayer)
+    {
+        joinedPlayers.Add(newPlayer);
+    }
+}
+
+/// <summary>
+/// The run's custom settings, one integer per setting (0 = off).
+/// </summary>
+public static partial class RunSettings
+{
+    public enum SETTINGTYPE
+    {
+        Grapple,
+        Camping,
+    }
+
+    /// <summary>
+    /// The item a Grapple run hands each player.
+    /// </summary>
+    public const string GRAPPLE_MODE_ITEM = "RescueHook";
+
+    private static readonly Dictionary<SETTINGTYPE, int> _values = new Dictionary<SETTINGTYPE, int>();
+
+    /// <summary>
+    /// The run's value of the setting, or its default (0) when useDefault is true or it was
+    /// never set.
+    /// </summary>
+    public static int GetValue(SETTINGTYPE setting, bool useDefault)
+    {
+        return !useDefault && _values.TryGetValue(setting, out int value) ? value : 0;
+    }
+
+    public static void SetValue(SETTINGTYPE setting, int value)
+    {
+        _values[setting] = value;
+    }
+
+    internal static void Clear()
+    {
+        _values.Clear();
+    }
+}
+
+/// <summary>
+/// The custom-run options window: it holds one row per option.
+/// </summary>
+public partial class CustomOptionsWindow : MonoBehaviour
+{
+    public CustomOptionBase[] options = new CustomOptionBase[0];
+    public bool isOpen;
+
+    /// <summary>
+    /// Collects the rows under the window.
+    /// </summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Initialize()
+    {
+        options = GetComponentsInChildren<CustomOptionBase>(true);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void OnOpen()
+    {
+        gameObject.SetActive(true);
+        isOpen = true;
+    }
+}
+
+/// <summary>
+/// One row of the options window.
+/// </summary>
+public partial class CustomOptionBase : MonoBehaviour
+{
+    public SFX_Instance sfxClick;
+    public SFX_Instance sfxHover;
+
+    public virtual void OnClick()
+    {
+        if (sfxClick != null)
+        {
+            sfxClick.Play(transform.position);
+        }
+    }
+
+    public virtual void RestoreDefault()
+    {
+    }
+}
+
+/// <summary>
+/// A checkbox row bound to one RunSettings value; its Toggle shows the value.
+/// </summary>
+public partial class CustomOptionToggle : CustomOptionBase
+{
+    public RunSettings.SETTINGTYPE settingType;
+    public Toggle toggle;
+
+    public override void OnClick()
+    {
+        base.OnClick();
+        Set(RunSettings.GetValue(settingType, false) == 0);
+    }
+
+    public override void RestoreDefault()
+    {
+        Set(false);
+    }
+
+    private void Set(bool on)
+    {
+        RunSettings.SetValue(settingType, on ? 1 : 0);
+        if (toggle != null)
+        {
+            toggle.SetIsOnWithoutNotify(on);
+        }
+    }
+}
+
+/// <summary>
+/// Hands a row's button events to its option.
+/// </summary>
+public partial class CustomOptionButtonHelper : MonoBehaviour
+{
+    public CustomOptionBase option;
+}
+
+/// <summary>
+/// Sets its TMP_Text from the localisation table under key index.
+/// </summary>
+public partial class LocalizedText : MonoBehaviour
+{
+    public string index;
+}
+
+/// <summary>
+/// The game's HUD.
+/// </summary>
+public partial class GUIManager : MonoBehaviour
+{
+    public static GUIManager instance;
+
+    public ScreenVFX heatSVFX;
+    public bool photosensitivity;
+
+    private void Awake()
+    {
+        instance = this;
+    }
+}
+
+/// <summary>
+/// A full-screen effect drawn by its renderer.
+/// </summary>
+public partial class ScreenVFX : MonoBehaviour
+{
+    public Renderer renderer;
+}

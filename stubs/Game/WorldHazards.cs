@@ -1,0 +1,397 @@
+// Stand-in for the game's world hazards and weather (global namespace): rising lava, condors, eruptions, frogs, zombies, wind, gloom, day and night.
+using System;
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using Photon.Pun;
+using UnityEngine;
+
+/// <summary>
+/// Lava (or the Citadel's fog) that waits, then rises from startHeight to endHeight over
+/// travelTime seconds. The master decides the start and syncs it with RPC_SyncLava.
+/// </summary>
+public partial class LavaRising : MonoBehaviourPun
+{
+    public enum RisingFieldType
+    {
+        Water,
+        Citadel,
+    }
+
+    public static List<LavaRising> ALL_LAVA = new List<LavaRising>();
+
+    public Segment requiredSegment = Segment.TheKiln;
+    public RisingFieldType risingFieldType;
+    public float initialWaitTime = 30f;
+    public float secondsWaitedToStart;
+    public float travelTime = 300f;
+    public float timeTraveled;
+    public float startHeight;
+    public float endHeight = 100f;
+    public bool started;
+    public bool ended;
+
+    private void Awake()
+    {
+        ALL_LAVA.Add(this);
+    }
+
+    private void OnDestroy()
+    {
+        ALL_LAVA.Remove(this);
+    }
+
+    /// <summary>
+    /// Waited long enough, and the players are on the lava's segment.
+    /// </summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private bool ReadyToStart()
+    {
+        MapHandler map = MapHandler.Instance;
+        return secondsWaitedToStart >= initialWaitTime && map != null && map.GetCurrentSegment() == requiredSegment;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Update()
+    {
+        if (!started)
+        {
+            if (!PhotonNetwork.IsMasterClient)
+            {
+                return;
+            }
+            secondsWaitedToStart += Time.deltaTime;
+            if (!ReadyToStart())
+            {
+                return;
+            }
+            started = true;
+            photonView.RPC("RPC_SyncLava", RpcTarget.Others, started, ended, timeTraveled, secondsWaitedToStart);
+        }
+        if (ended)
+        {
+            return;
+        }
+        timeTraveled += Time.deltaTime;
+        float t = travelTime > 0f ? Mathf.Clamp01(timeTraveled / travelTime) : 1f;
+        Vector3 position = transform.position;
+        position.y = Mathf.Lerp(startHeight, endHeight, t);
+        transform.position = position;
+        ended = t >= 1f;
+    }
+
+    [PunRPC]
+    public void RPC_SyncLava(bool started, bool ended, float timeTraveled, float secondsWaitedToStart)
+    {
+        this.started = started;
+        this.ended = ended;
+        this.timeTraveled = timeTraveled;
+        this.secondsWaitedToStart = secondsWaitedToStart;
+    }
+}
+
+/// <summary>
+/// A condor that circles its nest, dives at a player, carries them off and lets go.
+/// </summary>
+public partial class Condor : MonoBehaviour
+{
+    public enum CondorActionType
+    {
+        CarryChar,
+        Dive,
+        Release,
+    }
+
+    public enum CondorState
+    {
+        None,
+        Diving,
+        FlyingCarrying,
+    }
+
+    public GameObject carryTrigger;
+    public GameObject nest;
+    public float loopDuration = 20f;
+    public float swoopTime = 3f;
+    public float scanCharacterSuccessDistance = 30f;
+    public CondorState _state;
+    public Character _targetChar;
+
+    public PhotonView view => GetComponent<PhotonView>();
+
+    [PunRPC]
+    public void RPCA_CondorAction(PhotonView characterView, CondorActionType action)
+    {
+        Character character = characterView != null ? characterView.GetComponent<Character>() : null;
+        switch (action)
+        {
+            case CondorActionType.CarryChar:
+                if (character != null)
+                {
+                    Carry(character);
+                }
+                break;
+            case CondorActionType.Dive:
+                _targetChar = character;
+                _state = CondorState.Diving;
+                break;
+            case CondorActionType.Release:
+                if (_targetChar != null && _targetChar.data.carrierCondor == this)
+                {
+                    _targetChar.data.carrierCondor = null;
+                }
+                _targetChar = null;
+                _state = CondorState.None;
+                break;
+        }
+    }
+
+    /// <summary>
+    /// Picks the character up: it becomes the target and rides with this condor.
+    /// </summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Carry(Character character)
+    {
+        _targetChar = character;
+        _state = CondorState.FlyingCarrying;
+        character.data.carrierCondor = this;
+    }
+}
+
+/// <summary>
+/// Spawns volcanic eruptions where the master tells it to.
+/// </summary>
+public partial class EruptionSpawner : MonoBehaviourPun
+{
+    /// <summary>
+    /// Optional eruption object copied at each spawn.
+    /// </summary>
+    public GameObject eruptionPrefab;
+
+    /// <summary>
+    /// Where eruptions were spawned, oldest first.
+    /// </summary>
+    public List<Vector3> eruptions = new List<Vector3>();
+
+    [PunRPC]
+    public void RPCA_SpawnEruption(Vector3 position)
+    {
+        eruptions.Add(position);
+        if (eruptionPrefab != null)
+        {
+            GameObject eruption = Instantiate(eruptionPrefab, transform);
+            eruption.transform.position = position;
+        }
+    }
+}
+
+/// <summary>
+/// The frog item's tongue: licks a player.
+/// </summary>
+public partial class FrogTongue : MonoBehaviourPun
+{
+    public enum FrogActionType
+    {
+        Lick,
+    }
+
+    public float waterCheckDistance = 2f;
+
+    /// <summary>
+    /// The characters licked so far, oldest first.
+    /// </summary>
+    public List<Character> licked = new List<Character>();
+
+    [PunRPC]
+    public void RPCA_FrogAction(PhotonView targetView, FrogActionType action, Vector3 direction)
+    {
+        Character target = targetView != null ? targetView.GetComponent<Character>() : null;
+        if (action == FrogActionType.Lick && target != null)
+        {
+            licked.Add(target);
+        }
+    }
+
+    /// <summary>
+    /// The water surface just below the frog, if any.
+    /// </summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private WaterZone WaterRaycast()
+    {
+        if (!Physics.Raycast(transform.position, Vector3.down, out RaycastHit hit, waterCheckDistance,
+                1 << LayerMask.NameToLayer("Water"), QueryTriggerInteraction.Collide))
+        {
+            return null;
+        }
+        return hit.collider.GetComponentInParent<WaterZone>();
+    }
+}
+
+/// <summary>
+/// A mushroom zombie: a Character driven by a small state machine that chases a target.
+/// </summary>
+public partial class MushroomZombie : MonoBehaviourPun
+{
+    public enum State
+    {
+        Idle,
+        Detect,
+        Chasing,
+        Dead,
+    }
+
+    public Character character;
+    public State currentState;
+    public Character currentTarget;
+
+    /// <summary>
+    /// When the zombie forgets its target.
+    /// </summary>
+    public float forgetTargetAt;
+
+    public void SetCurrentTarget(Character target, float forgetAfter)
+    {
+        currentTarget = target;
+        forgetTargetAt = Time.time + forgetAfter;
+        currentState = target != null ? State.Chasing : State.Idle;
+    }
+}
+
+/// <summary>
+/// A box of cold wind (or rain, in the Tropics) around the object, of size zoneSize.
+/// </summary>
+public partial class WindChillZone : MonoBehaviour
+{
+    public Vector3 zoneSize = new Vector3(50f, 50f, 50f);
+    public bool windActive;
+    public bool localCharacterInsideBounds;
+    public float windPlayerFactor = 1f;
+    public float hasBeenActiveFor;
+    public float ragdolledWindForceMult = 1f;
+
+    private void Update()
+    {
+        hasBeenActiveFor = windActive ? hasBeenActiveFor + Time.deltaTime : 0f;
+        Character local = Character.localCharacter;
+        localCharacterInsideBounds = local != null && new Bounds(transform.position, zoneSize).Contains(local.Center);
+    }
+}
+
+/// <summary>
+/// The look of a storm zone.
+/// </summary>
+public partial class StormVisual : MonoBehaviour
+{
+    public enum StormType
+    {
+        Snowstorm,
+        Phantom,
+    }
+
+    public StormType stormType;
+}
+
+/// <summary>
+/// The Roots' wind.
+/// </summary>
+public partial class RootsWind : MonoBehaviour
+{
+    [Serializable]
+    public partial class Zone
+    {
+        public float windForce = 10f;
+        public float forceRadius = 20f;
+    }
+
+    public static RootsWind instance;
+
+    public Zone windZone = new Zone();
+
+    private void Awake()
+    {
+        instance = this;
+    }
+}
+
+/// <summary>
+/// A sphere of gloom, radius fieldRadius around the object.
+/// </summary>
+public partial class StatusFieldGloom : MonoBehaviour
+{
+    public float fieldRadius = 10f;
+
+    public bool CharacterInField(Character character)
+    {
+        return character != null && Vector3.Distance(transform.position, character.Center) <= fieldRadius;
+    }
+}
+
+/// <summary>
+/// The time of day and the sky's shader values.
+/// </summary>
+public partial class DayNightManager : MonoBehaviour
+{
+    public enum ShaderParams
+    {
+        HeightFogAmount,
+        GloomSoften,
+        DeepFogColor,
+        Gloom_Scale,
+    }
+
+    public static DayNightManager instance;
+
+    public float timeOfDayNormalized = 0.5f;
+    public float snowstormWindFactor;
+
+    private void Awake()
+    {
+        instance = this;
+    }
+}
+
+/// <summary>
+/// One segment's sky settings: shader values by time of day.
+/// </summary>
+public partial class DayNightProfile : ScriptableObject
+{
+    public ShaderParameters[] globalShaderFloats = Array.Empty<ShaderParameters>();
+    public ShaderParameters[] globalStaticShaderFloats = Array.Empty<ShaderParameters>();
+    public AnimatedShaderParameters[] animatedGlobalShaderFloats = Array.Empty<AnimatedShaderParameters>();
+    public ShaderParametersColors[] globalStaticShaderColors = Array.Empty<ShaderParametersColors>();
+}
+
+[Serializable]
+public partial class ShaderParameters
+{
+    public DayNightManager.ShaderParams parameter;
+    public float paramValue;
+}
+
+[Serializable]
+public partial class AnimatedShaderParameters
+{
+    public DayNightManager.ShaderParams parameter;
+
+    /// <summary>
+    /// The value over the day (time 0..1).
+    /// </summary>
+    public AnimationCurve paramValue;
+}
+
+[Serializable]
+public partial class ShaderParametersColors
+{
+    public DayNightManager.ShaderParams parameter;
+    public Color paramValue;
+}
+
+/// <summary>
+/// The run's difficulty values.
+/// </summary>
+public static partial class Ascents
+{
+    /// <summary>
+    /// Cold added per second at night.
+    /// </summary>
+    public static float nightColdRate = 0.01f;
+}

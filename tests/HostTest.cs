@@ -1,0 +1,59 @@
+/*
+ * Each test starts from a fresh stand-in host: no objects, time 0, an offline room, a BepInEx
+ * folder of its own, no Harmony patches and no ModState listeners left by an earlier test. The
+ * plug-in keeps static state and Harmony patches are process-wide, so tests run one at a time.
+ */
+using System;
+using System.IO;
+using System.Reflection;
+using DontTouchTheGround;
+using HarmonyLib;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace DontTouchTheGround.Tests;
+
+public abstract class HostTest : IDisposable
+{
+    protected readonly string Root = Path.Combine(Path.GetTempPath(), "dttg-tests", Guid.NewGuid().ToString("N"));
+
+    protected HostTest()
+    {
+        new Harmony("DontTouchTheGround.Tests").UnpatchAll();
+        foreach (var name in new[] { nameof(ModState.Changed), nameof(ModState.GroundlessChanged) })
+        {
+            typeof(ModState).GetField(name, BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, null);
+        }
+
+        ModState.SetEnabled(false);
+        ModState.SetGroundless(false);
+        StandIn.Host.Reset(Root);
+    }
+
+    protected string ConfigText => File.ReadAllText(Path.Combine(Root, "config", "DontTouchTheGround.cfg"));
+
+    /// <summary>BepInEx loads the plug-in: its Awake runs.</summary>
+    protected static Plugin StartPlugin() => StandIn.BepInExHost.Load<Plugin>();
+
+    protected static void Frames(int count = 1)
+    {
+        for (var i = 0; i < count; i++) StandIn.Engine.Step();
+    }
+
+    /// <summary>Whether any Harmony id has a patch on the method.</summary>
+    protected static bool Patched(MethodBase method) => Harmony.GetPatchInfo(method)?.Owners.Count > 0;
+
+    public void Dispose()
+    {
+        Assert.Empty(StandIn.Engine.Exceptions);
+        StandIn.Engine.Reset();
+        try
+        {
+            Directory.Delete(Root, true);
+        }
+        catch (IOException)
+        {
+        }
+    }
+}
