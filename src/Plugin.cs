@@ -918,6 +918,12 @@ public class Plugin : BaseUnityPlugin
             if (GroundlessAvailable.Value) BindGroundlessState();
         };
 
+        // Every setting takes its saved value and is saved from now on; a saved value that differs
+        // from the default raises its SettingChanged, so the handlers above see it.
+        Settings.Bind(Config);
+        // The probe and sound-dump keys work; a key set to None switches its tool off.
+        DebugToolsActive = true;
+
         // The three hazard types are registered after every setting exists and before PatchGate is
         // initialised.
         MesaCrumble.Register();
