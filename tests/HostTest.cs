@@ -1,6 +1,6 @@
 /*
  * Each test starts from a fresh stand-in host: no objects, time 0, an offline room, a BepInEx
- * folder of its own, no Harmony patches and no ModState listeners left by an earlier test. The
+ * folder of its own, no Harmony patches, settings or ModState listeners left by an earlier test. The
  * plug-in keeps static state and Harmony patches are process-wide, so tests run one at a time.
  */
 using System;
@@ -28,6 +28,8 @@ public abstract class HostTest : IDisposable
 
         ModState.SetEnabled(false);
         ModState.SetGroundless(false);
+        Settings.All.Clear();
+        typeof(Plugin).GetProperty(nameof(Plugin.GroundlessEnabled), BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, null);
         StandIn.Host.Reset(Root);
     }
 

@@ -422,8 +422,8 @@ namespace StandIn
         }
 
         /// <summary>
-        /// The shelf-mushroom item (an Item with a ShelfShroom) in the ItemDatabase, and the shelf it
-        /// leaves, both prefab assets: the item under "0_Items/ShelfShroom", the shelf under
+        /// The shelf-mushroom and rescue-hook items in the ItemDatabase, and the shelf the mushroom
+        /// leaves, all prefab assets: the items under "0_Items/<name>", the shelf under
         /// "0_Items/ShelfShroomSpawn" (what Resources.Load and PhotonNetwork.Instantiate find).
         /// </summary>
         private static void BuildShelf(BuiltMap built)
@@ -440,7 +440,17 @@ namespace StandIn
             Engine.AddResource("0_Items/" + item.name, item);
             built.ShelfItem = item;
             ItemDatabase database = Zorro.Core.SingletonAsset<ItemDatabase>.Instance;
-            database.itemLookup[(ushort)database.itemLookup.Count] = itemComponent;
+            itemComponent.itemID = (ushort)database.itemLookup.Count;
+            database.itemLookup[itemComponent.itemID] = itemComponent;
+
+            // The rescue hook, the Grapple runs' item.
+            var hook = new GameObject(RunSettings.GRAPPLE_MODE_ITEM);
+            Item hookItem = hook.AddComponent<Item>();
+            hook.AddComponent<RescueHook>();
+            hook.AddComponent<Photon.Pun.PhotonView>();
+            Engine.AddResource("0_Items/" + hook.name, hook);
+            hookItem.itemID = (ushort)database.itemLookup.Count;
+            database.itemLookup[hookItem.itemID] = hookItem;
         }
 
         /// <summary>

@@ -181,3 +181,36 @@ public partial class ScreenVFX : MonoBehaviour
 {
     public Renderer renderer;
 }
+
+namespace StandIn
+{
+    /// <summary>
+    /// The game opening its custom-run window: a window with the Grapple checkbox row (a Toggle, a
+    /// Button that clicks the option, its label and a LocalizedText), initialised and then opened.
+    /// </summary>
+    public static class CustomRunWindow
+    {
+        public static CustomOptionsWindow Open()
+        {
+            var window = new GameObject("CustomOptionsWindow").AddComponent<CustomOptionsWindow>();
+            var row = new GameObject("GrappleToggle");
+            row.transform.SetParent(window.transform, false);
+            var option = row.AddComponent<CustomOptionToggle>();
+            option.settingType = RunSettings.SETTINGTYPE.Grapple;
+            option.sfxClick = ScriptableObject.CreateInstance<SFX_Instance>();
+            option.toggle = new GameObject("Checkbox").AddComponent<Toggle>();
+            option.toggle.transform.SetParent(row.transform, false);
+            var button = new GameObject("Button").AddComponent<Button>();
+            button.transform.SetParent(row.transform, false);
+            button.gameObject.AddComponent<CustomOptionButtonHelper>().option = option;
+            button.onClick.AddListener(option.OnClick);
+            var label = new GameObject("Label");
+            label.transform.SetParent(row.transform, false);
+            label.AddComponent<TMPro.TMP_Text>().text = "GRAPPLE";
+            label.AddComponent<LocalizedText>().index = "GRAPPLE";
+            window.Initialize();
+            window.OnOpen();
+            return window;
+        }
+    }
+}
