@@ -30,7 +30,33 @@ public abstract class HostTest : IDisposable
         ModState.SetGroundless(false);
         Settings.All.Clear();
         typeof(Plugin).GetProperty(nameof(Plugin.GroundlessEnabled), BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, null);
+        NewGameSession();
         StandIn.Host.Reset(Root);
+    }
+
+    /// <summary>
+    /// A new launch of the game: HotRockSource forgets what it found this session, and the
+    /// plug-in's next-time stamps (static _next* floats) go back to 0 as time starts again at 0.
+    /// </summary>
+    protected static void NewGameSession()
+    {
+        foreach (var field in typeof(HotGround.HotRockSource).GetFields(BindingFlags.NonPublic | BindingFlags.Static))
+        {
+            if (!field.IsInitOnly && !field.IsLiteral)
+            {
+                field.SetValue(null, field.FieldType.IsValueType ? Activator.CreateInstance(field.FieldType) : null);
+            }
+        }
+        foreach (var type in typeof(Plugin).Assembly.GetTypes())
+        {
+            foreach (var field in type.GetFields(BindingFlags.NonPublic | BindingFlags.Static))
+            {
+                if (field.FieldType == typeof(float) && field.Name.StartsWith("_next") && !field.IsInitOnly)
+                {
+                    field.SetValue(null, 0f);
+                }
+            }
+        }
     }
 
     protected string ConfigText => File.ReadAllText(Path.Combine(Root, "config", "DontTouchTheGround.cfg"));

@@ -492,6 +492,7 @@ namespace StandIn
 
             CharacterAfflictions afflictions = root.AddComponent<CharacterAfflictions>();
             afflictions.character = character;
+            afflictions.injuryHunger = ScriptableObject.CreateInstance<SFX_Instance>();
             character.refs.afflictions = afflictions;
             CharacterMovement movement = root.AddComponent<CharacterMovement>();
             movement.character = character;

@@ -50,6 +50,10 @@ namespace StandIn
         public int RocksPerSegment = 3;
         /// <summary>Spawn the local Character on the asked biome's ground.</summary>
         public bool SpawnLocal = true;
+        /// <summary>The game's hot-rock material (M_Rock_Volcano_Hot) is loaded with this level.</summary>
+        public bool HotRockLoaded = true;
+        /// <summary>The game's own petrifying stone in the Kiln slot (not on a Volcano).</summary>
+        public bool PetrifyStones;
     }
 
     /// <summary>
@@ -176,7 +180,7 @@ namespace StandIn
                 Rocks = new List<BoxCollider>[order.Length],
                 Campfires = new Campfire[order.Length],
             };
-            Art art = CreateArt();
+            Art art = CreateArt(options);
             BuildServices(built);
 
             var mapObject = new GameObject("Map");
@@ -232,7 +236,7 @@ namespace StandIn
                 terrain, "Untagged", groundMaterial);
 
             var rocks = new List<BoxCollider>();
-            Material rockMaterial = hot ? art.HotRock : NewMaterial("M_Rock_" + type, art.Shader);
+            Material rockMaterial = hot && art.HotRock != null ? art.HotRock : NewMaterial("M_Rock_" + type, art.Shader);
             for (int r = 0; r < options.RocksPerSegment; r++)
             {
                 float angle = Mathf.PI * 2f * r / options.RocksPerSegment;
@@ -259,6 +263,16 @@ namespace StandIn
                 new Vector3(2f, 0.5f, 2f), 0, "Untagged", NewMaterial("M_Campfire", art.Shader));
 
             BuildBiomeProps(built, index, type, biomeObject.transform, parent.transform, origin, art);
+            if (index == (int)Segment.Beach)
+            {
+                Luggage(parent.transform, origin + new Vector3(-30f, 0.5f, 10f), art);
+            }
+            if (index == (int)Segment.TheKiln && type != Biome.BiomeType.Volcano && options.PetrifyStones)
+            {
+                // The game's own petrifying stone: climbing it petrifies.
+                Box("PetrifyStone", parent.transform, origin + new Vector3(25f, 1f, -25f), new Vector3(2f, 2f, 2f), 0, "Untagged",
+                    NewMaterial("M_Rock_Petrify", art.Shader)).gameObject.AddComponent<ClimbModifierSurface>().applyPetrify = true;
+            }
 
             built.Biomes[index] = biome;
             built.Segments[index] = new MapHandler.MapSegment
@@ -419,6 +433,28 @@ namespace StandIn
             vine.AddComponent<JungleVine>();
             Box("VineSegment", vine.transform, origin + new Vector3(10f, 5f, 0f), new Vector3(0.5f, 10f, 0.5f), 0, "Untagged",
                 NewMaterial("M_Vine", art.Shader));
+            // Rocks on the ground as on each segment, a suitcase near the spawn and a two-plank bridge.
+            Material rock = NewMaterial("M_Rock_Void", art.Shader);
+            for (int r = 0; r < options.RocksPerSegment; r++)
+            {
+                float angle = Mathf.PI * 2f * r / options.RocksPerSegment;
+                Box("Rock " + (r + 1), root.transform, origin + new Vector3(Mathf.Cos(angle) * 15f, RockSize.y / 2f, Mathf.Sin(angle) * 15f),
+                    RockSize, 0, "Stone1", rock);
+            }
+            Luggage(root.transform, origin + new Vector3(-8f, 0.5f, 10f), art);
+            var bridge = new GameObject("Bridge");
+            bridge.transform.SetParent(root.transform, false);
+            bridge.AddComponent<BreakableBridge>();
+            Material plank = NewMaterial("M_Plank", art.Shader);
+            Box("Plank 1", bridge.transform, origin + new Vector3(24.5f, 0.1f, -20f), new Vector3(1f, 0.2f, 2f), 0, "Untagged", plank);
+            Box("Plank 2", bridge.transform, origin + new Vector3(25.5f, 0.1f, -20f), new Vector3(1f, 0.2f, 2f), 0, "Untagged", plank);
+        }
+
+        /// <summary>A suitcase lying on the ground (its box on the Terrain layer, as the ground it lies on).</summary>
+        private static void Luggage(Transform parent, Vector3 center, Art art)
+        {
+            Box("Luggage", parent, center, new Vector3(1f, 1f, 1.5f), LayerMask.NameToLayer("Terrain"), "Untagged",
+                NewMaterial("M_Luggage", art.Shader)).gameObject.AddComponent<Luggage>();
         }
 
         /// <summary>
@@ -495,7 +531,8 @@ namespace StandIn
         }
 
         /// <summary>
-        /// The art the code looks up by name: blank placeholders of those names.
+        /// The art the code looks up by name: blank placeholders of those names (the hot rock with a
+        /// colour and a texture, which its saved snapshot needs).
         /// </summary>
         private sealed class Art
         {
@@ -505,10 +542,16 @@ namespace StandIn
             public Material PeakGrass;
         }
 
-        private static Art CreateArt()
+        private static Art CreateArt(MapOptions options)
         {
             var art = new Art { Shader = Shader.Find("W/Peak_Rock") };
-            art.HotRock = NewMaterial("M_Rock_Volcano_Hot", art.Shader);
+            var cracks = new Texture { name = "A_Texture 53" };
+            if (options.HotRockLoaded)
+            {
+                art.HotRock = NewMaterial("M_Rock_Volcano_Hot", art.Shader);
+                art.HotRock.SetColor("_BaseColor", new Color(0.6f, 0.25f, 0.1f));
+                art.HotRock.SetTexture("_Texture1", cracks);
+            }
             NewMaterial("M_Rock_Volcano_Hot_Bridge", art.Shader);
             art.ColdRock = NewMaterial("M_Rock_ice_Cold", art.Shader);
             NewMaterial("M_Rock_ice", art.Shader);

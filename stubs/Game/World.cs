@@ -196,9 +196,10 @@ public partial class MountainProgressHandler : Zorro.Core.Singleton<MountainProg
     public Transform[] progressPoints = Array.Empty<Transform>();
 
     /// <summary>
-    /// How far from the summit point, sideways and downwards, still counts as the peak.
+    /// How far from the summit point, sideways and downwards, still counts as the peak (the whole
+    /// top ground of the stand-in map).
     /// </summary>
-    public float peakRadius = 40f;
+    public float peakRadius = 60f;
     public float peakDepth = 20f;
 
     public bool IsAtPeak(Vector3 position)
