@@ -117,6 +117,8 @@ public partial class RescueHook : MonoBehaviour
     /// <summary>Letting go of a surface blocks wall grabs and makes the holder wobble for these many seconds.</summary>
     public float letGoNoGrabSeconds = 0.5f;
     public float letGoWobbleSeconds = 1.5f;
+    /// <summary>Metres per second a hooked player is pulled toward the holder.</summary>
+    public float pullSpeed = 8f;
 
     public PhotonView photonView => GetComponent<PhotonView>();
 
@@ -126,6 +128,32 @@ public partial class RescueHook : MonoBehaviour
         {
             item = GetComponent<Item>();
         }
+    }
+
+    /// <summary>Each physics step while a player is hooked, the hook pulls it (AddPullForce).</summary>
+    private void FixedUpdate()
+    {
+        if (isPulling && targetPlayer != null)
+        {
+            AddPullForce(targetPlayer);
+        }
+    }
+
+    /// <summary>
+    /// The hook's pull on the hooked character for one physics step: it moves pullSpeed × step
+    /// toward the holder (characters are moved by placing them, as climbing does).
+    /// </summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void AddPullForce(Character character)
+    {
+        Character holder = item != null ? item.holderCharacter : null;
+        if (holder == null)
+        {
+            return;
+        }
+        Vector3 feet = StandIn.Characters.Feet(character);
+        Vector3 step = Vector3.MoveTowards(feet, StandIn.Characters.Feet(holder), pullSpeed * Time.fixedDeltaTime) - feet;
+        StandIn.Characters.Place(character, feet + step);
     }
 
     /// <summary>The ray through the middle of the screen: from MainCamera forward, else from the holder's head along its look direction.</summary>

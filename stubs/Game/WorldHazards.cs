@@ -1,4 +1,4 @@
-// Stand-in for the game's world hazards and weather (global namespace): rising lava, condors, eruptions, frogs, zombies, wind, gloom, day and night.
+// Stand-in for the game's world hazards and weather (global namespace): rising lava, condors, eruptions, frogs, zombies, wind, tornadoes, gloom, day and night.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -273,6 +273,47 @@ public partial class WindChillZone : MonoBehaviour
         hasBeenActiveFor = windActive ? hasBeenActiveFor + Time.deltaTime : 0f;
         Character local = Character.localCharacter;
         localCharacterInsideBounds = local != null && new Bounds(transform.position, zoneSize).Contains(local.Center);
+    }
+}
+
+/// <summary>
+/// A tornado: each physics step it catches the living characters within catchRadius of its axis
+/// (CatchCharacter), lifts those it holds liftSpeed upward and lets go of those beyond the radius.
+/// </summary>
+public partial class Tornado : MonoBehaviour
+{
+    public float catchRadius = 4f;
+    public float liftSpeed = 2f;
+    public List<Character> caughtCharacters = new List<Character>();
+
+    private void FixedUpdate()
+    {
+        foreach (Character character in Character.AllCharacters.ToArray())
+        {
+            Vector3 offset = character.Center - transform.position;
+            offset.y = 0f;
+            bool inside = !character.data.dead && offset.magnitude <= catchRadius;
+            if (inside && !caughtCharacters.Contains(character))
+            {
+                CatchCharacter(character);
+            }
+            else if (!inside)
+            {
+                caughtCharacters.Remove(character);
+            }
+        }
+        foreach (Character character in caughtCharacters)
+        {
+            StandIn.Characters.Place(character, StandIn.Characters.Feet(character) + Vector3.up * (liftSpeed * Time.fixedDeltaTime));
+        }
+    }
+
+    /// <summary>Takes hold of the character: it leaves the ground.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void CatchCharacter(Character character)
+    {
+        caughtCharacters.Add(character);
+        character.data.isGrounded = false;
     }
 }
 
