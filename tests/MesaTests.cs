@@ -183,6 +183,8 @@ public class QuicksandTests : HostTest
 
     private static Vector3 Feet(Character character) => StandIn.Characters.Feet(character);
 
+    private static BoxCollider Rock(StandIn.BuiltMap map) => MesaCrumbleTests.Rock(map);
+
     /// <summary>The local character stands on Mesa sand with the challenge on.</summary>
     private void OnSand(Action<StandIn.BuiltMap> before = null)
     {
@@ -225,7 +227,7 @@ public class QuicksandTests : HostTest
     public void On_sand_the_meter_starts_after_the_delay_and_each_stage_is_broadcast_and_applied_by_the_sender()
     {
         OnSand();
-        Remote(10f);
+        StandIn.Network.AddRemotePlayer(2);
         Plugin.MesaQuicksandStartSeconds.Value = 1f;
         Plugin.MesaQuicksandStagesPerSecond.Value = 2f;
 
@@ -247,7 +249,7 @@ public class QuicksandTests : HostTest
     {
         OnSand();
         SinkTo(5);
-        var rock = MesaCrumbleTests.Rock(_map);
+        var rock = Rock(_map);
         switch (how)
         {
             case "rock":
@@ -304,7 +306,7 @@ public class QuicksandTests : HostTest
     public void A_sinking_characters_ground_check_ignores_the_sand_and_its_contacts_under_the_sand_are_dropped()
     {
         OnSand(m => Rock(m).transform.position += Vector3.down * 1.5f);
-        var rock = MesaCrumbleTests.Rock(_map);
+        var rock = Rock(_map);
         SinkTo(5);
         Sink(1f);
         var floorTop = Named("DontTouchTheGround_QuicksandFloor").GetComponent<BoxCollider>().bounds.max.y;
@@ -316,8 +318,6 @@ public class QuicksandTests : HostTest
         Assert.Equal(floorTop, Local.refs.movement.groundSamples.Single().point.y, 3);
         Assert.Equal(Vector3.one, rock.transform.localScale);
     }
-
-    private static BoxCollider Rock(StandIn.BuiltMap map) => MesaCrumbleTests.Rock(map);
 
     [Fact]
     public void Past_10_the_swirl_and_its_loops_play_and_the_deep_sound_plays_once()
