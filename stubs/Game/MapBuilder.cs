@@ -317,6 +317,13 @@ namespace StandIn
                     eruptions.transform.SetParent(biome, false);
                     eruptions.AddComponent<Photon.Pun.PhotonView>();
                     eruptions.AddComponent<EruptionSpawner>();
+                    // Its first two children bound the Z range (the segment's ground) where it erupts.
+                    foreach (float z in new[] { -GroundSize.z / 2f, GroundSize.z / 2f })
+                    {
+                        var end = new GameObject(z < 0f ? "ZRangeStart" : "ZRangeEnd");
+                        end.transform.SetParent(eruptions.transform, false);
+                        end.transform.position = origin + new Vector3(0f, 0f, z);
+                    }
                 }
             }
             if (index != (int)Segment.TheKiln || type == Biome.BiomeType.Volcano)
@@ -368,6 +375,11 @@ namespace StandIn
             lava.transform.SetParent(parent, false);
             lava.transform.position = origin - new Vector3(0f, 10f, 0f);
             lava.AddComponent<Lava>().isKiln = kiln;
+            if (!kiln)
+            {
+                // The Caldera's lava rises and falls by its animation.
+                lava.AddComponent<Animator>();
+            }
             var collider = lava.AddComponent<BoxCollider>();
             collider.size = new Vector3(200f, 1f, 200f);
             collider.isTrigger = true;

@@ -116,7 +116,43 @@ public partial class Condor : MonoBehaviour
     public CondorState _state;
     public Character _targetChar;
 
+    /// <summary>Where the current dive started, where the target was grabbed, and how long ago that was.</summary>
+    private Vector3 diveFrom;
+    private Vector3 grabbedAt;
+    private float stateTime;
+
     public PhotonView view => GetComponent<PhotonView>();
+
+    /// <summary>
+    /// A diving condor swoops onto its target over swoopTime, and there the master has it carry the
+    /// target off (CarryChar to all); a carrying condor climbs back to where it dove from over
+    /// swoopTime, the character hanging below its carry trigger.
+    /// </summary>
+    private void Update()
+    {
+        stateTime += Time.deltaTime;
+        float t = swoopTime > 0f ? Mathf.Clamp01(stateTime / swoopTime) : 1f;
+        if (_state == CondorState.Diving)
+        {
+            if (_targetChar == null || _targetChar.data.dead)
+            {
+                _targetChar = null;
+                _state = CondorState.None;
+                return;
+            }
+            transform.position = Vector3.Lerp(diveFrom, _targetChar.Center, t);
+            if (t >= 1f && PhotonNetwork.IsMasterClient)
+            {
+                view.RPC("RPCA_CondorAction", RpcTarget.All, _targetChar.photonView, CondorActionType.CarryChar);
+            }
+        }
+        else if (_state == CondorState.FlyingCarrying && _targetChar != null)
+        {
+            transform.position = Vector3.Lerp(grabbedAt, diveFrom, t);
+            Transform claws = carryTrigger != null ? carryTrigger.transform : transform;
+            StandIn.Characters.Place(_targetChar, claws.position + Vector3.down * StandIn.Characters.HeadHeight);
+        }
+    }
 
     [PunRPC]
     public void RPCA_CondorAction(PhotonView characterView, CondorActionType action)
@@ -133,6 +169,8 @@ public partial class Condor : MonoBehaviour
             case CondorActionType.Dive:
                 _targetChar = character;
                 _state = CondorState.Diving;
+                diveFrom = transform.position;
+                stateTime = 0f;
                 break;
             case CondorActionType.Release:
                 if (_targetChar != null && _targetChar.data.carrierCondor == this)
@@ -151,6 +189,12 @@ public partial class Condor : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Carry(Character character)
     {
+        if (_state != CondorState.Diving)
+        {
+            diveFrom = transform.position;
+        }
+        grabbedAt = transform.position;
+        stateTime = 0f;
         _targetChar = character;
         _state = CondorState.FlyingCarrying;
         character.data.carrierCondor = this;
