@@ -1,7 +1,9 @@
 /*
  * Multiplies the local character's wall-climb speed by GloomGravity.SpeedMultiplier for one
  * GetRequestedPostition call only; the prefix saves the original in __state and the finalizer
- * restores it even if the call throws, so the factor never accumulates.
+ * restores it even if the call throws, so the factor never accumulates. It runs inside the
+ * quicksand's own save and restore of climbSpeedMod on the same method (prefix last, finalizer
+ * first), so the quicksand's restore comes last.
  */
 using DontTouchTheGround.HotGround;
 using HarmonyLib;
@@ -12,6 +14,7 @@ namespace DontTouchTheGround.Patches;
 internal static class GloomWallClimbPatch
 {
     [HarmonyPrefix]
+    [HarmonyPriority(Priority.Last)]
     private static void Prefix(CharacterClimbing __instance, out float __state)
     {
         __state = __instance.climbSpeedMod;
@@ -23,6 +26,7 @@ internal static class GloomWallClimbPatch
     }
 
     [HarmonyFinalizer]
+    [HarmonyPriority(Priority.First)]
     private static void Finalizer(CharacterClimbing __instance, float __state)
     {
         __instance.climbSpeedMod = __state;

@@ -294,6 +294,13 @@ namespace StandIn
                     var field = new GameObject("GloomField");
                     field.transform.SetParent(biome, false);
                     field.AddComponent<StatusFieldGloom>().fieldRadius = 30f;
+                    // The frog item the Gloom's frogs are spawned from ("0_Items/Frog"): a body with its tongue.
+                    var frog = new GameObject("Frog");
+                    frog.AddComponent<Item>();
+                    frog.AddComponent<Rigidbody>();
+                    frog.AddComponent<Photon.Pun.PhotonView>();
+                    frog.AddComponent<FrogTongue>();
+                    Engine.AddResource("0_Items/" + frog.name, frog);
                     break;
             }
             if (type == Biome.BiomeType.Volcano)
@@ -341,14 +348,15 @@ namespace StandIn
             temple.transform.position = origin;
             var model = new GameObject("Temple_Model");
             model.transform.SetParent(temple.transform, false);
-            // An outer wall ring (four walls) around an inner column.
+            // An outer wall ring (four walls) around an inner column, level geometry on the Map layer.
             float r = 30f;
+            int mapLayer = LayerMask.NameToLayer("Map");
             Material wall = NewMaterial("M_Temple_Wall", art.Shader);
-            Box("Wall N", model.transform, origin + new Vector3(0f, 20f, r), new Vector3(2f * r, 40f, 2f), 0, "Untagged", wall);
-            Box("Wall S", model.transform, origin + new Vector3(0f, 20f, -r), new Vector3(2f * r, 40f, 2f), 0, "Untagged", wall);
-            Box("Wall E", model.transform, origin + new Vector3(r, 20f, 0f), new Vector3(2f, 40f, 2f * r), 0, "Untagged", wall);
-            Box("Wall W", model.transform, origin + new Vector3(-r, 20f, 0f), new Vector3(2f, 40f, 2f * r), 0, "Untagged", wall);
-            Box("Column", model.transform, origin + new Vector3(0f, 20f, 0f), new Vector3(6f, 40f, 6f), 0, "Untagged", wall);
+            Box("Wall N", model.transform, origin + new Vector3(0f, 20f, r), new Vector3(2f * r, 40f, 2f), mapLayer, "Untagged", wall);
+            Box("Wall S", model.transform, origin + new Vector3(0f, 20f, -r), new Vector3(2f * r, 40f, 2f), mapLayer, "Untagged", wall);
+            Box("Wall E", model.transform, origin + new Vector3(r, 20f, 0f), new Vector3(2f, 40f, 2f * r), mapLayer, "Untagged", wall);
+            Box("Wall W", model.transform, origin + new Vector3(-r, 20f, 0f), new Vector3(2f, 40f, 2f * r), mapLayer, "Untagged", wall);
+            Box("Column", model.transform, origin + new Vector3(0f, 20f, 0f), new Vector3(6f, 40f, 6f), mapLayer, "Untagged", wall);
         }
 
         private static void Storm(Transform biome, Vector3 origin, StormVisual.StormType type)
@@ -513,9 +521,10 @@ namespace StandIn
             art.ColdRock = NewMaterial("M_Rock_ice_Cold", art.Shader);
             NewMaterial("M_Rock_ice", art.Shader);
             art.PeakGrass = NewMaterial("M_Peak_Grass", art.Shader);
+            // The fog shader has a colour and an opacity.
             Shader fog = Shader.Find("W/Fog");
-            NewMaterial("FogSurface", fog);
-            NewMaterial("FogDepth Fade", fog);
+            NewMaterial("FogSurface", fog).SetColor("_Color", Color.white);
+            NewMaterial("FogDepth Fade", fog).SetFloat("_Opacity", 1f);
 
             var effects = new GameObject("Effects");
             foreach (string name in new[] { "GloomSmoke", "Gloom Clouds" })

@@ -291,7 +291,8 @@ public partial class StormVisual : MonoBehaviour
 }
 
 /// <summary>
-/// The Roots' wind.
+/// The Roots' wind: while it blows, each fixed step pushes the local character inside its zone (a
+/// box of zoneSize around the object) along windDirection with windForce.
 /// </summary>
 public partial class RootsWind : MonoBehaviour
 {
@@ -300,6 +301,9 @@ public partial class RootsWind : MonoBehaviour
     {
         public float windForce = 10f;
         public float forceRadius = 20f;
+        public Vector3 windDirection = Vector3.forward;
+        public Vector3 zoneSize = new Vector3(100f, 100f, 100f);
+        public bool windActive = true;
     }
 
     public static RootsWind instance;
@@ -309,6 +313,25 @@ public partial class RootsWind : MonoBehaviour
     private void Awake()
     {
         instance = this;
+    }
+
+    private void FixedUpdate()
+    {
+        Character local = Character.localCharacter;
+        if (windZone.windActive && local != null && new Bounds(transform.position, windZone.zoneSize).Contains(local.Center))
+        {
+            AddWindForceToCharacter(local, windZone.windDirection.normalized * windZone.windForce);
+        }
+    }
+
+    /// <summary>Pushes every part of the character with the force for this step.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void AddWindForceToCharacter(Character character, Vector3 force)
+    {
+        foreach (Bodypart part in character.refs.ragdoll.partList)
+        {
+            part.Rig.AddForce(force, ForceMode.Force);
+        }
     }
 }
 
