@@ -50,6 +50,8 @@ namespace StandIn
         public int RocksPerSegment = 3;
         /// <summary>Spawn the local Character on the asked biome's ground.</summary>
         public bool SpawnLocal = true;
+        /// <summary>The beach sea, a Tropics pool (WaterZone), an Alpine respawn chest, scout statue and amulet statue.</summary>
+        public bool Landmarks;
     }
 
     /// <summary>
@@ -81,6 +83,10 @@ namespace StandIn
         /// <summary>The shelf-mushroom item and what it leaves ("0_Items/" + its name).</summary>
         public GameObject ShelfItem;
         public GameObject ShelfPrefab;
+        /// <summary>With MapOptions.Landmarks: the beach sea, the pool, and the chest and statues.</summary>
+        public BoxCollider Sea;
+        public WaterZone Pool;
+        public List<Transform> Statues = new List<Transform>();
 
         /// <summary>The first segment with that biome, or -1.</summary>
         public int SegmentOf(Biome.BiomeType biome)
@@ -200,6 +206,10 @@ namespace StandIn
                 BuildVoid(built, options, art);
             }
             BuildShelf(built);
+            if (options.Landmarks)
+            {
+                BuildLandmarks(built, art);
+            }
 
             built.LocalSegment = biome == Biome.BiomeType.Void ? -1 : built.SegmentOf(biome);
             built.LocalFeet = built.LocalSegment < 0 && built.Void != null
@@ -371,6 +381,61 @@ namespace StandIn
             var collider = lava.AddComponent<BoxCollider>();
             collider.size = new Vector3(200f, 1f, 200f);
             collider.isTrigger = true;
+            if (!kiln)
+            {
+                // The Caldera's pool is animated and drawn.
+                lava.AddComponent<Animator>();
+                lava.AddComponent<MeshFilter>().sharedMesh = BoxMesh("Lava", collider.size);
+                lava.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("W/Lava")) { name = "M_Lava" };
+            }
+        }
+
+        /// <summary>
+        /// The beach sea (Water layer) beyond the Shore ground, a pool with its WaterZone in the
+        /// Tropics, and on the Alpine ground a respawn chest, a scout statue and an amulet spawner
+        /// with one statue.
+        /// </summary>
+        private static void BuildLandmarks(BuiltMap built, Art art)
+        {
+            int water = LayerMask.NameToLayer("Water");
+            Material sea = NewMaterial("M_Sea", Shader.Find("W/Water"));
+            built.Sea = Box("Sea", built.Segments[0].segmentParent.transform, SegmentOrigin(0) + new Vector3(0f, -1f, -80f),
+                new Vector3(200f, 1f, 80f), water, "Untagged", sea);
+
+            var pool = new GameObject("Pool");
+            pool.transform.SetParent(built.Segments[1].segmentParent.transform, false);
+            pool.transform.position = SegmentOrigin(1) + new Vector3(25f, 0f, -25f);
+            built.Pool = pool.AddComponent<WaterZone>();
+            BoxCollider plane = Box("WaterPlane", pool.transform, pool.transform.position, new Vector3(10f, 0.1f, 10f), water,
+                "Untagged", sea);
+            plane.isTrigger = true;
+            built.Pool.waterPlane = plane.GetComponent<MeshRenderer>();
+            built.Pool.waterDepth = 2f;
+            built.Pool.zoneBounds = new Bounds(pool.transform.position - new Vector3(0f, 1f, 0f), new Vector3(10f, 2f, 10f));
+
+            Transform alpine = built.Segments[2].segmentParent.transform;
+            Vector3 origin = SegmentOrigin(2);
+            Material stone = NewMaterial("M_Statue", art.Shader);
+            var chest = new GameObject("RespawnChest");
+            chest.transform.SetParent(alpine, false);
+            chest.transform.position = origin + new Vector3(25f, 0f, 25f);
+            chest.AddComponent<RespawnChest>();
+            Box("Chest", chest.transform, chest.transform.position + new Vector3(0f, 0.5f, 0f), new Vector3(1.5f, 1f, 1f), 0,
+                "Untagged", NewMaterial("M_Chest", art.Shader));
+            var statue = new GameObject("ScoutStatue");
+            statue.transform.SetParent(alpine, false);
+            statue.transform.position = origin + new Vector3(-25f, 0f, 25f);
+            statue.AddComponent<Peak.ScoutStatue>();
+            Box("Statue", statue.transform, statue.transform.position + new Vector3(0f, 1.5f, 0f), new Vector3(1f, 3f, 1f), 0,
+                "Untagged", stone);
+            var spawner = new GameObject("AmuletStatues");
+            spawner.transform.SetParent(alpine, false);
+            spawner.AddComponent<Peak.PropSpawner_AmuletStatues>();
+            BoxCollider amulet = Box("AmuletStatue", spawner.transform, origin + new Vector3(25f, 1f, -25f), new Vector3(1f, 2f, 1f), 0,
+                "Untagged", stone);
+            built.Statues.Add(chest.transform);
+            built.Statues.Add(statue.transform);
+            built.Statues.Add(amulet.transform);
         }
 
         /// <summary>
