@@ -288,6 +288,7 @@ namespace StandIn
                 case Biome.BiomeType.Alpine:
                     Storm(biome, origin, StormVisual.StormType.Snowstorm);
                     Box("RockCold", parent, origin + new Vector3(30f, 1f, -30f), new Vector3(2f, 2f, 2f), 0, "Untagged", art.ColdRock);
+                    BuildAlpine(built, index, parent, origin, art);
                     break;
                 case Biome.BiomeType.Gloom:
                 case Biome.BiomeType.GloomRegion:
@@ -349,6 +350,53 @@ namespace StandIn
             Box("Wall E", model.transform, origin + new Vector3(r, 20f, 0f), new Vector3(2f, 40f, 2f * r), 0, "Untagged", wall);
             Box("Wall W", model.transform, origin + new Vector3(-r, 20f, 0f), new Vector3(2f, 40f, 2f * r), 0, "Untagged", wall);
             Box("Column", model.transform, origin + new Vector3(0f, 20f, 0f), new Vector3(6f, 40f, 6f), 0, "Untagged", wall);
+        }
+
+        /// <summary>
+        /// The Alpine as the game models it: its ground and rocks collide through MeshColliders over
+        /// their meshes, an icicle hangs over the ground (a MeshCollider, its "Mesh" look and its
+        /// "Box" hit box), and its campfire sits at the top of the segment, above the ground.
+        /// </summary>
+        private static void BuildAlpine(BuiltMap built, int index, Transform parent, Vector3 origin, Art art)
+        {
+            built.Grounds[index] = MeshSolid(built.Grounds[index]);
+            List<BoxCollider> rocks = built.Rocks[index];
+            for (int r = 0; r < rocks.Count; r++)
+            {
+                rocks[r] = MeshSolid(rocks[r]);
+            }
+            built.Campfires[index].transform.position += new Vector3(0f, 40f, 0f);
+
+            var icicle = new GameObject("Icicle");
+            icicle.transform.SetParent(parent, false);
+            icicle.transform.position = origin + new Vector3(10f, 2.7f, -10f);
+            icicle.AddComponent<ShakyIcicleIce2>();
+            Vector3 size = new Vector3(0.4f, 2f, 0.4f);
+            icicle.AddComponent<MeshCollider>().sharedMesh = BoxMesh("Icicle", size);
+            var look = new GameObject("Mesh");
+            look.transform.SetParent(icicle.transform, false);
+            look.AddComponent<MeshFilter>().sharedMesh = icicle.GetComponent<MeshCollider>().sharedMesh;
+            look.AddComponent<MeshRenderer>().sharedMaterial = art.ColdRock;
+            var hit = new GameObject("Box").AddComponent<BoxCollider>();
+            hit.transform.SetParent(icicle.transform, false);
+            hit.size = new Vector3(1f, 2f, 1f);
+            hit.isTrigger = true;
+        }
+
+        /// <summary>
+        /// Puts a MeshCollider over the object's mesh in the box's place (its first collider); the
+        /// box comes back behind it, disabled, as the handle BuiltMap gives out.
+        /// </summary>
+        private static BoxCollider MeshSolid(BoxCollider box)
+        {
+            GameObject go = box.gameObject;
+            Vector3 size = box.size;
+            Object.DestroyImmediate(box);
+            go.AddComponent<MeshCollider>().sharedMesh = go.GetComponent<MeshFilter>().sharedMesh;
+            BoxCollider handle = go.AddComponent<BoxCollider>();
+            handle.size = size;
+            handle.enabled = false;
+            return handle;
         }
 
         private static void Storm(Transform biome, Vector3 origin, StormVisual.StormType type)
@@ -422,7 +470,7 @@ namespace StandIn
         }
 
         /// <summary>
-        /// The shelf-mushroom and rescue-hook items in the ItemDatabase, and the shelf the mushroom
+        /// The shelf-mushroom, rescue-hook and banana-peel items in the ItemDatabase, and the shelf the mushroom
         /// leaves, all prefab assets: the items under "0_Items/<name>", the shelf under
         /// "0_Items/ShelfShroomSpawn" (what Resources.Load and PhotonNetwork.Instantiate find).
         /// </summary>
@@ -451,6 +499,16 @@ namespace StandIn
             Engine.AddResource("0_Items/" + hook.name, hook);
             hookItem.itemID = (ushort)database.itemLookup.Count;
             database.itemLookup[hookItem.itemID] = hookItem;
+
+            // The banana peel, which carries the slip sound.
+            var peel = new GameObject("BananaPeel");
+            Item peelItem = peel.AddComponent<Item>();
+            SFX_Instance slip = ScriptableObject.CreateInstance<SFX_Instance>();
+            slip.name = "SFXI Banana Slip";
+            peel.AddComponent<BananaPeel>().slipSFX = new[] { slip };
+            Engine.AddResource("0_Items/" + peel.name, peel);
+            peelItem.itemID = (ushort)database.itemLookup.Count;
+            database.itemLookup[peelItem.itemID] = peelItem;
         }
 
         /// <summary>
@@ -482,6 +540,7 @@ namespace StandIn
                 manager.heatSVFX = heat.AddComponent<ScreenVFX>();
                 manager.heatSVFX.renderer = heat.AddComponent<MeshRenderer>();
                 manager.heatSVFX.renderer.sharedMaterial = new Material(Shader.Find("Screen/Heat")) { name = "M_HeatVFX" };
+                manager.heatSVFX.renderer.sharedMaterial.SetColor("_Color", new Color(1f, 0.45f, 0.1f, 0.8f));
                 heat.SetActive(false);
             }
             if (DayNightManager.instance == null)
@@ -514,7 +573,9 @@ namespace StandIn
             NewMaterial("M_Rock_ice", art.Shader);
             art.PeakGrass = NewMaterial("M_Peak_Grass", art.Shader);
             Shader fog = Shader.Find("W/Fog");
-            NewMaterial("FogSurface", fog);
+            Material fogSurface = NewMaterial("FogSurface", fog);
+            fogSurface.SetColor("_Color", new Color(0.7f, 0.7f, 0.75f, 0.5f));
+            fogSurface.SetFloat("_Opacity", 1f);
             NewMaterial("FogDepth Fade", fog);
 
             var effects = new GameObject("Effects");
