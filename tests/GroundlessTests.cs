@@ -57,7 +57,7 @@ public class GroundlessTests : HostTest
         StandIn.Engine.Run(0.2f);
 
         Assert.All(grounds, g => Assert.False(Shown(g)));
-        Assert.All(grounds, g => Assert.True(g.enabled));
+        Assert.All(grounds, g => Assert.Contains(g.GetComponents<Collider>(), c => c.enabled));
         Assert.True(Shown(map.Rocks[0][0]));
         Assert.False(map.Pool.gameObject.activeSelf);
         Assert.False(Shown(map.Sea));

@@ -37,11 +37,7 @@ namespace StandIn
         internal static readonly Dictionary<string, UObject> resources = new Dictionary<string, UObject>(StringComparer.OrdinalIgnoreCase);
         private static readonly Dictionary<(Type, string, bool), MethodInfo> messages = new Dictionary<(Type, string, bool), MethodInfo>();
 
-        /// <summary>
-        /// Destroys every object (OnDisable and OnDestroy run), forgets resources, and resets random and
-        /// keys. Time and the frame count go on from where they were, as they do in one run of the game
-        /// from one map to the next, so what a plug-in keeps in statics never lies in the future.
-        /// </summary>
+        /// <summary>Destroys every object (OnDisable and OnDestroy run), forgets resources, and resets time, random and keys.</summary>
         public static void Reset()
         {
             foreach (GameObject g in LiveObjects<GameObject>().Where(g => g.transform.parent is null).ToArray())
@@ -57,7 +53,10 @@ namespace StandIn
             coroutines.Clear();
             pendingDestroys.Clear();
             resources.Clear();
+            time = 0;
+            fixedTime = 0;
             deltaTime = 0f;
+            frameCount = 0;
             inFixedStep = false;
             Time.fixedDeltaTime = 0.02f;
             clock.Restart();
