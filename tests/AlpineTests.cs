@@ -23,8 +23,6 @@ public class AlpineTests : HostTest
     {
         // The plug-in's clocks and caches last the game's whole session, while each test's host
         // starts time at 0 again with new objects.
-        Reset(typeof(AlpineShaky), "_nextReport", 0f);
-        Reset(typeof(AlpineShaky), "_nextCameraShake", 0f);
         Reset(typeof(AlpineSlip), "_searchedSound", false);
         Reset(typeof(AlpineSlip), "_slipSounds", null);
         Reset(typeof(AlpineWeather), "_lastHookShot", -100f);

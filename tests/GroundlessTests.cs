@@ -4,7 +4,6 @@
  */
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using DontTouchTheGround.HotGround;
 using DontTouchTheGround.Network;
 using Photon.Pun;
@@ -15,13 +14,6 @@ namespace DontTouchTheGround.Tests;
 
 public class GroundlessTests : HostTest
 {
-    public GroundlessTests()
-    {
-        // Game time only runs forward, but each test's host starts again at 0.
-        typeof(GroundlessGhost).GetField("_nextRefresh", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, 0f);
-        typeof(Groundless).GetField("_nextCleanup", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, 0f);
-    }
-
     /// <summary>Loads the plug-in and a map, and checks the GROUNDLESS row as a player does.</summary>
     private static StandIn.BuiltMap Start(Biome.BiomeType biome, StandIn.MapOptions? options = null)
     {

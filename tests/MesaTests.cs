@@ -28,8 +28,7 @@ public class MesaCrumbleTests : HostTest
     {
         foreach (var (type, name, value) in new[]
         {
-            (typeof(MesaCrumble), "_nextReport", 0f), (typeof(MesaCrumble), "_nextBroadcast", 0f),
-            (typeof(MesaQuicksand), "_nextResend", 0f), (typeof(MesaQuicksand), "_blockedJumpUntil", 0f),
+            (typeof(MesaQuicksand), "_blockedJumpUntil", 0f),
             (typeof(MesaQuicksand), "_lastContact", -100f), (typeof(MesaQuicksand), "_lastHelp", -100f),
             (typeof(MesaQuicksand), "_lastHelpApplied", -100f),
         })

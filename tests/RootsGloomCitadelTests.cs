@@ -4,7 +4,6 @@
  * rain, the Gloom weight and frogs, and the Citadel's drowsy ring.
  */
 using System.Linq;
-using System.Reflection;
 using DontTouchTheGround.HotGround;
 using DontTouchTheGround.Network;
 using UnityEngine;
@@ -18,17 +17,6 @@ public class RootsGloomCitadelTests : HostTest
     /// Each test's time starts again at 0, so the gimmicks' time gates (static _next... fields)
     /// would still hold the times of an earlier test: they start open, as at the first load.
     /// </summary>
-    public RootsGloomCitadelTests()
-    {
-        foreach (var type in new[]
-                 {
-                     typeof(SporeLake), typeof(RootsZombieWarp), typeof(RootsInfection), typeof(TropicsRain), typeof(GloomGravity),
-                     typeof(GloomFrogs), typeof(CitadelDrowsy),
-                 })
-        foreach (var field in type.GetFields(BindingFlags.Static | BindingFlags.NonPublic))
-            if (field.FieldType == typeof(float) && field.Name.StartsWith("_next")) field.SetValue(null, 0f);
-    }
-
     /// <summary>Starts the plug-in on a map of the biome (readied by the host) with the challenge on.</summary>
     private static StandIn.BuiltMap Start(Biome.BiomeType biome, StandIn.MapOptions options = null, System.Action<StandIn.BuiltMap> ready = null)
     {
