@@ -354,7 +354,7 @@ namespace UnityEngine
         /// <summary>OnEnable has run with no OnDisable since.</summary>
         [NonSerialized] internal bool enabledCalled;
         /// <summary>Start has run.</summary>
-        [NonSerialized] internal bool started;
+        [NonSerialized] internal bool startCalled;
 
         /// <summary>Setting it calls OnEnable or OnDisable when the object is active.</summary>
         public bool enabled

@@ -266,7 +266,7 @@ namespace StandIn
         {
             foreach (MonoBehaviour b in behaviours.ToArray())
             {
-                if (!b.destroyed && b.enabledCalled && b.started)
+                if (!b.destroyed && b.enabledCalled && b.startCalled)
                 {
                     Send(b, name);
                 }
@@ -277,9 +277,9 @@ namespace StandIn
         {
             foreach (MonoBehaviour b in behaviours.ToArray())
             {
-                if (!b.destroyed && b.enabledCalled && !b.started)
+                if (!b.destroyed && b.enabledCalled && !b.startCalled)
                 {
-                    b.started = true;
+                    b.startCalled = true;
                     Send(b, "Start");
                 }
             }
