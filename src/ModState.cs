@@ -1,7 +1,7 @@
 /*
  * The two switches of the mod, the same on every client: the challenge (DON'T TOUCH THE GROUND)
  * and GROUNDLESS. Setting a flag raises its event only when the value really changes; the config
- * entries, the checkboxes and the network all follow these events.
+ * entries and the checkboxes follow these events, and ModStateSync sends the flags on to the guests.
  */
 using System;
 

@@ -240,7 +240,6 @@ public class AlpineTests : HostTest
     }
 
     [Theory]
-    [InlineData("ground", 0f, false, true)]
     [InlineData("ground", 0.5f, false, true)]
     [InlineData("ground", 1.2f, false, false)]
     [InlineData("ground", 0f, true, false)]

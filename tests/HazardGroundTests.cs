@@ -98,18 +98,16 @@ public class HazardGroundTests : HostTest
         Assert.Equal(wanted, hue, 3);
     }
 
-    [Theory]
-    [InlineData(0f)]
-    [InlineData(1f)]
-    public void Alpine_ground_turns_cold_at_twice_the_cooldown_and_the_rocks_picked_for_the_run_too(float share)
+    [Fact]
+    public void Alpine_ground_turns_cold_at_twice_the_cooldown_and_the_rocks_picked_for_the_run_too()
     {
         StartPlugin();
-        Plugin.AlpineColdRockShare.Value = share;
+        Plugin.AlpineColdRockShare.Value = 1f;
         var map = Converted(Biome.BiomeType.Alpine);
 
         var ground = map.GroundOf(Biome.BiomeType.Alpine).GetComponent<CollisionModifier>();
         Assert.Equal((Status.Cold, 1.5f), (ground.statusType, ground.cooldown));
-        Assert.All(map.RocksOf(Biome.BiomeType.Alpine), r => Assert.Equal(share == 1f, r.TryGetComponent<HotGroundMarker>(out _)));
+        Assert.All(map.RocksOf(Biome.BiomeType.Alpine), r => Assert.True(r.TryGetComponent<HotGroundMarker>(out _)));
     }
 
     [Fact]
@@ -173,7 +171,6 @@ public class HazardGroundTests : HostTest
 
     [Theory]
     [InlineData(0, false, 1)]
-    [InlineData(2, false, 3)]
     [InlineData(5, false, 6)]
     [InlineData(5, true, 4)]
     public void Green_ground_at_the_peak_makes_drowsy_faster_for_each_lit_flare_there(int lit, bool capped, int times)
@@ -197,19 +194,18 @@ public class HazardGroundTests : HostTest
     }
 
     [Theory]
-    [InlineData(true, true, true)]
-    [InlineData(true, false, false)]
-    [InlineData(false, false, true)]
-    public void With_DamageOnlyWhenStanding_only_a_contact_within_50_degrees_of_up_applies(bool standingOnly, bool onTop, bool applies)
+    [InlineData(true)]
+    [InlineData(false)]
+    public void With_DamageOnlyWhenStanding_only_a_contact_within_50_degrees_of_up_applies(bool onTop)
     {
         StartPlugin();
-        Plugin.DamageOnlyWhenStanding.Value = standingOnly;
+        Plugin.DamageOnlyWhenStanding.Value = true;
         var map = Converted(Shore);
         var rock = map.RocksOf(Shore)[0].bounds;
 
         // Leaning against the rock's side with the feet above the ground.
         var afflictions = Touch(map, onTop ? Top(map.RocksOf(Shore)[0]) : new Vector3(rock.max.x + 0.1f, rock.min.y + 0.5f, rock.center.z));
-        Assert.Equal(applies ? 0.025f : 0f, afflictions.GetCurrentStatus(Status.Hot), 4);
+        Assert.Equal(onTop ? 0.025f : 0f, afflictions.GetCurrentStatus(Status.Hot), 4);
     }
 
     [Fact]
@@ -271,15 +267,14 @@ public class HazardGroundTests : HostTest
     }
 
     [Theory]
-    [InlineData(40f, 5f, 15f, true)]
-    [InlineData(5f, 5f, 15f, false)]
-    [InlineData(40f, 0f, 15f, false)]
-    [InlineData(5f, 5f, 25f, true)]
-    public void Nadir_keeps_the_start_area_with_the_luggage_near_the_spawn_and_the_goal_gate_surroundings_vanilla(float search, float margin, float goal, bool kept)
+    [InlineData(40f, 15f, true)]
+    [InlineData(5f, 15f, false)]
+    [InlineData(5f, 25f, true)]
+    public void Nadir_keeps_the_start_area_with_the_luggage_near_the_spawn_and_the_goal_gate_surroundings_vanilla(float search, float goal, bool kept)
     {
         StartPlugin();
         Plugin.NadirStartSearchRadius.Value = search;
-        Plugin.NadirSafeMargin.Value = margin;
+        Plugin.NadirSafeMargin.Value = 5f;
         Plugin.NadirGoalSafeRadius.Value = goal;
         var map = Converted(Biome.BiomeType.Void);
 

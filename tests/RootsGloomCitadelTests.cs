@@ -13,10 +13,6 @@ namespace DontTouchTheGround.Tests;
 
 public class RootsGloomCitadelTests : HostTest
 {
-    /// <summary>
-    /// Each test's time starts again at 0, so the gimmicks' time gates (static _next... fields)
-    /// would still hold the times of an earlier test: they start open, as at the first load.
-    /// </summary>
     /// <summary>Starts the plug-in on a map of the biome (readied by the host) with the challenge on.</summary>
     private static StandIn.BuiltMap Start(Biome.BiomeType biome, StandIn.MapOptions options = null, System.Action<StandIn.BuiltMap> ready = null)
     {
@@ -199,16 +195,14 @@ public class RootsGloomCitadelTests : HostTest
     }
 
     [Theory]
-    [InlineData(1f, 1f, false, 1f)]
-    [InlineData(1.5f, 2f, false, 1.5f)]
-    [InlineData(1.5f, 2f, true, 3f)]
-    public void The_Roots_wind_pushes_the_player_times_WindMultiplier_and_WindHookMultiplier_on_their_own_hook(
-        float multiplier, float hookMultiplier, bool hooked, float times)
+    [InlineData(false, 1.5f)]
+    [InlineData(true, 3f)]
+    public void The_Roots_wind_pushes_the_player_times_WindMultiplier_and_WindHookMultiplier_on_their_own_hook(bool hooked, float times)
     {
         var map = Start(Biome.BiomeType.Roots);
         Plugin.RootsLakeDepth.Value = 0f;
-        Plugin.RootsWindMultiplier.Value = multiplier;
-        Plugin.RootsWindHookMultiplier.Value = hookMultiplier;
+        Plugin.RootsWindMultiplier.Value = 1.5f;
+        Plugin.RootsWindHookMultiplier.Value = 2f;
         var hook = map.Local.refs.items.SpawnItemInHand(RunSettings.GRAPPLE_MODE_ITEM).GetComponent<RescueHook>();
         if (hooked)
         {

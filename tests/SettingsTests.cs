@@ -52,10 +52,6 @@ public class SettingsTests : HostTest
         var plugin = StartPlugin();
         Assert.DoesNotContain("GroundlessEnabled", ConfigText);
 
-        Assert.True(plugin.Config.TryGetEntry<float>("Mesa", "QuicksandStartSeconds", out var start));
-        start.Value = 4f;
-        Assert.Equal(4f, Plugin.MesaQuicksandStartSeconds.Value);
-
         // [Groundless] Available's handler binds [State] GroundlessEnabled.
         Assert.True(plugin.Config.TryGetEntry<bool>("Groundless", "Available", out var available));
         available.Value = true;

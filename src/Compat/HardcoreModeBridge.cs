@@ -12,13 +12,13 @@ internal static class HardcoreModeBridge
     public const string PluginId = "HardcoreMode";
 
     /// <summary>
-    /// Switches HardcoreMode off through its bool "Enabled" config entries. The argument is read
-    /// as "save": with false the switch holds for this session only and the other plug-in's config
-    /// file keeps the player's own choice. Returns false when the plug-in is not loaded.
+    /// Switches HardcoreMode off through its bool "Enabled" config entries; does nothing when the
+    /// plug-in is not loaded. With save false the switch holds for this session only and the other
+    /// plug-in's config file keeps the player's own choice.
     /// </summary>
-    public static bool ForceOff(bool save)
+    public static void ForceOff(bool save)
     {
-        if (!Chainloader.PluginInfos.TryGetValue(PluginId, out var info) || info.Instance == null) return false;
+        if (!Chainloader.PluginInfos.TryGetValue(PluginId, out var info) || info.Instance == null) return;
         ConfigFile config = info.Instance.Config;
         bool saveOnSet = config.SaveOnConfigSet;
         config.SaveOnConfigSet = save;
@@ -37,7 +37,5 @@ internal static class HardcoreModeBridge
         {
             config.SaveOnConfigSet = saveOnSet;
         }
-
-        return true;
     }
 }

@@ -111,7 +111,7 @@ internal static class VanillaZones
         float goalSqr = goalRadius * goalRadius;
         Plugin.Log.LogInfo($"[VanillaZones] Nadir: スタート地点 {start.min}～{start.max}" +
             (hasGate ? $", ゴールの門 {goal} から{goalRadius:F1}m" : ", ゴールの門なし") + " に掛かる地面・岩はバニラのまま");
-        return Touching(p => Inside(start, p) || (hasGate && (p - goal).sqrMagnitude <= goalSqr),
+        return Touching(p => start.Contains(p) || (hasGate && (p - goal).sqrMagnitude <= goalSqr),
             bounds => Overlaps(start, bounds) ? "スタート地点"
                 : hasGate && bounds.SqrDistance(goal) <= goalSqr ? "ゴールの門の近く" : null);
     }
@@ -226,12 +226,6 @@ internal static class VanillaZones
             area.Encapsulate(collider.bounds);
         }
         return new Bounds(area.center, area.size + Vector3.one * (2f * Plugin.NadirSafeMargin.Value));
-    }
-
-    private static bool Inside(Bounds area, Vector3 p)
-    {
-        return p.x >= area.min.x && p.x <= area.max.x && p.y >= area.min.y && p.y <= area.max.y
-            && p.z >= area.min.z && p.z <= area.max.z;
     }
 
     private static bool Overlaps(Bounds area, Bounds other)

@@ -8,7 +8,7 @@ using BepInEx.Logging;
 
 namespace BepInEx
 {
-    /// <summary>Marks a class as a plug-in: its unique GUID, display name and version.</summary>
+    /// <summary>Marks a class as a plug-in: its unique GUID and display name (the version is not read).</summary>
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = false)]
     public partial class BepInPlugin : Attribute
     {
@@ -16,12 +16,10 @@ namespace BepInEx
         {
             this.GUID = GUID;
             this.Name = Name;
-            this.Version = System.Version.Parse(Version);
         }
 
         public string GUID { get; }
         public string Name { get; }
-        public Version Version { get; }
     }
 
     /// <summary>What the chain loader knows about one loaded plug-in.</summary>
@@ -29,8 +27,6 @@ namespace BepInEx
     {
         public BepInPlugin Metadata { get; internal set; }
         public BaseUnityPlugin Instance { get; internal set; }
-
-        public override string ToString() => $"{Metadata?.Name} {Metadata?.Version}";
     }
 
     /// <summary>
@@ -49,7 +45,7 @@ namespace BepInEx
             }
             Info = new PluginInfo { Metadata = metadata, Instance = this };
             Logger = new ManualLogSource(metadata.Name);
-            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"), false);
+            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"));
         }
 
         public PluginInfo Info { get; }
@@ -87,9 +83,6 @@ namespace StandIn
         /// <summary>Every line logged by any ManualLogSource since the last Reset, as "[Level: Source] text".</summary>
         public static List<string> LogLines { get; } = new List<string>();
 
-        /// <summary>The BepInEx folder (Paths.BepInExRootPath).</summary>
-        public static string RootPath => BepInEx.Paths.BepInExRootPath;
-
         /// <summary>
         /// Sets BepInExRootPath to rootPath and ConfigPath to rootPath/config (creating that folder),
         /// and empties the chain loader's list and the logged lines.
@@ -120,12 +113,6 @@ namespace StandIn
             T plugin = gameObject.AddComponent<T>();
             BepInEx.Bootstrap.Chainloader.PluginInfos[metadata.GUID] = plugin.Info;
             return plugin;
-        }
-
-        /// <summary>Lists another plug-in instance in Chainloader.PluginInfos under guid.</summary>
-        public static void RegisterPlugin(string guid, BepInEx.BaseUnityPlugin instance)
-        {
-            BepInEx.Bootstrap.Chainloader.PluginInfos[guid] = instance.Info;
         }
     }
 }

@@ -27,7 +27,6 @@ namespace BepInEx.Configuration
 
         public override bool Equals(object obj) => Equals(obj as ConfigDefinition);
         public override int GetHashCode() => (Section.GetHashCode() * 397) ^ Key.GetHashCode();
-        public override string ToString() => Section + "." + Key;
     }
 
     /// <summary>The text written above a setting and the values it accepts (null: any).</summary>
@@ -46,13 +45,6 @@ namespace BepInEx.Configuration
     /// <summary>A restriction on a setting's values.</summary>
     public abstract partial class AcceptableValueBase
     {
-        protected AcceptableValueBase(Type valueType)
-        {
-            ValueType = valueType;
-        }
-
-        public Type ValueType { get; }
-
         /// <summary>Returns the accepted value nearest to value.</summary>
         public abstract object Clamp(object value);
 
@@ -63,7 +55,7 @@ namespace BepInEx.Configuration
     /// <summary>Accepts values from MinValue to MaxValue; Clamp holds a value to that range.</summary>
     public partial class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
     {
-        public AcceptableValueRange(T minValue, T maxValue) : base(typeof(T))
+        public AcceptableValueRange(T minValue, T maxValue)
         {
             if (maxValue.CompareTo(minValue) < 0)
             {
@@ -183,16 +175,12 @@ namespace BepInEx.Configuration
         private readonly Dictionary<ConfigDefinition, ConfigEntryBase> _entries = new Dictionary<ConfigDefinition, ConfigEntryBase>();
         private readonly Dictionary<ConfigDefinition, string> _orphans = new Dictionary<ConfigDefinition, string>();
 
-        public ConfigFile(string configPath, bool saveOnInit)
+        public ConfigFile(string configPath)
         {
             ConfigFilePath = Path.GetFullPath(configPath);
             if (File.Exists(ConfigFilePath))
             {
                 Read();
-            }
-            else if (saveOnInit)
-            {
-                Save();
             }
         }
 

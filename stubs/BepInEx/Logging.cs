@@ -5,17 +5,11 @@ using System;
 namespace BepInEx.Logging
 {
     /// <summary>The level of a log line.</summary>
-    [Flags]
     public enum LogLevel
     {
-        None = 0,
-        Fatal = 1,
-        Error = 2,
-        Warning = 4,
-        Message = 8,
-        Info = 16,
-        Debug = 32,
-        All = Fatal | Error | Warning | Message | Info | Debug,
+        Error,
+        Warning,
+        Info,
     }
 
     /// <summary>A log source with a name; each line goes to the console and to the host's list.</summary>
@@ -32,17 +26,12 @@ namespace BepInEx.Logging
         public void Log(LogLevel level, object data)
         {
             string line = $"[{level}: {SourceName}] {data}";
-            lock (StandIn.BepInExHost.LogLines)
-            {
-                StandIn.BepInExHost.LogLines.Add(line);
-            }
+            StandIn.BepInExHost.LogLines.Add(line);
             Console.WriteLine(line);
         }
 
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
-        public void LogMessage(object data) => Log(LogLevel.Message, data);
         public void LogInfo(object data) => Log(LogLevel.Info, data);
-        public void LogDebug(object data) => Log(LogLevel.Debug, data);
     }
 }

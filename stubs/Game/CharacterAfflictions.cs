@@ -44,12 +44,7 @@ public partial class CharacterAfflictions : MonoBehaviour
         {
             Affliction affliction = afflictionList[i];
             affliction.character = character;
-            affliction.timeElapsed += dt;
             affliction.UpdateEffect(dt);
-            if (affliction.totalTime > 0f && affliction.timeElapsed >= affliction.totalTime)
-            {
-                afflictionList.RemoveAt(i);
-            }
         }
     }
 
@@ -122,7 +117,7 @@ public partial class CharacterAfflictions : MonoBehaviour
 
 namespace Peak.Afflictions
 {
-    /// <summary>A lasting effect on a character (totalTime seconds; 0 lasts until removed).</summary>
+    /// <summary>A lasting effect on a character, until it is removed from its afflictionList.</summary>
     [System.Serializable]
     public abstract partial class Affliction
     {
@@ -133,8 +128,6 @@ namespace Peak.Afflictions
         }
 
         public Character character;
-        public float totalTime;
-        public float timeElapsed;
 
         public abstract AfflictionType GetAfflictionType();
 

@@ -193,7 +193,6 @@ public partial class CharacterClimbing : MonoBehaviour
 
     /// <summary>The wall's surface normal where it is held.</summary>
     public Vector3 wallNormal;
-    public Collider wallCollider;
 
     private void FixedUpdate()
     {
@@ -211,12 +210,8 @@ public partial class CharacterClimbing : MonoBehaviour
             StopClimbing();
             return;
         }
-        wallNormal = hit.normal;
-        wallCollider = hit.collider;
-        if (hit.collider.TryGetComponent(out ClimbModifierSurface surface))
-        {
-            surface.OnClimb(character);
-        }
+        // Holds on where the wall was sampled, as when the climb started.
+        StartClimbing(hit);
         Vector3 target = GetRequestedPostition();
         Vector3 delta = target - character.GetBodypartRig(BodypartType.Hip).position;
         StandIn.Characters.Place(character, StandIn.Characters.Feet(character) + delta);
@@ -282,7 +277,6 @@ public partial class CharacterClimbing : MonoBehaviour
     {
         character.data.isClimbing = true;
         wallNormal = hit.normal;
-        wallCollider = hit.collider;
         if (hit.collider.TryGetComponent(out ClimbModifierSurface surface))
         {
             surface.OnClimb(character);
@@ -292,7 +286,6 @@ public partial class CharacterClimbing : MonoBehaviour
     public void StopClimbing()
     {
         character.data.isClimbing = false;
-        wallCollider = null;
         wallNormal = Vector3.zero;
     }
 }

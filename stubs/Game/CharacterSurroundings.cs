@@ -5,7 +5,6 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
-using Random = UnityEngine.Random;
 
 /// <summary>
 /// A surface that affects characters touching it: each touch calls Collide, which (every cooldown
@@ -201,7 +200,7 @@ public partial class MainCamera : MonoBehaviour
     }
 }
 
-/// <summary>Camera shakes: AddPerlinShake records each one; CurrentShake sums those still running.</summary>
+/// <summary>Camera shakes: AddPerlinShake records each one's amount (no screen shakes here).</summary>
 public partial class GamefeelHandler : MonoBehaviour
 {
     public static GamefeelHandler instance;
@@ -209,28 +208,9 @@ public partial class GamefeelHandler : MonoBehaviour
     public struct Shake
     {
         public float amount;
-        public float duration;
-        public float scale;
-        public float startTime;
     }
 
     public List<Shake> shakes = new List<Shake>();
-
-    public float CurrentShake
-    {
-        get
-        {
-            float sum = 0f;
-            foreach (Shake shake in shakes)
-            {
-                if (Time.time < shake.startTime + shake.duration)
-                {
-                    sum += shake.amount;
-                }
-            }
-            return sum;
-        }
-    }
 
     private void Awake()
     {
@@ -239,7 +219,7 @@ public partial class GamefeelHandler : MonoBehaviour
 
     public void AddPerlinShake(float amount, float duration, float scale)
     {
-        shakes.Add(new Shake { amount = amount, duration = duration, scale = scale, startTime = Time.time });
+        shakes.Add(new Shake { amount = amount });
     }
 }
 
@@ -280,11 +260,8 @@ public partial class SFX_Player : MonoBehaviour
     public struct PlayedSFX
     {
         public SFX_Instance sfx;
-        public AudioClip clip;
         public Vector3 position;
         public float volume;
-        public bool loop;
-        public float time;
     }
 
     public List<PlayedSFX> played = new List<PlayedSFX>();
@@ -295,7 +272,7 @@ public partial class SFX_Player : MonoBehaviour
     }
 
     /// <summary>
-    /// Plays sfx at position (a random clip of it) unless it played less than its cooldown ago.
+    /// Plays sfx at position (or at followTransform) unless it played less than its cooldown ago.
     /// Returns whether it played.
     /// </summary>
     public bool PlaySFX(SFX_Instance sfx, Vector3 position, Transform followTransform = null, SFX_Settings overrideSettings = null,
@@ -311,51 +288,23 @@ public partial class SFX_Player : MonoBehaviour
             return false;
         }
         sfx.lastTimePlayed = Time.time;
-        AudioClip clip = sfx.clips != null && sfx.clips.Length > 0 ? sfx.clips[Random.Range(0, sfx.clips.Length)] : null;
         played.Add(new PlayedSFX
         {
             sfx = sfx,
-            clip = clip,
             position = followTransform != null ? followTransform.position : position,
             volume = settings.volume * volumeMultiplier,
-            loop = loop,
-            time = Time.time,
         });
         return true;
     }
 }
 
-/// <summary>Plays its sounds at its position on Start and/or OnEnable, as its flags say.</summary>
+/// <summary>
+/// A part that plays its sounds on Start and/or OnEnable, as its flags say; the plug-in's sound
+/// dump only lists its sounds and flags, so nothing here plays them.
+/// </summary>
 public partial class SFX_PlayOneShot : MonoBehaviour
 {
     public SFX_Instance[] sfxs = Array.Empty<SFX_Instance>();
     public bool playOnStart;
     public bool playOnEnable;
-
-    private void Start()
-    {
-        if (playOnStart)
-        {
-            Play();
-        }
-    }
-
-    private void OnEnable()
-    {
-        if (playOnEnable)
-        {
-            Play();
-        }
-    }
-
-    public void Play()
-    {
-        foreach (SFX_Instance sfx in sfxs)
-        {
-            if (sfx != null)
-            {
-                sfx.Play(transform.position);
-            }
-        }
-    }
 }

@@ -35,9 +35,6 @@ public partial class Character : MonoBehaviour
     /// <summary>How fast a fall wears off in the air, relative to on the ground.</summary>
     public float airborneFallRecovery = 0.2f;
 
-    /// <summary>Where the last successful TryCheckpoint was made (feet position).</summary>
-    public Vector3 checkpointPosition;
-
     /// <summary>True when this client owns the character's PhotonView.</summary>
     public bool IsLocal => photonView != null && photonView.IsMine;
 
@@ -118,21 +115,14 @@ public partial class Character : MonoBehaviour
     }
 
     /// <summary>
-    /// Takes usage from regular stamina, then (with useBonusStamina) from extra stamina; it never
-    /// goes below zero unless allowNegative. Returns whether there was enough.
+    /// Takes usage from stamina; it never goes below zero unless allowNegative. Returns whether
+    /// there was enough. The stand-in has no bonus stamina, so useBonusStamina changes nothing.
     /// </summary>
     public bool UseStamina(float usage, bool useBonusStamina = true, bool allowNegative = false)
     {
-        float fromRegular = allowNegative ? usage : Mathf.Min(usage, Mathf.Max(0f, data.currentStamina));
-        data.currentStamina -= fromRegular;
-        float rest = usage - fromRegular;
-        if (rest > 0f && useBonusStamina)
-        {
-            float fromExtra = Mathf.Min(rest, data.extraStamina);
-            data.extraStamina -= fromExtra;
-            rest -= fromExtra;
-        }
-        return rest <= 0f;
+        float taken = allowNegative ? usage : Mathf.Min(usage, Mathf.Max(0f, data.currentStamina));
+        data.currentStamina -= taken;
+        return taken >= usage;
     }
 
     public bool OutOfRegularStamina()
@@ -140,9 +130,10 @@ public partial class Character : MonoBehaviour
         return data.currentStamina <= 0.005f;
     }
 
+    /// <summary>Without bonus stamina, the same as OutOfRegularStamina.</summary>
     public bool OutOfStamina()
     {
-        return data.currentStamina + data.extraStamina <= 0.005f;
+        return OutOfRegularStamina();
     }
 
     /// <summary>Whether jump was pressed this frame by a living, conscious character.</summary>
@@ -205,16 +196,11 @@ public partial class Character : MonoBehaviour
         StandIn.Characters.Place(this, position);
     }
 
-    /// <summary>Records a checkpoint at the feet when the character is alive and on the ground.</summary>
+    /// <summary>Whether a checkpoint can be made here: the character is alive and on the ground.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool TryCheckpoint()
     {
-        if (data.dead || !data.isGrounded)
-        {
-            return false;
-        }
-        checkpointPosition = StandIn.Characters.Feet(this);
-        return true;
+        return !data.dead && data.isGrounded;
     }
 
     /// <summary>Gives the run's challenge items: the grapple item when the Grapple run setting is 1.</summary>
@@ -262,7 +248,6 @@ public partial class CharacterData
     public int extraJumps;
 
     public float currentStamina = 1f;
-    public float extraStamina;
 
     public Vector3 lookDirection_Flat = Vector3.forward;
 
@@ -333,7 +318,6 @@ public partial class Bodypart : MonoBehaviour
 /// <summary>The character's ragdoll: its parts and their colliders.</summary>
 public partial class CharacterRagdoll : MonoBehaviour
 {
-    public Character character;
     public List<Bodypart> partList = new List<Bodypart>();
     public List<Collider> colliderList = new List<Collider>();
 
@@ -465,7 +449,6 @@ namespace StandIn
             character.refs.view = view;
 
             CharacterRagdoll ragdoll = root.AddComponent<CharacterRagdoll>();
-            ragdoll.character = character;
             character.refs.ragdoll = ragdoll;
             foreach (var (type, offset, size) in Layout)
             {
@@ -505,9 +488,7 @@ namespace StandIn
             CharacterItems items = root.AddComponent<CharacterItems>();
             items.character = character;
             character.refs.items = items;
-            CharacterPlayer player = root.AddComponent<CharacterPlayer>();
-            player.character = character;
-            character.player = player;
+            character.player = root.AddComponent<CharacterPlayer>();
 
             if (local)
             {

@@ -18,8 +18,6 @@ public partial class CharacterItems : MonoBehaviour
 {
     public Character character;
 
-    public Item currentItem => character != null ? character.data.currentItem : null;
-
     /// <summary>
     /// Makes a copy of the ItemDatabase item whose GameObject has that name and puts it in the
     /// character's hand. Returns the copy, or null when no item has that name.
@@ -53,7 +51,6 @@ public partial class ItemSlot
     public byte itemSlotID;
     /// <summary>The ItemDatabase item in this slot, or null when empty.</summary>
     public Item prefab;
-    public object data;
 
     public ItemSlot(byte itemSlotID)
     {
@@ -69,12 +66,11 @@ public partial class ItemSlot
 /// <summary>The player behind a character: its inventory.</summary>
 public partial class CharacterPlayer : MonoBehaviour
 {
-    public Character character;
     public ItemSlot[] itemSlots = { new ItemSlot(0), new ItemSlot(1), new ItemSlot(2) };
 
     /// <summary>
-    /// Puts the ItemDatabase item with that id in the first empty slot. Returns false (slot null)
-    /// when the id is unknown or every slot is full.
+    /// Puts the ItemDatabase item with that id in the first empty slot (instanceData is not kept).
+    /// Returns false (slot null) when the id is unknown or every slot is full.
     /// </summary>
     public bool AddItem(ushort itemID, object instanceData, out ItemSlot slot)
     {
@@ -88,7 +84,6 @@ public partial class CharacterPlayer : MonoBehaviour
             if (candidate.IsEmpty())
             {
                 candidate.prefab = prefab;
-                candidate.data = instanceData;
                 slot = candidate;
                 return true;
             }
@@ -152,8 +147,7 @@ public partial class RescueHook : MonoBehaviour
             return;
         }
         Vector3 feet = StandIn.Characters.Feet(character);
-        Vector3 step = Vector3.MoveTowards(feet, StandIn.Characters.Feet(holder), pullSpeed * Time.fixedDeltaTime) - feet;
-        StandIn.Characters.Place(character, feet + step);
+        StandIn.Characters.Place(character, Vector3.MoveTowards(feet, StandIn.Characters.Feet(holder), pullSpeed * Time.fixedDeltaTime));
     }
 
     /// <summary>The ray through the middle of the screen: from MainCamera forward, else from the holder's head along its look direction.</summary>

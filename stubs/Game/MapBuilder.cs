@@ -72,21 +72,15 @@ namespace StandIn
         /// <summary>Each segment's Stone1 rocks, by segment index.</summary>
         public List<BoxCollider>[] Rocks;
         public Campfire[] Campfires;
-        public SpawnPoint SpawnPoint;
         public Peak.VoidBiome Void;
         public BoxCollider VoidGround;
         public MountainProgressHandler Progress;
         public GameUtils GameUtils;
         public Camera Camera;
         public Character Local;
-        /// <summary>The segment the local character stands on (-1 in the Void).</summary>
-        public int LocalSegment;
         public Vector3 LocalFeet;
         /// <summary>The Kiln's rising lava (or Citadel fog), when segment 4 has one.</summary>
         public LavaRising RisingLava;
-        /// <summary>The shelf-mushroom item and what it leaves ("0_Items/" + its name).</summary>
-        public GameObject ShelfItem;
-        public GameObject ShelfPrefab;
         /// <summary>With MapOptions.Landmarks: the beach sea, the pool, and the chest and statues.</summary>
         public BoxCollider Sea;
         public WaterZone Pool;
@@ -202,24 +196,25 @@ namespace StandIn
             var spawn = new GameObject("SpawnPoint");
             spawn.transform.SetParent(built.Segments[0].segmentParent.transform, false);
             spawn.transform.position = SegmentOrigin(0) + new Vector3(0f, 0f, -30f);
-            built.SpawnPoint = spawn.AddComponent<SpawnPoint>();
+            spawn.AddComponent<SpawnPoint>();
 
             BuildProgress(built);
             if (options.Void)
             {
                 BuildVoid(built, options, art);
             }
-            BuildShelf(built);
+            BuildShelf();
             if (options.Landmarks)
             {
                 BuildLandmarks(built, art);
             }
 
-            built.LocalSegment = biome == Biome.BiomeType.Void ? -1 : built.SegmentOf(biome);
-            built.LocalFeet = built.LocalSegment < 0 && built.Void != null
+            // The segment the local character stands on (-1 in the Void).
+            int localSegment = biome == Biome.BiomeType.Void ? -1 : built.SegmentOf(biome);
+            built.LocalFeet = localSegment < 0 && built.Void != null
                 ? built.Void.GetSpawnPosition(0)
-                : SegmentOrigin(System.Math.Max(built.LocalSegment, 0)) + StandOffset;
-            built.Map.currentSegment = System.Math.Max(built.LocalSegment, 0);
+                : SegmentOrigin(System.Math.Max(localSegment, 0)) + StandOffset;
+            built.Map.currentSegment = System.Math.Max(localSegment, 0);
             if (options.SpawnLocal)
             {
                 built.Local = Characters.Spawn(built.LocalFeet, true);
@@ -590,19 +585,17 @@ namespace StandIn
         /// leaves, all prefab assets: the items under "0_Items/<name>", the shelf under
         /// "0_Items/ShelfShroomSpawn" (what Resources.Load and PhotonNetwork.Instantiate find).
         /// </summary>
-        private static void BuildShelf(BuiltMap built)
+        private static void BuildShelf()
         {
             var shelf = new GameObject("ShelfShroomSpawn");
             var box = shelf.AddComponent<BoxCollider>();
             box.size = new Vector3(2f, 0.4f, 2f);
             Engine.AddResource("0_Items/" + shelf.name, shelf);
-            built.ShelfPrefab = shelf;
 
             var item = new GameObject("ShelfShroom");
             Item itemComponent = item.AddComponent<Item>();
             item.AddComponent<ShelfShroom>().instantiateOnBreak = shelf;
             Engine.AddResource("0_Items/" + item.name, item);
-            built.ShelfItem = item;
             ItemDatabase database = Zorro.Core.SingletonAsset<ItemDatabase>.Instance;
             itemComponent.itemID = (ushort)database.itemLookup.Count;
             database.itemLookup[itemComponent.itemID] = itemComponent;

@@ -11,21 +11,19 @@ public partial class GameUtils : Photon.Pun.MonoBehaviourPunCallbacks
 {
     public static GameUtils instance;
 
-    /// <summary>
-    /// Players who joined the room, in order.
-    /// </summary>
-    public List<Photon.Realtime.Player> joinedPlayers = new List<Photon.Realtime.Player>();
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Awake()
     {
         instance = this;
     }
 
+    /// <summary>
+    /// A player joined the room. The stand-in game keeps nothing of it; it is here for the
+    /// plug-in's patch.
+    /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override void OnPlayerEnteredRoom(Photon.Realtime.Player newPlayer)
     {
-        joinedPlayers.Add(newPlayer);
     }
 }
 
@@ -68,27 +66,22 @@ public static partial class RunSettings
 }
 
 /// <summary>
-/// The custom-run options window: it holds one row per option.
+/// The custom-run options window: its rows are its children.
 /// </summary>
 public partial class CustomOptionsWindow : MonoBehaviour
 {
-    public CustomOptionBase[] options = new CustomOptionBase[0];
-    public bool isOpen;
-
     /// <summary>
-    /// Collects the rows under the window.
+    /// Sets the window up. The stand-in's rows need no setting up; it is here for the plug-in's patch.
     /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Initialize()
     {
-        options = GetComponentsInChildren<CustomOptionBase>(true);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnOpen()
     {
         gameObject.SetActive(true);
-        isOpen = true;
     }
 }
 
@@ -151,11 +144,10 @@ public partial class CustomOptionButtonHelper : MonoBehaviour
 }
 
 /// <summary>
-/// Sets its TMP_Text from the localisation table under key index.
+/// Sets its TMP_Text from the game's localisation table (the stand-in has none; the text stays as set).
 /// </summary>
 public partial class LocalizedText : MonoBehaviour
 {
-    public string index;
 }
 
 /// <summary>
@@ -207,7 +199,7 @@ namespace StandIn
             var label = new GameObject("Label");
             label.transform.SetParent(row.transform, false);
             label.AddComponent<TMPro.TMP_Text>().text = "GRAPPLE";
-            label.AddComponent<LocalizedText>().index = "GRAPPLE";
+            label.AddComponent<LocalizedText>();
             window.Initialize();
             window.OnOpen();
             return window;

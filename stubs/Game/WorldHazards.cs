@@ -207,11 +207,6 @@ public partial class Condor : MonoBehaviour
 public partial class EruptionSpawner : MonoBehaviourPun
 {
     /// <summary>
-    /// Optional eruption object copied at each spawn.
-    /// </summary>
-    public GameObject eruptionPrefab;
-
-    /// <summary>
     /// Where eruptions were spawned, oldest first.
     /// </summary>
     public List<Vector3> eruptions = new List<Vector3>();
@@ -220,11 +215,6 @@ public partial class EruptionSpawner : MonoBehaviourPun
     public void RPCA_SpawnEruption(Vector3 position)
     {
         eruptions.Add(position);
-        if (eruptionPrefab != null)
-        {
-            GameObject eruption = Instantiate(eruptionPrefab, transform);
-            eruption.transform.position = position;
-        }
     }
 }
 
@@ -287,15 +277,10 @@ public partial class MushroomZombie : MonoBehaviourPun
     public State currentState;
     public Character currentTarget;
 
-    /// <summary>
-    /// When the zombie forgets its target.
-    /// </summary>
-    public float forgetTargetAt;
-
+    /// <summary>Chases target (Idle when null). The stand-in zombie never forgets it, so forgetAfter changes nothing.</summary>
     public void SetCurrentTarget(Character target, float forgetAfter)
     {
         currentTarget = target;
-        forgetTargetAt = Time.time + forgetAfter;
         currentState = target != null ? State.Chasing : State.Idle;
     }
 }

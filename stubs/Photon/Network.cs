@@ -1,5 +1,5 @@
 // Stand-in for the Photon network behind PUN (namespace StandIn, host side): the room this client is
-// in, its players, prefabs for PhotonNetwork.Instantiate, view ids, and the RPC outbox and delivery.
+// in, its players, copies for PhotonNetwork.Instantiate, view ids, and the RPC outbox and delivery.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -39,7 +39,6 @@ namespace StandIn
     public static partial class Network
     {
         private static readonly SortedDictionary<int, Player> players = new SortedDictionary<int, Player>();
-        private static readonly Dictionary<string, GameObject> prefabs = new Dictionary<string, GameObject>();
         private static readonly Dictionary<int, PhotonView> viewsById = new Dictionary<int, PhotonView>();
         private static int lastViewId;
 
@@ -57,11 +56,10 @@ namespace StandIn
         internal static int MasterActor { get; private set; }
         internal static IEnumerable<Player> Players => players.Values;
 
-        /// <summary>An offline room with this client alone (actor 1, master); empties the outbox, prefabs and view ids.</summary>
+        /// <summary>An offline room with this client alone (actor 1, master); empties the outbox and view ids.</summary>
         public static void Reset()
         {
             players.Clear();
-            prefabs.Clear();
             viewsById.Clear();
             lastViewId = 0;
             Outbox.Clear();
@@ -117,12 +115,6 @@ namespace StandIn
             return player;
         }
 
-        /// <summary>Registers the prefab that PhotonNetwork.Instantiate copies for that path.</summary>
-        public static void RegisterPrefab(string path, GameObject prefab)
-        {
-            prefabs[path] = prefab;
-        }
-
         /// <summary>Runs an RPC on this client as if sender had sent it (PhotonMessageInfo.Sender = sender).</summary>
         public static void Deliver(int viewId, string method, Player sender, params object[] args)
         {
@@ -168,13 +160,17 @@ namespace StandIn
         }
 
         /// <summary>
-        /// Copies the prefab registered under path (or under fallbackPath, or found by Resources.Load)
-        /// at the position and rotation; its views get fresh ids and the owner. The copy is active, as
+        /// Copies the prefab that Resources.Load finds at path (or else at fallbackPath) at the
+        /// position and rotation; its views get fresh ids and the owner. The copy is active, as
         /// a copy of a prefab asset is.
         /// </summary>
         internal static GameObject Spawn(string path, string fallbackPath, Vector3 position, Quaternion rotation, int ownerActor)
         {
-            GameObject prefab = FindPrefab(path) ?? FindPrefab(fallbackPath);
+            GameObject prefab = Resources.Load<GameObject>(path);
+            if (prefab == null)
+            {
+                prefab = Resources.Load<GameObject>(fallbackPath);
+            }
             if (prefab == null)
             {
                 Debug.LogError($"PhotonNetwork: no prefab \"{path}\" to instantiate.");
@@ -193,9 +189,6 @@ namespace StandIn
             return copy;
         }
 
-        private static GameObject FindPrefab(string path) =>
-            prefabs.TryGetValue(path, out GameObject prefab) && prefab != null ? prefab : Resources.Load<GameObject>(path);
-
         /// <summary>Sends an RPC: to the outbox for other clients, then to this client's receivers.</summary>
         internal static void Send(PhotonView view, string method, RpcTarget? target, Player targetPlayer, object[] args)
         {
@@ -212,7 +205,6 @@ namespace StandIn
                 switch (target.Value)
                 {
                     case RpcTarget.Others:
-                    case RpcTarget.OthersBuffered:
                         local = false;
                         remote = true;
                         break;
@@ -250,7 +242,7 @@ namespace StandIn
         /// </summary>
         private static void Invoke(PhotonView view, string method, Player sender, object[] args)
         {
-            var info = new PhotonMessageInfo(sender, view);
+            var info = new PhotonMessageInfo(sender);
             bool found = false;
             foreach (MonoBehaviour behaviour in view.GetComponents<MonoBehaviour>())
             {

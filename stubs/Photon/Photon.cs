@@ -22,8 +22,6 @@ namespace Photon.Realtime
         /// <summary>Whether this is the player of this client.</summary>
         public bool IsLocal => ActorNumber == StandIn.Network.LocalActor;
 
-        public bool IsMasterClient => ActorNumber == StandIn.Network.MasterActor;
-
         public override bool Equals(object obj) => obj is Player other && other.ActorNumber == ActorNumber;
         public override int GetHashCode() => ActorNumber;
         public override string ToString() => $"#{ActorNumber:00} '{NickName}'";
@@ -40,10 +38,6 @@ namespace Photon.Pun
         All,
         Others,
         MasterClient,
-        AllBuffered,
-        OthersBuffered,
-        AllViaServer,
-        AllBufferedViaServer,
     }
 
     /// <summary>Marks a method that PhotonView.RPC may call by name.</summary>
@@ -52,24 +46,21 @@ namespace Photon.Pun
     {
     }
 
-    /// <summary>Passed as the last parameter of an RPC receiver that asks for it: who sent it, through which view.</summary>
+    /// <summary>Passed as the last parameter of an RPC receiver that asks for it: who sent it.</summary>
     public partial struct PhotonMessageInfo
     {
-        public PhotonMessageInfo(Player sender, PhotonView view)
+        public PhotonMessageInfo(Player sender)
         {
             Sender = sender;
-            photonView = view;
         }
 
         public Player Sender { get; }
-        public PhotonView photonView { get; }
     }
 
     /// <summary>The network as this client sees it; the state lives in StandIn.Network.</summary>
     public static partial class PhotonNetwork
     {
         public static bool InRoom => StandIn.Network.InRoom;
-        public static bool OfflineMode => StandIn.Network.Offline;
         public static bool IsMasterClient => InRoom && StandIn.Network.MasterActor == StandIn.Network.LocalActor;
         public static Player LocalPlayer => StandIn.Network.GetPlayer(StandIn.Network.LocalActor);
         public static Player MasterClient => StandIn.Network.GetPlayer(StandIn.Network.MasterActor);
@@ -79,7 +70,7 @@ namespace Photon.Pun
 
         public static Player[] PlayerListOthers => StandIn.Network.Players.Where(p => !p.IsLocal).ToArray();
 
-        /// <summary>Creates a copy of the prefab registered under prefabName, owned by this client.</summary>
+        /// <summary>Creates a copy of the prefab that Resources.Load finds at prefabName, owned by this client.</summary>
         public static GameObject Instantiate(string prefabName, Vector3 position, Quaternion rotation, byte group = 0, object[] data = null)
         {
             return StandIn.Network.Spawn(prefabName, prefabName, position, rotation, StandIn.Network.LocalActor);
@@ -169,7 +160,7 @@ namespace Photon.Pun
 
         /// <summary>
         /// Calls the [PunRPC] method methodName on this view's GameObject for each receiver the target
-        /// includes: this client at once (All..., or MasterClient while master); other clients
+        /// includes: this client at once (All, or MasterClient while master); other clients
         /// through StandIn.Network.Outbox.
         /// </summary>
         public void RPC(string methodName, RpcTarget target, params object[] parameters)

@@ -1,5 +1,5 @@
-// Stand-in for Unity's audio (UnityEngine, UnityEngine.Audio): clips and sources keep their fields; Play and
-// PlayOneShot record what played in StandIn.AudioWorld.Played; nothing is heard.
+// Stand-in for Unity's audio (UnityEngine, UnityEngine.Audio): clips and sources keep their fields; Play
+// records what played in StandIn.AudioWorld.Played; nothing is heard.
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.Audio;
@@ -8,27 +8,18 @@ namespace UnityEngine
 {
     public enum AudioRolloffMode
     {
-        Logarithmic,
-        Linear,
-        Custom
+        Logarithmic = 0,
+        Custom = 2
     }
 
     public enum AudioSourceCurveType
     {
-        CustomRolloff,
-        SpatialBlend,
-        ReverbZoneMix,
-        Spread
+        CustomRolloff
     }
 
     /// <summary>A key of an AnimationCurve: a value at a time, with the slopes in and out.</summary>
     public partial struct Keyframe
     {
-        public Keyframe(float time, float value)
-            : this(time, value, 0f, 0f)
-        {
-        }
-
         public Keyframe(float time, float value, float inTangent, float outTangent)
         {
             this.time = time;
@@ -51,23 +42,12 @@ namespace UnityEngine
     {
         private Keyframe[] m_Keys;
 
+        /// <summary>A curve through a sorted copy of the keys.</summary>
         public AnimationCurve(params Keyframe[] keys)
         {
-            this.keys = keys;
+            m_Keys = keys != null ? (Keyframe[])keys.Clone() : new Keyframe[0];
+            System.Array.Sort(m_Keys, (a, b) => a.time.CompareTo(b.time));
         }
-
-        /// <summary>A copy of the keys, sorted by time; setting stores a sorted copy.</summary>
-        public Keyframe[] keys
-        {
-            get => (Keyframe[])m_Keys.Clone();
-            set
-            {
-                m_Keys = value != null ? (Keyframe[])value.Clone() : new Keyframe[0];
-                System.Array.Sort(m_Keys, (a, b) => a.time.CompareTo(b.time));
-            }
-        }
-
-        public int length => m_Keys.Length;
 
         public float Evaluate(float time)
         {
@@ -111,7 +91,6 @@ namespace UnityEngine
         }
 
         public int samples { get; private set; }
-        public int channels { get; private set; }
         public int frequency { get; private set; }
 
         /// <summary>Seconds: samples over frequency.</summary>
@@ -119,13 +98,13 @@ namespace UnityEngine
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
         {
-            return new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency };
+            return new AudioClip { name = name, samples = lengthSamples, frequency = frequency };
         }
     }
 
     public partial class AudioSource : Behaviour
     {
-        private AnimationCurve[] m_Curves = new AnimationCurve[4];
+        private AnimationCurve[] m_Curves = new AnimationCurve[1];
         private float m_StartedAt;
         private bool m_Playing;
 
@@ -141,7 +120,7 @@ namespace UnityEngine
         public float maxDistance { get; set; } = 500f;
         public float dopplerLevel { get; set; } = 1f;
 
-        /// <summary>From Play until Stop, or until the clip has run through once when not looping.</summary>
+        /// <summary>From Play until the clip has run through once, or for good when looping.</summary>
         public bool isPlaying
         {
             get
@@ -164,18 +143,7 @@ namespace UnityEngine
         {
             m_Playing = true;
             m_StartedAt = Time.time;
-            StandIn.AudioWorld.Record(this, clip, volume, false);
-        }
-
-        public void Stop()
-        {
-            m_Playing = false;
-        }
-
-        /// <summary>Plays the clip once over whatever the source plays; it does not change isPlaying.</summary>
-        public void PlayOneShot(AudioClip clip, float volumeScale = 1f)
-        {
-            StandIn.AudioWorld.Record(this, clip, volume * volumeScale, true);
+            StandIn.AudioWorld.Record(this);
         }
 
         public AnimationCurve GetCustomCurve(AudioSourceCurveType type) => m_Curves[(int)type];
@@ -198,24 +166,18 @@ namespace UnityEngine.Audio
 
 namespace StandIn
 {
-    /// <summary>One Play or PlayOneShot: the source, the clip, the volume it played at and when.</summary>
+    /// <summary>One Play: the clip, the volume it played at and where.</summary>
     public sealed class PlayedSound
     {
-        public PlayedSound(AudioSource source, AudioClip clip, float volume, bool oneShot, float time, Vector3 position)
+        public PlayedSound(AudioClip clip, float volume, Vector3 position)
         {
-            Source = source;
             Clip = clip;
             Volume = volume;
-            OneShot = oneShot;
-            Time = time;
             Position = position;
         }
 
-        public AudioSource Source { get; }
         public AudioClip Clip { get; }
         public float Volume { get; }
-        public bool OneShot { get; }
-        public float Time { get; }
         public Vector3 Position { get; }
 
         public override string ToString() => $"{(Clip != null ? Clip.name : "(no clip)")} at {Position} vol {Volume}";
@@ -231,9 +193,9 @@ namespace StandIn
             Played.Clear();
         }
 
-        internal static void Record(AudioSource source, AudioClip clip, float volume, bool oneShot)
+        internal static void Record(AudioSource source)
         {
-            Played.Add(new PlayedSound(source, clip, volume, oneShot, UnityEngine.Time.time, source.transform.position));
+            Played.Add(new PlayedSound(source.clip, source.volume, source.transform.position));
         }
     }
 }

@@ -116,9 +116,6 @@ namespace UnityEngine
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object =>
             (T)Engine.Clone(original, null, true, position, rotation);
 
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object =>
-            (T)Engine.Clone(original, parent, true, position, rotation);
-
         /// <summary>Live objects of the type in the scene (not assets), in creation order.</summary>
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object =>
             FindObjectsByType<T>(FindObjectsInactive.Exclude, sortMode);
@@ -142,30 +139,16 @@ namespace UnityEngine
     {
         internal readonly List<Component> components = new List<Component>();
         internal Transform transformField;
-        /// <summary>A prefab asset (Resources, StandIn.Engine.NewPrefab): out of the scene, no lifecycle.</summary>
+        /// <summary>A prefab asset (StandIn.Engine.AddResource): out of the scene, no lifecycle.</summary>
         internal bool isAsset;
         internal bool activeSelfField = true;
         private int layerField;
         private string tagField = "Untagged";
 
-        public GameObject()
-            : this("New Game Object")
-        {
-        }
-
         public GameObject(string name)
         {
             this.name = name;
             SetTransform(new Transform());
-        }
-
-        public GameObject(string name, params Type[] components)
-            : this(name)
-        {
-            foreach (Type type in components)
-            {
-                AddComponent(type);
-            }
         }
 
         internal GameObject(string name, Type transformType, bool asset)
@@ -270,9 +253,6 @@ namespace UnityEngine
             return default;
         }
 
-        public Component GetComponent(Type type) =>
-            components.FirstOrDefault(c => type.IsInstanceOfType(c) && !c.destroyed);
-
         public bool TryGetComponent<T>(out T component)
         {
             component = GetComponent<T>();
@@ -330,15 +310,8 @@ namespace UnityEngine
         public GameObject gameObject => go;
         public Transform transform => go.transformField;
 
-        public string tag
-        {
-            get => go.tag;
-            set => go.tag = value;
-        }
-
         public bool CompareTag(string tag) => go.CompareTag(tag);
         public T GetComponent<T>() => go.GetComponent<T>();
-        public Component GetComponent(Type type) => go.GetComponent(type);
         public bool TryGetComponent<T>(out T component) => go.TryGetComponent(out component);
         public T[] GetComponents<T>() => go.GetComponents<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => go.GetComponentInChildren<T>(includeInactive);
@@ -403,30 +376,6 @@ namespace UnityEngine
             coroutine.Advance();
             return coroutine;
         }
-
-        public void StopCoroutine(Coroutine routine)
-        {
-            if (routine != null)
-            {
-                routine.done = true;
-            }
-        }
-
-        public void StopCoroutine(IEnumerator routine)
-        {
-            foreach (Coroutine c in Engine.coroutines.Where(c => c.owner == this && c.routine == routine))
-            {
-                c.done = true;
-            }
-        }
-
-        public void StopAllCoroutines()
-        {
-            foreach (Coroutine c in Engine.coroutines.Where(c => ReferenceEquals(c.owner, this)))
-            {
-                c.done = true;
-            }
-        }
     }
 
     public partial class ScriptableObject : Object
@@ -462,7 +411,6 @@ namespace UnityEngine
     public sealed partial class Coroutine : YieldInstruction
     {
         internal readonly MonoBehaviour owner;
-        internal readonly IEnumerator routine;
         private readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
         internal bool done;
         private int yieldedFrame;
@@ -472,7 +420,6 @@ namespace UnityEngine
         internal Coroutine(MonoBehaviour owner, IEnumerator routine)
         {
             this.owner = owner;
-            this.routine = routine;
             stack.Push(routine);
         }
 
@@ -533,8 +480,6 @@ namespace UnityEngine
         public static float time => (float)(Engine.inFixedStep ? Engine.fixedTime : Engine.time);
         public static float deltaTime => Engine.inFixedStep ? fixedDeltaTime : Engine.deltaTime;
         public static float unscaledTime => (float)Engine.time;
-        public static float unscaledDeltaTime => Engine.deltaTime;
-        public static float fixedTime => (float)Engine.fixedTime;
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static int frameCount => Engine.frameCount;
 
@@ -545,8 +490,6 @@ namespace UnityEngine
     /// <summary>Writes to the console.</summary>
     public static partial class Debug
     {
-        public static void Log(object message) => Console.WriteLine(message);
-        public static void LogWarning(object message) => Console.WriteLine("Warning: " + message);
         public static void LogError(object message) => Console.Error.WriteLine("Error: " + message);
         public static void LogException(Exception exception) => Console.Error.WriteLine("Exception: " + exception);
     }
@@ -587,18 +530,7 @@ namespace UnityEngine.SceneManagement
         }
 
         public bool IsValid() => handle != 0;
-        public bool isLoaded => handle != 0;
         public string name => handle != 0 ? Engine.SceneName : null;
-
-        public GameObject[] GetRootGameObjects() =>
-            handle == 0
-                ? new GameObject[0]
-                : Engine.LiveObjects<GameObject>().Where(g => g.transform.parent is null && !g.isAsset).ToArray();
-    }
-
-    public static partial class SceneManager
-    {
-        public static Scene GetActiveScene() => new Scene(1);
     }
 }
 

@@ -21,7 +21,7 @@ namespace StandIn
         public static readonly List<Exception> Exceptions = new List<Exception>();
 
         /// <summary>The name of the one loaded scene.</summary>
-        public static string SceneName { get; set; } = "Level_0";
+        public static string SceneName { get; } = "Level_0";
 
         internal static double time;
         internal static double fixedTime;
@@ -62,7 +62,6 @@ namespace StandIn
             clock.Restart();
             UnityEngine.Random.generator = new System.Random(0);
             Keyboard.current.ResetKeys();
-            SceneName = "Level_0";
             Exceptions.Clear();
         }
 
@@ -133,7 +132,7 @@ namespace StandIn
             }
         }
 
-        /// <summary>Holds the key down for the next frame (wasPressedThisFrame and isPressed in that frame).</summary>
+        /// <summary>Holds the key down for the next frame (wasPressedThisFrame in that frame).</summary>
         public static void PressKey(Key key) => Keyboard.current.Press(key);
 
         /// <summary>Registers an asset for Resources.Load/LoadAll; a root GameObject becomes a prefab (out of the scene).</summary>
@@ -147,9 +146,6 @@ namespace StandIn
                 ApplyLiveChange(g, before);
             }
         }
-
-        /// <summary>A new prefab asset: out of the scene, its components get no messages; Instantiate makes live copies.</summary>
-        public static GameObject NewPrefab(string name) => new GameObject(name, typeof(Transform), true);
 
         /// <summary>
         /// Calls the named method (with no parameter, or one taking the argument) on every behaviour of the

@@ -31,14 +31,6 @@ namespace UnityEngine
                     .Where(f => !f.IsNotSerialized)
                     .Cast<MemberInfo>()
                     .ToList();
-
-            protected override JsonProperty CreateProperty(MemberInfo member, MemberSerialization memberSerialization)
-            {
-                JsonProperty property = base.CreateProperty(member, memberSerialization);
-                property.Readable = true;
-                property.Writable = true;
-                return property;
-            }
         }
     }
 }

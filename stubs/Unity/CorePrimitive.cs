@@ -45,7 +45,6 @@ namespace UnityEngine
                 return cubeMesh;
             }
             var vertices = new List<Vector3>();
-            var normals = new List<Vector3>();
             var triangles = new List<int>();
             Vector3[] faces = { Vector3.right, Vector3.left, Vector3.up, Vector3.down, Vector3.forward, Vector3.back };
             foreach (Vector3 n in faces)
@@ -58,13 +57,9 @@ namespace UnityEngine
                 vertices.Add(c + (u - v) * 0.5f);
                 vertices.Add(c + (u + v) * 0.5f);
                 vertices.Add(c + (-u + v) * 0.5f);
-                for (int i = 0; i < 4; i++)
-                {
-                    normals.Add(n);
-                }
                 AddQuad(triangles, vertices, start, n);
             }
-            cubeMesh = Build("Cube", vertices, normals, triangles);
+            cubeMesh = Build("Cube", vertices, triangles);
             return cubeMesh;
         }
 
@@ -75,14 +70,12 @@ namespace UnityEngine
                 return planeMesh;
             }
             var vertices = new List<Vector3>();
-            var normals = new List<Vector3>();
             var triangles = new List<int>();
             for (int z = 0; z <= 10; z++)
             {
                 for (int x = 0; x <= 10; x++)
                 {
                     vertices.Add(new Vector3(x - 5f, 0f, z - 5f));
-                    normals.Add(Vector3.up);
                 }
             }
             for (int z = 0; z < 10; z++)
@@ -93,7 +86,7 @@ namespace UnityEngine
                     triangles.AddRange(new[] { a, a + 11, a + 12, a, a + 12, a + 1 });
                 }
             }
-            planeMesh = Build("Plane", vertices, normals, triangles);
+            planeMesh = Build("Plane", vertices, triangles);
             return planeMesh;
         }
 
@@ -111,11 +104,10 @@ namespace UnityEngine
             }
         }
 
-        private static Mesh Build(string name, List<Vector3> vertices, List<Vector3> normals, List<int> triangles)
+        private static Mesh Build(string name, List<Vector3> vertices, List<int> triangles)
         {
             var mesh = new Mesh { name = name };
             mesh.SetVertices(vertices);
-            mesh.SetNormals(normals);
             mesh.SetTriangles(triangles, 0);
             mesh.RecalculateBounds();
             return mesh;

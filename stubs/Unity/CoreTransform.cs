@@ -55,8 +55,6 @@ namespace UnityEngine
             parentField is null ? localScaleField : Vector3.Scale(parentField.lossyScale, localScaleField);
 
         public Vector3 forward => rotation * Vector3.forward;
-        public Vector3 up => rotation * Vector3.up;
-        public Vector3 right => rotation * Vector3.right;
 
         public Matrix4x4 localToWorldMatrix
         {
@@ -70,9 +68,6 @@ namespace UnityEngine
         public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
 
         public Vector3 TransformPoint(Vector3 position) => localToWorldMatrix.MultiplyPoint3x4(position);
-        public Vector3 InverseTransformPoint(Vector3 position) => worldToLocalMatrix.MultiplyPoint3x4(position);
-        public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
-        public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
 
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation)
         {
@@ -98,8 +93,6 @@ namespace UnityEngine
                 return t;
             }
         }
-
-        public void SetParent(Transform parent) => SetParent(parent, true);
 
         /// <summary>Moves this under the parent (last child); keeps the world pose when asked, else the local one.</summary>
         public void SetParent(Transform parent, bool worldPositionStays)

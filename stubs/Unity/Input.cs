@@ -54,6 +54,5 @@ namespace UnityEngine.InputSystem
         }
 
         public bool wasPressedThisFrame => keyboard.IsDown(key);
-        public bool isPressed => keyboard.IsDown(key);
     }
 }

@@ -46,7 +46,7 @@ namespace UnityEngine
         /// <summary>The point of the world box closest to <paramref name="position"/>.</summary>
         public Vector3 ClosestPoint(Vector3 position)
         {
-            return StandIn.PhysicsWorld.Clamp(bounds, position);
+            return bounds.ClosestPoint(position);
         }
 
         /// <summary>The shape's box in the collider's local space; false when there is no shape.</summary>
@@ -239,8 +239,6 @@ namespace UnityEngine
             set => m_Mask = value;
         }
 
-        public static implicit operator int(LayerMask mask) => mask.m_Mask;
-
         public static implicit operator LayerMask(int intVal) => new LayerMask { m_Mask = intVal };
 
         public static int NameToLayer(string layerName)
@@ -291,8 +289,6 @@ namespace UnityEngine
             set => m_Direction = value.normalized;
         }
 
-        public Vector3 GetPoint(float distance) => origin + m_Direction * distance;
-
         public override string ToString() => $"Origin: {origin}, Dir: {direction}";
     }
 
@@ -303,18 +299,15 @@ namespace UnityEngine
         public Vector3 normal { get; set; }
         public float distance { get; set; }
         public Rigidbody rigidbody => collider != null ? collider.attachedRigidbody : null;
-        public Transform transform => collider != null ? collider.transform : null;
     }
 
     public partial struct ContactPoint
     {
-        internal ContactPoint(Vector3 point, Vector3 normal, Collider thisCollider, Collider otherCollider, float separation)
+        internal ContactPoint(Vector3 point, Vector3 normal, Collider thisCollider)
         {
             this.point = point;
             this.normal = normal;
             this.thisCollider = thisCollider;
-            this.otherCollider = otherCollider;
-            this.separation = separation;
         }
 
         public Vector3 point { get; }
@@ -323,8 +316,6 @@ namespace UnityEngine
         public Vector3 normal { get; }
 
         public Collider thisCollider { get; }
-        public Collider otherCollider { get; }
-        public float separation { get; }
     }
 
     /// <summary>What one side of a touching pair is told about the other side.</summary>
@@ -332,21 +323,17 @@ namespace UnityEngine
     {
         private readonly ContactPoint[] m_Contacts;
 
-        internal Collision(Collider other, ContactPoint[] contacts, Vector3 relativeVelocity)
+        internal Collision(Collider other, ContactPoint[] contacts)
         {
             collider = other;
             m_Contacts = contacts;
-            this.relativeVelocity = relativeVelocity;
         }
 
         /// <summary>The other collider.</summary>
         public Collider collider { get; }
         public Rigidbody rigidbody => collider != null ? collider.attachedRigidbody : null;
-        public Transform transform => rigidbody != null ? rigidbody.transform : collider != null ? collider.transform : null;
         public GameObject gameObject => rigidbody != null ? rigidbody.gameObject : collider != null ? collider.gameObject : null;
-        public Vector3 relativeVelocity { get; }
         public int contactCount => m_Contacts.Length;
-        public ContactPoint[] contacts => (ContactPoint[])m_Contacts.Clone();
         public ContactPoint GetContact(int index) => m_Contacts[index];
     }
 
@@ -360,12 +347,6 @@ namespace UnityEngine
         {
             get => StandIn.PhysicsWorld.Gravity;
             set => StandIn.PhysicsWorld.Gravity = value;
-        }
-
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            return Raycast(origin, direction, out _, maxDistance, layerMask, queryTriggerInteraction);
         }
 
         /// <summary>The nearest box the ray enters within maxDistance.</summary>
@@ -404,12 +385,6 @@ namespace UnityEngine
                 StandIn.PhysicsWorld.Cast(new Ray(origin, direction), radius, maxDistance, layerMask, queryTriggerInteraction), out hitInfo);
         }
 
-        public static bool SphereCast(Ray ray, float radius, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            return SphereCast(ray.origin, radius, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
-        }
-
         /// <summary>Every box a sphere swept along the ray touches.</summary>
         public static RaycastHit[] SphereCastAll(Ray ray, float radius, float maxDistance = float.PositiveInfinity,
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
@@ -424,8 +399,7 @@ namespace UnityEngine
             var found = new List<Collider>();
             foreach (Collider collider in StandIn.PhysicsWorld.Queryable(layerMask, queryTriggerInteraction))
             {
-                Bounds box = collider.bounds;
-                if ((StandIn.PhysicsWorld.Clamp(box, position) - position).sqrMagnitude <= radius * radius)
+                if (collider.bounds.SqrDistance(position) <= radius * radius)
                 {
                     found.Add(collider);
                 }

@@ -16,8 +16,8 @@ namespace StandIn
 
         private static readonly HashSet<(Collider, Collider)> Ignored = new HashSet<(Collider, Collider)>();
 
-        /// <summary>Touching pairs of the last step, each with the side that is told first.</summary>
-        private static Dictionary<(Collider, Collider), bool> _touching = new Dictionary<(Collider, Collider), bool>();
+        /// <summary>Touching pairs of the last step.</summary>
+        private static HashSet<(Collider, Collider)> _touching = new HashSet<(Collider, Collider)>();
 
         public static Vector3 Gravity { get; set; } = DefaultGravity;
 
@@ -25,7 +25,7 @@ namespace StandIn
         public static void Reset()
         {
             Ignored.Clear();
-            _touching = new Dictionary<(Collider, Collider), bool>();
+            _touching = new HashSet<(Collider, Collider)>();
             Gravity = DefaultGravity;
         }
 
@@ -143,7 +143,7 @@ namespace StandIn
 
         private static void RaiseCollisions(List<Solid> solids)
         {
-            var now = new Dictionary<(Collider, Collider), bool>();
+            var now = new HashSet<(Collider, Collider)>();
             for (int i = 0; i < solids.Count; i++)
             {
                 Solid a = solids[i];
@@ -156,15 +156,15 @@ namespace StandIn
                         continue;
                     }
                     var key = Key(a.Collider, b.Collider);
-                    now[key] = true;
-                    string message = _touching.ContainsKey(key) ? "OnCollisionStay" : "OnCollisionEnter";
+                    now.Add(key);
+                    string message = _touching.Contains(key) ? "OnCollisionStay" : "OnCollisionEnter";
                     Tell(a.Collider, b.Collider, a.Box, b.Box, message);
                     Tell(b.Collider, a.Collider, b.Box, a.Box, message);
                 }
             }
-            foreach (var pair in _touching.Keys)
+            foreach (var pair in _touching)
             {
-                if (now.ContainsKey(pair))
+                if (now.Contains(pair))
                 {
                     continue;
                 }
@@ -185,19 +185,14 @@ namespace StandIn
         /// <summary>Tells the side of <paramref name="self"/> about touching <paramref name="other"/>.</summary>
         private static void Tell(Collider self, Collider other, Bounds selfBox, Bounds otherBox, string message)
         {
-            ContactPoint contact = Contact(self, other, selfBox, otherBox);
-            Rigidbody selfBody = self.attachedRigidbody;
-            Rigidbody otherBody = other.attachedRigidbody;
-            Vector3 relative = (otherBody != null ? otherBody.linearVelocity : Vector3.zero)
-                - (selfBody != null ? selfBody.linearVelocity : Vector3.zero);
-            Send(self, new Collision(other, new[] { contact }, relative), message);
+            Send(self, new Collision(other, new[] { Contact(self, selfBox, otherBox) }), message);
         }
 
         /// <summary>
         /// One contact at the centre of where the boxes meet, with the normal along the axis of
         /// least overlap, pointing from the other box toward this one.
         /// </summary>
-        private static ContactPoint Contact(Collider self, Collider other, Bounds selfBox, Bounds otherBox)
+        private static ContactPoint Contact(Collider self, Bounds selfBox, Bounds otherBox)
         {
             Vector3 min = Max(selfBox.min, otherBox.min);
             Vector3 max = Min(selfBox.max, otherBox.max);
@@ -216,7 +211,7 @@ namespace StandIn
             Vector3 normal = WithAxis(Vector3.zero, axis, sign);
             // The point sits on the face of the other box that this box touches.
             Vector3 point = WithAxis((min + max) * 0.5f, axis, Axis(sign > 0f ? otherBox.max : otherBox.min, axis));
-            return new ContactPoint(point, normal, self, other, -least);
+            return new ContactPoint(point, normal, self);
         }
 
         /// <summary>Sends the message to the MonoBehaviours of the collider's GameObject and its body's.</summary>
@@ -343,7 +338,7 @@ namespace StandIn
                 {
                     collider = collider,
                     distance = distance,
-                    point = Clamp(box, centre),
+                    point = box.ClosestPoint(centre),
                     normal = normal
                 });
             }
@@ -450,13 +445,6 @@ namespace StandIn
                 result.Encapsulate(center + rotation * corner);
             }
             return result;
-        }
-
-        public static Vector3 Clamp(Bounds box, Vector3 point)
-        {
-            Vector3 min = box.min;
-            Vector3 max = box.max;
-            return new Vector3(Mathf.Clamp(point.x, min.x, max.x), Mathf.Clamp(point.y, min.y, max.y), Mathf.Clamp(point.z, min.z, max.z));
         }
 
         /// <summary>Whether the boxes overlap or come within <paramref name="slop"/> on every axis.</summary>

@@ -8,11 +8,7 @@ namespace UnityEngine
 {
     public enum MeshTopology
     {
-        Triangles = 0,
-        Quads = 2,
-        Lines = 3,
-        LineStrip = 4,
-        Points = 5
+        Triangles = 0
     }
 
     /// <summary>
@@ -62,9 +58,6 @@ namespace UnityEngine
 
         internal static string IdToName(int id) => id >= 0 && id < IdNames.Count ? IdNames[id] : "";
 
-        /// <summary>The queue a material over this shader draws in unless it sets its own.</summary>
-        internal int RenderQueue { get; set; } = 2000;
-
         public int GetPropertyCount() => m_Properties.Count;
 
         public string GetPropertyName(int propertyIndex) => IdToName(m_Properties[propertyIndex].id);
@@ -72,13 +65,6 @@ namespace UnityEngine
         public int GetPropertyNameId(int propertyIndex) => m_Properties[propertyIndex].id;
 
         public ShaderPropertyType GetPropertyType(int propertyIndex) => m_Properties[propertyIndex].type;
-
-        /// <summary>Index of the property, or -1.</summary>
-        public int FindPropertyIndex(string propertyName)
-        {
-            int id = PropertyToID(propertyName);
-            return m_Properties.FindIndex(p => p.id == id);
-        }
 
         internal bool Declares(int id) => m_Properties.Exists(p => p.id == id);
 
@@ -93,8 +79,6 @@ namespace UnityEngine
 
         public static void SetGlobalFloat(int nameID, float value) => StandIn.RenderWorld.GlobalFloats[nameID] = value;
 
-        public static void SetGlobalFloat(string name, float value) => SetGlobalFloat(PropertyToID(name), value);
-
         public static float GetGlobalFloat(int nameID) =>
             StandIn.RenderWorld.GlobalFloats.TryGetValue(nameID, out float value) ? value : 0f;
 
@@ -102,12 +86,8 @@ namespace UnityEngine
 
         public static void SetGlobalColor(int nameID, Color value) => StandIn.RenderWorld.GlobalColors[nameID] = value;
 
-        public static void SetGlobalColor(string name, Color value) => SetGlobalColor(PropertyToID(name), value);
-
         public static Color GetGlobalColor(int nameID) =>
             StandIn.RenderWorld.GlobalColors.TryGetValue(nameID, out Color value) ? value : default;
-
-        public static Color GetGlobalColor(string name) => GetGlobalColor(PropertyToID(name));
 
         internal static void ClearRegistry()
         {
@@ -171,10 +151,10 @@ namespace UnityEngine
 
         public Shader shader { get; set; }
 
-        /// <summary>The material's own queue, or its shader's when it has none.</summary>
+        /// <summary>The material's own queue, or 2000 (the geometry queue, every shader's here) when it has none.</summary>
         public int renderQueue
         {
-            get => m_RenderQueue >= 0 ? m_RenderQueue : shader != null ? shader.RenderQueue : 2000;
+            get => m_RenderQueue >= 0 ? m_RenderQueue : 2000;
             set => m_RenderQueue = value;
         }
 
@@ -282,12 +262,13 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>Vertices, normals, uvs and triangles per submesh; arrays are replaced, never changed in place.</summary>
+    /// <summary>
+    /// Vertices and triangles per submesh; arrays are replaced, never changed in place. Normals, UVs and
+    /// tangents are not kept: nothing reads them.
+    /// </summary>
     public partial class Mesh : Object
     {
         private Vector3[] m_Vertices = Array.Empty<Vector3>();
-        private Vector3[] m_Normals = Array.Empty<Vector3>();
-        private Vector2[][] m_Uvs = new Vector2[8][];
         private int[][] m_SubMeshes = { Array.Empty<int>() };
 
         public Mesh()
@@ -305,12 +286,6 @@ namespace UnityEngine
         {
             get => (Vector3[])m_Vertices.Clone();
             set => m_Vertices = value != null ? (Vector3[])value.Clone() : Array.Empty<Vector3>();
-        }
-
-        public Vector3[] normals
-        {
-            get => (Vector3[])m_Normals.Clone();
-            set => m_Normals = value != null ? (Vector3[])value.Clone() : Array.Empty<Vector3>();
         }
 
         /// <summary>Setting a count keeps the first submeshes and adds empty ones.</summary>
@@ -335,14 +310,10 @@ namespace UnityEngine
 
         public void SetNormals(List<Vector3> inNormals)
         {
-            m_Normals = inNormals.ToArray();
         }
 
         public void SetUVs(int channel, List<Vector2> uvs)
         {
-            var channels = (Vector2[][])m_Uvs.Clone();
-            channels[channel] = uvs.ToArray();
-            m_Uvs = channels;
         }
 
         public MeshTopology GetTopology(int submesh)
@@ -397,31 +368,10 @@ namespace UnityEngine
             bounds = box;
         }
 
-        /// <summary>Each vertex normal is the normalised sum of its triangles' area-weighted normals.</summary>
         public void RecalculateNormals()
         {
-            var sums = new Vector3[m_Vertices.Length];
-            foreach (int[] triangles in m_SubMeshes)
-            {
-                for (int i = 0; i + 2 < triangles.Length; i += 3)
-                {
-                    int a = triangles[i];
-                    int b = triangles[i + 1];
-                    int c = triangles[i + 2];
-                    Vector3 face = Vector3.Cross(m_Vertices[b] - m_Vertices[a], m_Vertices[c] - m_Vertices[a]);
-                    sums[a] += face;
-                    sums[b] += face;
-                    sums[c] += face;
-                }
-            }
-            for (int i = 0; i < sums.Length; i++)
-            {
-                sums[i] = sums[i].normalized;
-            }
-            m_Normals = sums;
         }
 
-        /// <summary>Tangents are not kept by this stand-in, so there is nothing to compute.</summary>
         public void RecalculateTangents()
         {
         }
@@ -529,15 +479,6 @@ namespace UnityEngine
 
     public partial struct LOD
     {
-        public LOD(float screenRelativeTransitionHeight, Renderer[] renderers)
-        {
-            this.screenRelativeTransitionHeight = screenRelativeTransitionHeight;
-            this.renderers = renderers;
-            fadeTransitionWidth = 0f;
-        }
-
-        public float screenRelativeTransitionHeight;
-        public float fadeTransitionWidth;
         public Renderer[] renderers;
     }
 
@@ -581,16 +522,13 @@ namespace UnityEngine.Rendering
         Vector,
         Float,
         Range,
-        Texture,
-        Int
+        Texture
     }
 
     public enum ShadowCastingMode
     {
         Off,
-        On,
-        TwoSided,
-        ShadowsOnly
+        On
     }
 
     public enum IndexFormat

@@ -1,13 +1,11 @@
 // Stand-in for Unity's immediate-mode GUI (UnityEngine): GUI.Label records each label drawn, with its
-// rectangle, text and style, into StandIn.RenderWorld.GuiLabels; nothing reaches a screen.
+// rectangle and text, into StandIn.RenderWorld.GuiLabels; nothing reaches a screen.
 namespace UnityEngine
 {
     public enum FontStyle
     {
         Normal,
-        Bold,
-        Italic,
-        BoldAndItalic
+        Bold
     }
 
     public partial class GUIStyleState
@@ -53,15 +51,10 @@ namespace UnityEngine
             set => s_Skin = value;
         }
 
-        public static void Label(Rect position, string text)
-        {
-            Label(position, text, skin.label);
-        }
-
-        /// <summary>Records the label as drawn now, with the style's colour and size at this moment.</summary>
+        /// <summary>Records the label as drawn now.</summary>
         public static void Label(Rect position, string text, GUIStyle style)
         {
-            StandIn.RenderWorld.GuiLabels.Add(new StandIn.GuiLabel(position, text, style.normal.textColor, style.fontSize, style.fontStyle));
+            StandIn.RenderWorld.GuiLabels.Add(new StandIn.GuiLabel(position, text));
         }
 
         internal static void ResetSkin()

@@ -13,8 +13,7 @@ namespace UnityEngine
     public enum ParticleSystemSimulationSpace
     {
         Local,
-        World,
-        Custom
+        World
     }
 
     public partial class ParticleSystem : Component
@@ -31,8 +30,6 @@ namespace UnityEngine
         private bool m_Shape = true;
         private bool m_SubEmitters;
         private bool m_Collision;
-
-        public bool isPlaying { get; private set; }
 
         /// <summary>The particles still alive now.</summary>
         public int particleCount
@@ -57,14 +54,14 @@ namespace UnityEngine
         public SubEmittersModule subEmitters => new SubEmittersModule(this);
         public CollisionModule collision => new CollisionModule(this);
 
+        /// <summary>Nothing is simulated: particles come only from Emit.</summary>
         public void Play(bool withChildren = true)
         {
-            isPlaying = true;
         }
 
+        /// <summary>Clears the live particles when asked to.</summary>
         public void Stop(bool withChildren = true, ParticleSystemStopBehavior stopBehavior = ParticleSystemStopBehavior.StopEmitting)
         {
-            isPlaying = false;
             if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear)
             {
                 m_Deaths = Array.Empty<float>();

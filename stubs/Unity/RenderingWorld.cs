@@ -6,23 +6,17 @@ using UnityEngine.Rendering;
 
 namespace StandIn
 {
-    /// <summary>One GUI.Label call: where, what, and the style's colour, size and font style then.</summary>
+    /// <summary>One GUI.Label call: where and what.</summary>
     public sealed class GuiLabel
     {
-        public GuiLabel(Rect rect, string text, Color color, int fontSize, FontStyle fontStyle)
+        public GuiLabel(Rect rect, string text)
         {
             Rect = rect;
             Text = text;
-            Color = color;
-            FontSize = fontSize;
-            FontStyle = fontStyle;
         }
 
         public Rect Rect { get; }
         public string Text { get; }
-        public Color Color { get; }
-        public int FontSize { get; }
-        public FontStyle FontStyle { get; }
 
         public override string ToString() => $"{Rect}: {Text}";
     }
