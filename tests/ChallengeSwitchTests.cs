@@ -101,13 +101,16 @@ public class ChallengeSwitchTests : HostTest
     public void A_guest_applies_the_masters_state_and_its_click_becomes_a_request()
     {
         StartPlugin();
+        Plugin.GroundlessAvailable.Value = true;
         var map = StandIn.MapBuilder.Build(Biome.BiomeType.Shore);
         StandIn.Network.SetGuest(2);
         var view = map.GameUtils.GetComponent<PhotonView>().ViewID;
 
-        StandIn.Network.Deliver(view, "DTTG_State", PhotonNetwork.MasterClient, true, false);
+        StandIn.Network.Deliver(view, "DTTG_State", PhotonNetwork.MasterClient, true, true);
         Assert.True(ModState.Enabled);
         Assert.Contains("DontTouchTheGroundEnabled = true", ConfigText);
+        Assert.Contains("GroundlessEnabled = true", ConfigText);
+        Assert.Empty(StandIn.Network.Outbox);
 
         StandIn.Network.Outbox.Clear();
         var row = StandIn.CustomRunWindow.Open().GetComponentInChildren<DontTouchTheGroundOptionToggle>(true);

@@ -65,11 +65,17 @@ internal sealed class DontTouchTheGroundNetwork : MonoBehaviour
 
     // ---- mode state ----
 
-    public static void RequestSetEnabled(bool value) =>
-        ToMaster(() => ModState.SetEnabled(value), nameof(DTTG_RequestSetEnabled), value);
+    // A request for the value this client already holds asks for nothing: it is the master's state
+    // coming back through the config entry, and sending it would echo between the clients.
+    public static void RequestSetEnabled(bool value)
+    {
+        if (value != ModState.Enabled) ToMaster(() => ModState.SetEnabled(value), nameof(DTTG_RequestSetEnabled), value);
+    }
 
-    public static void RequestSetGroundless(bool value) =>
-        ToMaster(() => ModState.SetGroundless(value), nameof(DTTG_RequestSetGroundless), value);
+    public static void RequestSetGroundless(bool value)
+    {
+        if (value != ModState.GroundlessEnabled) ToMaster(() => ModState.SetGroundless(value), nameof(DTTG_RequestSetGroundless), value);
+    }
 
     /// <summary>The master's current state to one player (a player who just joined).</summary>
     public void SendCurrentStateTo(Player player) =>
