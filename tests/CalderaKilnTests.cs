@@ -21,15 +21,6 @@ public class CalderaKilnTests : HostTest
         character.data.isGrounded = true;
     }
 
-    /// <summary>The local character is a guest of player 2, who has switched the challenge on.</summary>
-    private static int JoinAsGuest(StandIn.BuiltMap map)
-    {
-        StandIn.Network.SetGuest(2);
-        var view = map.GameUtils.GetComponent<PhotonView>().ViewID;
-        StandIn.Network.Deliver(view, "DTTG_State", PhotonNetwork.MasterClient, true, false);
-        return view;
-    }
-
     private static Transform CalderaLava(StandIn.BuiltMap map) =>
         map.Biomes[(int)Segment.Caldera].GetComponentInChildren<Lava>(true).transform;
 

@@ -103,16 +103,12 @@ public class ChallengeSwitchTests : HostTest
         StartPlugin();
         Plugin.GroundlessAvailable.Value = true;
         var map = StandIn.MapBuilder.Build(Biome.BiomeType.Shore);
-        StandIn.Network.SetGuest(2);
-        var view = map.GameUtils.GetComponent<PhotonView>().ViewID;
-
-        StandIn.Network.Deliver(view, "DTTG_State", PhotonNetwork.MasterClient, true, true);
+        JoinAsGuest(map, groundless: true);
         Assert.True(ModState.Enabled);
         Assert.Contains("DontTouchTheGroundEnabled = true", ConfigText);
         Assert.Contains("GroundlessEnabled = true", ConfigText);
         Assert.Empty(StandIn.Network.Outbox);
 
-        StandIn.Network.Outbox.Clear();
         var row = StandIn.CustomRunWindow.Open().GetComponentInChildren<DontTouchTheGroundOptionToggle>(true);
         row.GetComponentInChildren<Button>().onClick.Invoke();
         Assert.True(ModState.Enabled);
@@ -141,9 +137,7 @@ public class ChallengeSwitchTests : HostTest
     {
         StartPlugin();
         var map = StandIn.MapBuilder.Build(Biome.BiomeType.Shore);
-        StandIn.Network.SetGuest(2);
-        var view = map.GameUtils.GetComponent<PhotonView>().ViewID;
-        StandIn.Network.Deliver(view, "DTTG_State", PhotonNetwork.MasterClient, true, false);
+        var view = JoinAsGuest(map);
         StandIn.Engine.Run(2.5f);
         Assert.InRange(Sent("DTTG_RunParamsRequest").Length, 2, 3);
         Assert.False(RunParams.Ready);
@@ -162,14 +156,14 @@ public class ChallengeSwitchTests : HostTest
     }
 
     [Theory]
-    [InlineData("Normal", 4f)]
-    [InlineData("Easy", 1f)]
-    public void Stamina_mode_sets_the_climbing_cost_of_a_Grapple_run(string mode, float times)
+    [InlineData("Normal", 0, 4f)]
+    [InlineData("Easy", 1, 1f)]
+    public void Stamina_mode_sets_the_climbing_cost_whatever_the_runs_Grapple_setting(string mode, int grapple, float times)
     {
         Directory.CreateDirectory(Path.Combine(Root, "config"));
         File.WriteAllText(Path.Combine(Root, "config", "DontTouchTheGround.cfg"), $"[General]\nStaminaMode = {mode}\n");
         StartPlugin();
-        RunSettings.SetValue(RunSettings.SETTINGTYPE.Grapple, 1);
+        RunSettings.SetValue(RunSettings.SETTINGTYPE.Grapple, grapple);
         var climbing = StandIn.MapBuilder.Build(Biome.BiomeType.Shore).Local.refs.climbing;
         DontTouchTheGroundNetwork.RequestSetEnabled(true);
         Frames(2);

@@ -366,9 +366,7 @@ public class HazardGroundTests : HostTest
         StartPlugin();
         var map = StandIn.MapBuilder.Build(Shore, new StandIn.MapOptions { HotRockLoaded = false });
         UnloadHotRock();
-        StandIn.Network.SetGuest(2);
-        var view = map.GameUtils.GetComponent<PhotonView>().ViewID;
-        StandIn.Network.Deliver(view, "DTTG_State", PhotonNetwork.MasterClient, true, false);
+        var view = JoinAsGuest(map);
         var rock = map.RocksOf(Shore)[0];
         StandIn.Engine.Run(2f);
         Assert.False(rock.TryGetComponent<HotGroundMarker>(out _));

@@ -8,6 +8,7 @@ using System.IO;
 using System.Reflection;
 using DontTouchTheGround;
 using HarmonyLib;
+using Photon.Pun;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -67,6 +68,18 @@ public abstract class HostTest : IDisposable
     protected static void Frames(int count = 1)
     {
         for (var i = 0; i < count; i++) StandIn.Engine.Step();
+    }
+
+    /// <summary>
+    /// The local character is a guest of player 2, who has switched the challenge (and Groundless
+    /// when asked) on; returns the GameUtils view the mod's messages go through.
+    /// </summary>
+    protected static int JoinAsGuest(StandIn.BuiltMap map, bool groundless = false)
+    {
+        StandIn.Network.SetGuest(2);
+        var view = map.GameUtils.GetComponent<PhotonView>().ViewID;
+        StandIn.Network.Deliver(view, "DTTG_State", PhotonNetwork.MasterClient, true, groundless);
+        return view;
     }
 
     /// <summary>Whether any Harmony id has a patch on the method.</summary>

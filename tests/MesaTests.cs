@@ -101,9 +101,7 @@ public class MesaCrumbleTests : HostTest
     {
         StartPlugin();
         var map = StandIn.MapBuilder.Build(Biome.BiomeType.Mesa);
-        StandIn.Network.SetGuest(2);
-        var view = map.GameUtils.GetComponent<PhotonView>().ViewID;
-        StandIn.Network.Deliver(view, "DTTG_State", PhotonNetwork.MasterClient, true, false);
+        var view = JoinAsGuest(map);
         Frames();
         StandIn.Network.Deliver(view, "DTTG_RunParams", PhotonNetwork.MasterClient, 0.5f, 1, false);
         Frames(3);

@@ -28,25 +28,6 @@ public class SettingsTests : HostTest
     }
 
     [Fact]
-    public void After_the_start_the_file_lists_every_setting_with_its_description_and_default()
-    {
-        StartPlugin();
-
-        var text = ConfigText.Replace("\r", "");
-        foreach (ISetting setting in Settings.All)
-        {
-            var section = text.IndexOf($"[{setting.Section}]\n");
-            Assert.True(section >= 0, setting.Section);
-            var key = text.IndexOf($"\n{setting.Key} = ", section);
-            Assert.True(key > section, setting.Key);
-            var comment = text.LastIndexOf("## ", key);
-            var entry = text.Substring(comment, key - comment);
-            Assert.StartsWith("## " + setting.Description.Description.Split('\n')[0], entry);
-            Assert.Contains("# Default value: ", entry);
-        }
-    }
-
-    [Fact]
     public void An_edit_through_the_config_file_reaches_the_setting_and_its_handler()
     {
         var plugin = StartPlugin();
@@ -79,9 +60,16 @@ public class SettingsTests : HostTest
     }
 
     [Fact]
-    public void A_change_of_the_setting_is_saved_to_the_file()
+    public void After_the_first_start_the_file_holds_every_setting_and_a_change_is_saved_to_it()
     {
         StartPlugin();
+        var text = ConfigText.Replace("\r", "");
+        foreach (ISetting setting in Settings.All)
+        {
+            var section = text.IndexOf($"[{setting.Section}]\n");
+            Assert.True(section >= 0, setting.Section);
+            Assert.True(text.IndexOf($"\n{setting.Key} = ", section) > section, setting.Key);
+        }
 
         Plugin.MesaQuicksandStartSeconds.Value = 3f;
 

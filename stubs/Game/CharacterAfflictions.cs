@@ -161,11 +161,4 @@ namespace Peak.Afflictions
             }
         }
     }
-
-    /// <summary>Marks a character whose head is under water.</summary>
-    [System.Serializable]
-    public partial class Affliction_SuffocatingInWater : Affliction
-    {
-        public override AfflictionType GetAfflictionType() => AfflictionType.SuffocatingInWater;
-    }
 }

@@ -17,71 +17,13 @@ namespace UnityEngine
         CustomRolloff
     }
 
-    /// <summary>A key of an AnimationCurve: a value at a time, with the slopes in and out.</summary>
-    public partial struct Keyframe
-    {
-        public Keyframe(float time, float value, float inTangent, float outTangent)
-        {
-            this.time = time;
-            this.value = value;
-            this.inTangent = inTangent;
-            this.outTangent = outTangent;
-        }
-
-        public float time { get; set; }
-        public float value { get; set; }
-        public float inTangent { get; set; }
-        public float outTangent { get; set; }
-    }
-
     /// <summary>
-    /// A curve through keys (AudioSource's custom curves, and the game's animated values): between
-    /// two keys a cubic Hermite segment through their values and tangents; clamped outside.
+    /// A curve (AudioSource's custom curves, and the game's animated values). Nothing here gives
+    /// one keys, and a curve without keys is 0 everywhere.
     /// </summary>
     public partial class AnimationCurve
     {
-        private Keyframe[] m_Keys;
-
-        /// <summary>A curve through a sorted copy of the keys.</summary>
-        public AnimationCurve(params Keyframe[] keys)
-        {
-            m_Keys = keys != null ? (Keyframe[])keys.Clone() : new Keyframe[0];
-            System.Array.Sort(m_Keys, (a, b) => a.time.CompareTo(b.time));
-        }
-
-        public float Evaluate(float time)
-        {
-            if (m_Keys.Length == 0)
-            {
-                return 0f;
-            }
-            if (time <= m_Keys[0].time)
-            {
-                return m_Keys[0].value;
-            }
-            Keyframe last = m_Keys[m_Keys.Length - 1];
-            if (time >= last.time)
-            {
-                return last.value;
-            }
-            int i = 1;
-            while (m_Keys[i].time < time)
-            {
-                i++;
-            }
-            Keyframe a = m_Keys[i - 1];
-            Keyframe b = m_Keys[i];
-            float span = b.time - a.time;
-            if (span <= 0f)
-            {
-                return b.value;
-            }
-            float s = (time - a.time) / span;
-            float s2 = s * s;
-            float s3 = s2 * s;
-            return (2f * s3 - 3f * s2 + 1f) * a.value + (s3 - 2f * s2 + s) * span * a.outTangent
-                + (-2f * s3 + 3f * s2) * b.value + (s3 - s2) * span * b.inTangent;
-        }
+        public float Evaluate(float time) => 0f;
     }
 
     public partial class AudioClip : Object

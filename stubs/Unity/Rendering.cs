@@ -487,11 +487,6 @@ namespace UnityEngine
         private LOD[] m_Lods = Array.Empty<LOD>();
 
         public LOD[] GetLODs() => (LOD[])m_Lods.Clone();
-
-        public void SetLODs(LOD[] lods)
-        {
-            m_Lods = lods != null ? (LOD[])lods.Clone() : Array.Empty<LOD>();
-        }
     }
 
     public partial class Camera : Behaviour
