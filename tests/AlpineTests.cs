@@ -112,7 +112,8 @@ public class AlpineTests : HostTest
         var map = StartAlpine(before: _ => StandIn.Network.SetMaster());
         var guest = StandIn.Network.AddRemotePlayer(2);
         int view = map.GameUtils.GetComponent<PhotonView>().ViewID;
-        BoxCollider rock = ShakyRock(map);
+        // The front rock: nothing stands between it and the ground's edge it is pushed toward.
+        BoxCollider rock = map.RocksOf(Alpine).OrderBy(r => r.bounds.min.z).First();
         int index = rock.GetComponent<ShakyFall>().Index;
 
         StandIn.Network.Deliver(view, "DTTG_RockStandTime", guest, index, 1.5f);
@@ -122,8 +123,10 @@ public class AlpineTests : HostTest
         Assert.Equal(RpcTarget.All, Sent("DTTG_ShakyRock").Single().Target);
         Assert.False(rock.GetComponent<Rigidbody>().isKinematic);
 
-        StandIn.Engine.Run(21f);
+        // Pushed off its place, it slides to a stop on the ground under it and settles there.
+        StandIn.Engine.Run(2.5f);
         Assert.True(rock.GetComponent<Rigidbody>().isKinematic);
+        Assert.Equal(map.GroundOf(Alpine).bounds.max.y, rock.bounds.min.y, 2);
         Vector3 at = rock.transform.position;
         var rest = Sent("DTTG_WorldState").Single().Args;
         Assert.Equal((byte)2, rest[0]);

@@ -12,6 +12,9 @@ namespace StandIn
         /// <summary>Boxes closer than this count as touching.</summary>
         public const float ContactSlop = 0.01f;
 
+        /// <summary>Friction coefficient: a body sliding on a collider loses this times gravity of horizontal speed each second.</summary>
+        private const float Friction = 0.5f;
+
         private static readonly Vector3 DefaultGravity = new Vector3(0f, -9.81f, 0f);
 
         private static readonly HashSet<(Collider, Collider)> Ignored = new HashSet<(Collider, Collider)>();
@@ -31,7 +34,9 @@ namespace StandIn
 
         /// <summary>
         /// One fixed step: non-kinematic bodies gain gravity and move by their velocity, stopping
-        /// along an axis where they would run into another solid collider; then every pair of
+        /// along an axis where they would run into another solid collider, and one lying on a
+        /// collider below loses horizontal speed to friction until it moves with it (a collider
+        /// without a body stands still); then every pair of
         /// touching colliders with a body on at least one side gets OnCollisionEnter/Stay and pairs
         /// that no longer touch get OnCollisionExit.
         /// </summary>
@@ -71,6 +76,7 @@ namespace StandIn
             Vector3 velocity = body.linearVelocity;
             Vector3 delta = velocity * dt;
             Vector3 applied = Vector3.zero;
+            Solid under = null;
             for (int axis = 0; axis < 3; axis++)
             {
                 float step = Axis(delta, axis);
@@ -87,7 +93,13 @@ namespace StandIn
                         {
                             continue;
                         }
-                        step = Clip(from, other.Box, axis, step);
+                        float clipped = Clip(from, other.Box, axis, step);
+                        if (axis == 1 && clipped > step)
+                        {
+                            // A move down cut short: the body lies on this collider.
+                            under = other;
+                        }
+                        step = clipped;
                     }
                 }
                 if (step != Axis(delta, axis))
@@ -95,6 +107,12 @@ namespace StandIn
                     velocity = WithAxis(velocity, axis, 0f);
                 }
                 applied = WithAxis(applied, axis, step);
+            }
+            if (under != null)
+            {
+                Vector3 ground = under.Body != null ? under.Body.linearVelocity : Vector3.zero;
+                Vector3 slide = Vector3.MoveTowards(new Vector3(velocity.x, 0f, velocity.z), new Vector3(ground.x, 0f, ground.z), Friction * Mathf.Max(0f, -Gravity.y) * dt);
+                velocity = new Vector3(slide.x, velocity.y, slide.z);
             }
             body.linearVelocity = velocity;
             Vector3 spin = body.angularVelocity;
