@@ -90,7 +90,8 @@ public class AlpineTests : HostTest
         var map = StartAlpine();
         BoxCollider rock = ShakyRock(map);
         Vector3 home = rock.transform.position;
-        StandOn(map, rock);
+        StandIn.Characters.Place(map.Local, new Vector3(home.x, rock.bounds.max.y, home.z));
+        map.Local.refs.movement.checkGroundEachStep = true;
 
         StandIn.Engine.Run(1f);
         Assert.True(Jitters(rock.transform.Find("DontTouchTheGround_ShakeMesh")));

@@ -66,13 +66,15 @@ public class GroundlessTests : HostTest
         Frames(2);
         Assert.False(Shown(map.Grounds[0]));
 
+        // The new map's player, where the old ground was, stands on the new ground until it hides too.
         var next = StandIn.MapBuilder.Build(Biome.BiomeType.Shore);
+        next.Local.refs.movement.checkGroundEachStep = true;
         Frames();
-        Assert.True(Shown(map.Grounds[0]));
+        Assert.Empty(Named<Transform>("DontTouchTheGround_"));
         StandIn.Engine.Run(1.9f);
-        Assert.True(Shown(next.Grounds[0]));
+        Assert.True(Shown(next.Grounds[0]) && next.Local.data.isGrounded);
         StandIn.Engine.Run(0.2f);
-        Assert.False(Shown(next.Grounds[0]));
+        Assert.False(Shown(next.Grounds[0]) || next.Local.data.isGrounded);
     }
 
     [Fact]
@@ -201,6 +203,11 @@ public class GroundlessTests : HostTest
         var hip = map.Local.GetBodypartRig(BodypartType.Hip).position;
         Assert.Equal(Floor(map.Local), shelf.max.y, 3);
         Assert.Equal((R(hip.x), R(hip.z)), (R(shelf.center.x), R(shelf.center.z)));
+        // Once the ground hides, the player stands on the shelf.
+        map.Local.refs.movement.checkGroundEachStep = true;
+        StandIn.Engine.Run(2.1f);
+        Assert.False(Shown(map.Grounds[0]));
+        Assert.True(map.Local.data.isGrounded);
     }
 
     [Theory]

@@ -336,8 +336,7 @@ public class HazardGroundTests : HostTest
     public void A_new_map_drops_the_old_records_and_is_converted_afresh()
     {
         StartPlugin();
-        var first = Converted(Shore);
-        Object.Destroy(first.Map.gameObject);
+        Converted(Shore);
         var second = Converted(Shore);
         var rock = second.RocksOf(Shore)[0];
         Assert.True(rock.TryGetComponent<HotGroundMarker>(out _));

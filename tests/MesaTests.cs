@@ -80,7 +80,6 @@ public class MesaCrumbleTests : HostTest
 
         if (climb)
         {
-            rock.gameObject.layer = LayerMask.NameToLayer("Map");
             StandIn.Characters.Place(map.Local, new Vector3(rock.bounds.min.x - 0.5f, rock.bounds.min.y, rock.bounds.center.z));
             map.Local.data.lookDirection_Flat = Vector3.right;
             map.Local.refs.climbing.TryToStartWallClimb();

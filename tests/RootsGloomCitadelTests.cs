@@ -369,17 +369,23 @@ public class RootsGloomCitadelTests : HostTest
     [InlineData(true)]
     public void Switching_off_or_a_new_map_removes_the_Citadel_ring_and_its_mist_shell_and_fog(bool newMap)
     {
-        var map = Citadel();
+        var local = Citadel().Local;
         StandIn.Engine.Run(2f);
-        if (newMap) StandIn.MapBuilder.Build(Biome.BiomeType.Shore, new StandIn.MapOptions { SpawnLocal = false });
+        if (newMap)
+        {
+            // The new map's player stands where the old ring was.
+            var feet = StandIn.Characters.Feet(local);
+            local = StandIn.MapBuilder.Build(Biome.BiomeType.Shore).Local;
+            StandIn.Characters.Place(local, feet);
+        }
         else DontTouchTheGroundNetwork.RequestSetEnabled(false);
-        float fogSeen = -1f, drowsy = Status(map.Local, CharacterAfflictions.STATUSTYPE.Drowsy);
+        float fogSeen = -1f, drowsy = Status(local, CharacterAfflictions.STATUSTYPE.Drowsy);
         UnityEngine.Rendering.RenderPipelineManager.beginCameraRendering += (_, _) => fogSeen = Shader.GetGlobalFloat("HeightFogAmount");
 
         StandIn.Engine.Run(1f);
         Assert.Null(Made<ParticleSystem>("DontTouchTheGround_CitadelMist"));
         Assert.Null(Made<MeshRenderer>("DontTouchTheGround_CitadelFogShell"));
         Assert.Equal(0f, fogSeen);
-        Assert.Equal(drowsy, Status(map.Local, CharacterAfflictions.STATUSTYPE.Drowsy));
+        Assert.Equal(drowsy, Status(local, CharacterAfflictions.STATUSTYPE.Drowsy));
     }
 }

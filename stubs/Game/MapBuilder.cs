@@ -1,4 +1,4 @@
-// Stand-in for the game loading a level (namespace StandIn): GameWorld.Reset clears the world's statics, MapBuilder.Build makes one small map.
+// Stand-in for the game loading a level (namespace StandIn): GameWorld.Reset clears the world's statics, MapBuilder.Build unloads the last map and makes one small map.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -115,13 +115,17 @@ namespace StandIn
     /// <summary>
     /// Builds one small level as the game would load it:
     /// Map (MapHandler) / Biome_&lt;biome&gt; (Biome) / Segment_&lt;segment&gt; (the segment parent)
-    /// with "Ground" on the Terrain layer and "Rock n" tagged Stone1 on the Default layer; the
+    /// with "Ground" on the Terrain layer and "Rock n" tagged Stone1 on the Map layer; the
     /// campfires under Map/Campfires (at the top of their segment); the beach SpawnPoint; the
     /// camera, GameUtils, GUIManager and DayNightManager; the named art placeholders; and the local
-    /// Character standing on the ground of the asked biome.
+    /// Character standing on the ground of the asked biome. A new Build unloads the level the last
+    /// one made, as loading a level does.
     /// </summary>
     public static class MapBuilder
     {
+        /// <summary>The root objects the last Build made in the scene: the level the next Build unloads.</summary>
+        private static readonly List<GameObject> level = new List<GameObject>();
+
         /// <summary>Ground of each segment: a box this wide and deep, its top at the segment's origin.</summary>
         public static readonly Vector3 GroundSize = new Vector3(80f, 2f, 80f);
         public static readonly Vector3 RockSize = new Vector3(4f, 3f, 4f);
@@ -137,12 +141,19 @@ namespace StandIn
         }
 
         /// <summary>
-        /// Builds the map with the asked biome in its slot (Shore 0; Tropics/Roots 1; Alpine/Mesa 2;
-        /// Volcano/Gloom/GloomRegion 3; Kiln/Citadel/Tower 4; Peak 5; Void builds the Void) and
-        /// the local character on its ground.
+        /// Unloads the last Build's level (its objects destroyed at once, OnDisable and OnDestroy
+        /// run), then builds the map with the asked biome in its slot (Shore 0; Tropics/Roots 1;
+        /// Alpine/Mesa 2; Volcano/Gloom/GloomRegion 3; Kiln/Citadel/Tower 4; Peak 5; Void builds
+        /// the Void) and the local character on its ground.
         /// </summary>
         public static BuiltMap Build(Biome.BiomeType biome, MapOptions options = null)
         {
+            foreach (GameObject old in level)
+            {
+                Object.DestroyImmediate(old);
+            }
+            level.Clear();
+            var before = new HashSet<GameObject>(Object.FindObjectsByType<GameObject>(FindObjectsInactive.Include, FindObjectsSortMode.None));
             options = options ?? new MapOptions();
             switch (biome)
             {
@@ -219,6 +230,13 @@ namespace StandIn
             {
                 built.Local = Characters.Spawn(built.LocalFeet, true);
             }
+            foreach (GameObject made in Object.FindObjectsByType<GameObject>(FindObjectsInactive.Include, FindObjectsSortMode.None))
+            {
+                if (made.transform.parent == null && !before.Contains(made))
+                {
+                    level.Add(made);
+                }
+            }
             return built;
         }
 
@@ -246,7 +264,7 @@ namespace StandIn
             {
                 float angle = Mathf.PI * 2f * r / options.RocksPerSegment;
                 Vector3 at = origin + new Vector3(Mathf.Cos(angle) * 15f, RockSize.y / 2f, Mathf.Sin(angle) * 15f);
-                BoxCollider rock = Box("Rock " + (r + 1), parent.transform, at, RockSize, 0, "Stone1", rockMaterial);
+                BoxCollider rock = Box("Rock " + (r + 1), parent.transform, at, RockSize, LayerMask.NameToLayer("Map"), "Stone1", rockMaterial);
                 if (hot)
                 {
                     // The game's own hot rocks.
@@ -562,7 +580,7 @@ namespace StandIn
             {
                 float angle = Mathf.PI * 2f * r / options.RocksPerSegment;
                 Box("Rock " + (r + 1), root.transform, origin + new Vector3(Mathf.Cos(angle) * 15f, RockSize.y / 2f, Mathf.Sin(angle) * 15f),
-                    RockSize, 0, "Stone1", rock);
+                    RockSize, LayerMask.NameToLayer("Map"), "Stone1", rock);
             }
             Luggage(root.transform, origin + new Vector3(-8f, 0.5f, 10f), art);
             var bridge = new GameObject("Bridge");
@@ -582,12 +600,12 @@ namespace StandIn
 
         /// <summary>
         /// The shelf-mushroom, rescue-hook and banana-peel items in the ItemDatabase, and the shelf the mushroom
-        /// leaves, all prefab assets: the items under "0_Items/<name>", the shelf under
+        /// leaves (on the Map layer), all prefab assets: the items under "0_Items/<name>", the shelf under
         /// "0_Items/ShelfShroomSpawn" (what Resources.Load and PhotonNetwork.Instantiate find).
         /// </summary>
         private static void BuildShelf()
         {
-            var shelf = new GameObject("ShelfShroomSpawn");
+            var shelf = new GameObject("ShelfShroomSpawn") { layer = LayerMask.NameToLayer("Map") };
             var box = shelf.AddComponent<BoxCollider>();
             box.size = new Vector3(2f, 0.4f, 2f);
             Engine.AddResource("0_Items/" + shelf.name, shelf);
