@@ -44,7 +44,7 @@ public class MesaCrumbleTests : HostTest
         var map = StandIn.MapBuilder.Build(Biome.BiomeType.Mesa);
         before?.Invoke(map);
         DontTouchTheGroundNetwork.RequestSetEnabled(true);
-        map.Local.data.isGrounded = true;
+        map.Local.refs.movement.checkGroundEachStep = true;
         Frames(3);
         return map;
     }
@@ -205,6 +205,15 @@ public class QuicksandTests : HostTest
         for (var i = 0; i < seconds * 60f; i++) Step();
     }
 
+    /// <summary>The player presses jump for two frames (at least one physics step).</summary>
+    private void Jump()
+    {
+        Local.input.jumpWasPressed = true;
+        Step();
+        Step();
+        Local.input.jumpWasPressed = false;
+    }
+
     /// <summary>Stands in the sand until the stage is reached; then the meter all but stops.</summary>
     private void SinkTo(int stage)
     {
@@ -256,7 +265,6 @@ public class QuicksandTests : HostTest
                 Local.data.isRopeClimbing = true;
                 break;
             default:
-                Local.data.isGrounded = false;
                 StandIn.Characters.Place(Local, Feet(Local) + Vector3.up * 0.5f);
                 StandIn.Engine.Run(0.9f);
                 Assert.Equal(5, MesaQuicksand.LocalStage);
@@ -295,6 +303,7 @@ public class QuicksandTests : HostTest
 
         Local.data.isRopeClimbing = true;
         Sink(1f);
+        Assert.Equal(1f, Local.refs.movement.waterMovementModifier);
         Assert.Null(Named("DontTouchTheGround_QuicksandFloor"));
         Assert.False(Physics.GetIgnoreCollision(Local.refs.ragdoll.colliderList[0], ground));
     }
@@ -345,7 +354,7 @@ public class QuicksandTests : HostTest
     [InlineData(true, false, 20f, true)]
     [InlineData(false, true, 5f, true)]
     [InlineData(false, true, 15f, false)]
-    public void A_jump_in_the_sand_is_refused_unless_escape_is_allowed_and_each_try_takes_the_relief(
+    public void A_jump_in_the_sand_after_one_on_it_is_refused_unless_escape_is_allowed_and_each_try_takes_the_relief(
         bool escape, bool unlock, float unlockStage, bool allowed)
     {
         OnSand();
@@ -353,18 +362,39 @@ public class QuicksandTests : HostTest
         Plugin.MesaQuicksandJumpUnlockEnabled.Value = unlock;
         Plugin.MesaQuicksandJumpUnlockStage.Value = unlockStage;
         Plugin.MesaQuicksandJumpRelief.Value = 5f;
+        Jump();
+        Assert.True(Local.data.sinceJump < 0.1f);
         SinkTo(8);
-        Local.input.jumpWasPressed = true;
         var stamina = Local.data.currentStamina;
 
-        Local.refs.movement.TryToJump();
+        Jump();
 
-        Assert.NotEqual(0f, Local.data.sinceJump);
+        Assert.True(Local.data.sinceJump > 0.5f);
         Assert.Equal(allowed ? 3 : 8, MesaQuicksand.LocalStage);
         Assert.Equal(allowed, Local.data.currentStamina < stamina);
         Sink(0.35f);
-        Local.refs.movement.TryToJump();
-        Assert.Equal(allowed, Local.data.sinceJump == 0f);
+        Jump();
+        Assert.Equal(allowed, Local.data.sinceJump < 0.1f);
+    }
+
+    [Fact]
+    public void A_sinking_player_who_hops_off_the_floor_cannot_jump_in_the_air_lands_again_and_the_meter_goes_on()
+    {
+        OnSand();
+        SinkTo(5);
+        StandIn.Characters.Place(Local, Feet(Local) + Vector3.up * 0.5f);
+        Frames(20);
+        Local.input.jumpWasPressed = true;
+        Frames(2);
+        Assert.False(Local.data.isGrounded);
+        Assert.True(Local.data.sinceJump > 1f);
+
+        Local.input.jumpWasPressed = false;
+        Plugin.MesaQuicksandStagesPerSecond.Value = 4f;
+        Sink(0.5f);
+
+        Assert.True(Local.data.isGrounded);
+        Assert.True(MesaQuicksand.LocalStage >= 6);
     }
 
     private BoxCollider Wall()
@@ -534,11 +564,10 @@ public class QuicksandTests : HostTest
         helper.reachingFor = Local;
         new GameObject("Tornado").AddComponent<Tornado>().transform.position = start + Vector3.forward * 3f;
         Local.input.jumpWasPressed = true;
-        Local.refs.movement.TryToJump();
         StandIn.Engine.Run(0.5f);
 
         Assert.Equal(20, MesaQuicksand.LocalStage);
-        Assert.NotEqual(0f, Local.data.sinceJump);
+        Assert.True(Local.data.sinceJump > 0.5f);
         Assert.Equal(start.x, Feet(Local).x, 3);
     }
 }

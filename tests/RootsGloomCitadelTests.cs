@@ -257,8 +257,10 @@ public class RootsGloomCitadelTests : HostTest
         return map;
     }
 
-    [Fact]
-    public void In_the_Gloom_fog_the_player_grows_heavy_and_slow_and_recovers_fully_outside()
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void In_the_Gloom_fog_the_player_grows_heavy_and_slow_and_recovers_fully_outside_or_when_switched_off(bool off)
     {
         var map = Gloom();
         var movement = map.Local.refs.movement;
@@ -266,10 +268,11 @@ public class RootsGloomCitadelTests : HostTest
         Assert.Equal(Physics.gravity * Plugin.GloomMaxGravityMultiplier.Value, movement.GetGravityForce());
         Assert.Equal(Plugin.GloomMinSpeedMultiplier.Value, movement.waterMovementModifier, 3);
 
-        StandIn.Characters.Place(map.Local, map.LocalFeet + new Vector3(60f, 0f, 60f));
+        if (off) DontTouchTheGroundNetwork.RequestSetEnabled(false);
+        else StandIn.Characters.Place(map.Local, map.LocalFeet + new Vector3(60f, 0f, 60f));
         StandIn.Engine.Run(1.2f);
         Assert.Equal(Physics.gravity, movement.GetGravityForce());
-        Assert.Equal(1f, movement.waterMovementModifier, 4);
+        Assert.Equal(1f, movement.waterMovementModifier);
     }
 
     [Theory]

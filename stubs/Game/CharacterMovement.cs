@@ -1,6 +1,7 @@
 // Stand-in for the game's character motion (global namespace): ground check, jump, gravity, wall
-// climbing, rope and vine climbing. Nothing walks on its own: the host places the character and
-// calls these as a player's actions would.
+// climbing, rope and vine climbing. Nothing walks on its own: the host places the character, sets
+// its input (a jump press reaches TryToJump in the fixed step) and calls these as a player's
+// actions would.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -32,13 +33,23 @@ public partial class CharacterMovement : MonoBehaviour
     public float jumpStaminaUsageSprinting = 0.15f;
     public float gravityMultiplier = 1f;
 
-    /// <summary>Movement scale set each physics step by the game while in water (and by the plug-in).</summary>
+    /// <summary>
+    /// Movement scale for the physics step in which SetWaterMovementModifier set it (by the game
+    /// while in water, and by the plug-in); 1 again from a step in which nothing set it.
+    /// </summary>
     public float waterMovementModifier = 1f;
     public float waterJumpModifier = 1f;
 
+    /// <summary>Time.time of the physics step in which the water modifiers were last set.</summary>
+    private float waterModifierSetAt;
+
+    /// <summary>Whether a ragdoll part lay on something under it in the last physics step (told by the part).</summary>
+    internal bool bodyResting;
+
     /// <summary>
     /// Stand-in switch (not the game's): when on, every fixed step runs GroundCheck, so isGrounded
-    /// follows the ground under the hip; when off (the default) the host sets isGrounded.
+    /// follows the ground under the hip and the body lying on something; when off (the default)
+    /// the host sets isGrounded.
     /// </summary>
     public bool checkGroundEachStep;
 
@@ -46,14 +57,21 @@ public partial class CharacterMovement : MonoBehaviour
     {
         float dt = Time.fixedDeltaTime;
         CharacterData data = character.data;
+        if (waterModifierSetAt < Time.time)
+        {
+            waterMovementModifier = 1f;
+            waterJumpModifier = 1f;
+        }
         if (checkGroundEachStep)
         {
             GroundCheck();
         }
+        bodyResting = false;
         if (data.isGrounded)
         {
             data.groundedFor += dt;
             data.sinceGrounded = 0f;
+            data.jumpsRemaining = 1;
         }
         else
         {
@@ -61,6 +79,10 @@ public partial class CharacterMovement : MonoBehaviour
             data.sinceGrounded += dt;
         }
         data.sinceJump += dt;
+        if (character.input.jumpWasPressed)
+        {
+            TryToJump();
+        }
         if (!data.isGrounded && !data.isClimbingAnything)
         {
             Vector3 gravity = GetGravityForce();
@@ -76,13 +98,13 @@ public partial class CharacterMovement : MonoBehaviour
 
     /// <summary>
     /// Finds the ground afresh: clears the samples, runs RaycastGroundCheck and sets isGrounded
-    /// from what it found.
+    /// from what it found or from the body lying on something in the last physics step.
     /// </summary>
     public void GroundCheck()
     {
         groundSamples.Clear();
         RaycastGroundCheck();
-        character.data.isGrounded = groundSamples.Count > 0;
+        character.data.isGrounded = groundSamples.Count > 0 || bodyResting;
     }
 
     /// <summary>
@@ -114,14 +136,19 @@ public partial class CharacterMovement : MonoBehaviour
     }
 
     /// <summary>
-    /// Jumps unless the character is dead or not fully conscious: every part gets jumpImpulse of
-    /// upward speed, the character leaves the ground and pays the jump's stamina.
+    /// Jumps when jump is pressed (CheckJump), no jump is being charged, a jump is left or the
+    /// character is struggling with stamina, it was grounded within 0.2 s (or has an extra jump or
+    /// is struggling) and the last jump was 0.3 s ago (0.1 s with an extra jump): every part gets
+    /// jumpImpulse of upward speed, the character leaves the ground and pays the jump's stamina.
     /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void TryToJump()
     {
         CharacterData data = character.data;
-        if (data.dead || !data.fullyConscious)
+        bool struggling = character.refs.afflictions.isStruggling && !character.OutOfStamina();
+        bool extra = data.extraJumps > 0;
+        if (!character.CheckJump() || data.chargingJump || (data.jumpsRemaining <= 0 && !extra && !struggling)
+            || (data.sinceGrounded > 0.2f && !extra && !struggling) || data.sinceJump < (extra ? 0.1f : 0.3f))
         {
             return;
         }
@@ -162,9 +189,13 @@ public partial class CharacterMovement : MonoBehaviour
         }
     }
 
-    /// <summary>Sets the water movement and jump scales; the flag is passed by the plug-in and changes nothing here.</summary>
+    /// <summary>
+    /// Sets the water movement and jump scales for this physics step; the flag is passed by the
+    /// plug-in and changes nothing here.
+    /// </summary>
     public void SetWaterMovementModifier(float movementModifier, float jumpModifier, bool flag)
     {
+        waterModifierSetAt = Time.time;
         waterMovementModifier = movementModifier;
         waterJumpModifier = jumpModifier;
     }

@@ -70,7 +70,8 @@ public partial class CollisionModifier : MonoBehaviour
 
 /// <summary>
 /// The character side of touching: a ragdoll part that touches a collider with a CollisionModifier
-/// finds its Character and calls Collide with the contact seen from the part.
+/// finds its Character and calls Collide with the contact seen from the part; a part lying on
+/// something under it (not its own body) and not moving up tells the movement the body rests.
 /// </summary>
 public partial class Bodypart
 {
@@ -86,6 +87,11 @@ public partial class Bodypart
 
     private void Touch(Collision collision)
     {
+        if (collision.collider != null && collision.contactCount > 0 && collision.GetContact(0).normal.y > 0f
+            && Rig.linearVelocity.y <= 0f && collision.collider.GetComponentInParent<Character>() != character)
+        {
+            character.refs.movement.bodyResting = true;
+        }
         if (collision.collider == null || collision.contactCount == 0
             || !collision.collider.TryGetComponent(out CollisionModifier modifier)
             || !CharacterRagdoll.TryGetCharacterFromCollider(collision.GetContact(0).thisCollider, out Character touching))
