@@ -3,7 +3,6 @@
  * ConfigFile during play as a config manager makes them.
  */
 using System.IO;
-using System.Linq;
 using BepInEx.Configuration;
 using Xunit;
 
