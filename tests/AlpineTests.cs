@@ -87,7 +87,13 @@ public class AlpineTests : HostTest
     [Fact]
     public void A_rock_stood_on_jitters_shakes_the_camera_harder_and_falls_at_the_stand_seconds()
     {
-        var map = StartAlpine();
+        // The rock is tipped 45 degrees and hangs just clear of the ground.
+        var map = StartAlpine(before: m =>
+        {
+            Transform tipped = m.RocksOf(Alpine)[0].transform;
+            tipped.rotation = Quaternion.Euler(45f, 0f, 0f);
+            tipped.position += new Vector3(0f, 1.1f, 0f);
+        });
         BoxCollider rock = ShakyRock(map);
         Vector3 home = rock.transform.position;
         StandIn.Characters.Place(map.Local, new Vector3(home.x, rock.bounds.max.y, home.z));
@@ -105,6 +111,7 @@ public class AlpineTests : HostTest
         Assert.Equal(8f, GamefeelHandler.instance.shakes.Max(s => s.amount));
         StandIn.Engine.Run(0.5f);
         Assert.True(rock.transform.position.z < home.z);
+        Assert.Equal(map.GroundOf(Alpine).bounds.max.y, rock.bounds.min.y, 2);
     }
 
     [Fact]
@@ -198,7 +205,8 @@ public class AlpineTests : HostTest
     [Fact]
     public void Switching_off_puts_the_rocks_and_icicles_back()
     {
-        var map = StartAlpine();
+        // This icicle carries a kinematic body of its own, with gravity.
+        var map = StartAlpine(before: m => m.Segments[2].segmentParent.transform.Find("Icicle").gameObject.AddComponent<Rigidbody>().isKinematic = true);
         BoxCollider rock = ShakyRock(map);
         Vector3 home = rock.transform.position;
         Transform icicle = map.Segments[2].segmentParent.transform.Find("Icicle");
@@ -215,6 +223,7 @@ public class AlpineTests : HostTest
         Assert.True(rock.GetComponent<MeshRenderer>().enabled);
         Assert.Null(icicle.GetComponent<ShakyFall>());
         Assert.True(icicle.Find("Box").GetComponent<BoxCollider>().enabled);
+        Assert.True(icicle.GetComponent<Rigidbody>().isKinematic && icicle.GetComponent<Rigidbody>().useGravity);
     }
 
     [Fact]
@@ -299,6 +308,12 @@ public class AlpineTests : HostTest
         var map = InTheFog();
         Plugin.AlpineFogOpacity.Value = 0.25f;
         Assert.Equal(0.25f, FogSurface().GetFloat("_Opacity"));
+        // Every face of the shell is a front face seen from outside (clockwise, as Unity draws).
+        Mesh shell = Resources.FindObjectsOfTypeAll<MeshFilter>().Single(f => f.name == "Shell").sharedMesh;
+        Vector3[] v = shell.vertices;
+        int[] t = shell.GetTriangles(0);
+        for (int i = 0; i < t.Length; i += 3)
+            Assert.True(Vector3.Dot(Vector3.Cross(v[t[i + 1]] - v[t[i]], v[t[i + 2]] - v[t[i]]), v[t[i]] + v[t[i + 1]] + v[t[i + 2]] - 3f * shell.bounds.center) > 0f);
 
         if (off) DontTouchTheGroundNetwork.RequestSetEnabled(false);
         else map.Campfires[2].state = Campfire.FireState.Lit;

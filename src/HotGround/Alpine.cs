@@ -502,9 +502,11 @@ internal static class AlpineShaky
             boxCollider.enabled = false;
             entry.DisabledBox = boxCollider;
         }
-        // An existing Rigidbody is reused; otherwise one is added. Either way it becomes kinematic
-        // without gravity.
-        entry.Rig = go.GetComponent<Rigidbody>() ??
+        // An existing Rigidbody is reused, its settings kept for Revert; otherwise one is added.
+        // Either way it becomes kinematic without gravity.
+        entry.OwnRig = go.GetComponent<Rigidbody>();
+        if (entry.OwnRig != null) (entry.WasKinematic, entry.UsedGravity) = (entry.OwnRig.isKinematic, entry.OwnRig.useGravity);
+        entry.Rig = entry.OwnRig ??
             go.AddComponent<Rigidbody>();
         entry.Rig.isKinematic = true;
         entry.Rig.useGravity = false;
@@ -528,7 +530,9 @@ internal static class AlpineShaky
             if (entry.Shaky == null) continue;
             GameObject go = entry.Shaky.gameObject;
             Object.Destroy(entry.Shaky);
-            if (entry.Rig != null) Object.Destroy(entry.Rig);
+            // An icicle's own Rigidbody stays, with its settings back; an added one is removed.
+            if (entry.OwnRig != null) (entry.OwnRig.isKinematic, entry.OwnRig.useGravity) = (entry.WasKinematic, entry.UsedGravity);
+            else if (entry.Rig != null) Object.Destroy(entry.Rig);
             // The original world pose from conversion time is restored, whatever the fall did.
             go.transform.SetPositionAndRotation(entry.Position, entry.Rotation);
             if (entry.Collider != null)
@@ -588,6 +592,12 @@ internal static class AlpineShaky
     {
         public ShakyFall Shaky;
         public Rigidbody Rig;
+        /// <summary>
+        /// An icicle's own Rigidbody, reused rather than added, and its settings before
+        /// conversion, restored by Revert.
+        /// </summary>
+        public Rigidbody OwnRig;
+        public bool WasKinematic, UsedGravity;
         public MeshCollider Collider;
         /// <summary>
         /// The collider's convex setting before conversion, restored by Revert.

@@ -347,9 +347,10 @@ internal static class AlpineFog
                     : new Vector2(local.x, local.y) * UvScale);
             }
             // Compares the corner order with the normal, so every face gets the same winding
-            // relative to its normal whatever order its corners are given in.
+            // relative to its normal whatever order its corners are given in: clockwise seen from
+            // the side the normal points to, Unity's front face.
             var winding = Vector3.Cross(b - a, c - a);
-            if (Vector3.Dot(winding, normal) > 0f)
+            if (Vector3.Dot(winding, normal) < 0f)
             {
                 triangles.AddRange(new[] { start, start + 2, start + 1, start, start + 3, start + 2 });
             }

@@ -4,7 +4,7 @@
  * pairs newly found colliders with every ghost. Tick also re-pairs colliders and ghosts that came
  * back on after being disabled or inactive. Clear restores collisions for every tracked pair and
  * resets all state. RecastWithoutGhosts repeats a cast and returns the nearest hit that is not a
- * ghost.
+ * ghost. Add also pairs a new ghost with the colliders that earlier ticks already track.
  */
 using System.Collections.Generic;
 using UnityEngine;
@@ -50,6 +50,11 @@ internal static class GroundlessGhost
             _ghostList.Add(collider);
             // The on-state is recorded at registration, so Tick reacts only to later transitions.
             _ghostOn[collider] = IsOn(collider);
+            // Colliders that earlier ticks already track are paired with the new ghost at once.
+            foreach (var prop in _tracked.Keys)
+            {
+                if (prop != null) Physics.IgnoreCollision(prop, collider, true);
+            }
         }
     }
 

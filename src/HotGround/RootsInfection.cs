@@ -817,10 +817,11 @@ namespace DontTouchTheGround.HotGround
       foreach (KeyValuePair<int, Infected> pair in _infected)
       {
         Infected state = pair.Value;
-        // Its top was destroyed, so the state is dropped without restoring.
+        // Its top was destroyed, so the state is restored where anything is left, and dropped.
         if (state.Group.Top == null)
         {
           // The object was unloaded.
+          Restore(state, destroyLooks: true);
           (finished ??= new List<int>()).Add(pair.Key);
           continue;
         }
@@ -835,8 +836,8 @@ namespace DontTouchTheGround.HotGround
               material.SetColor(property, Color.Lerp(original, tinted, state.Amount));
         }
 
-        // Restored only once the target is 0 and the fade has finished.
-        if (state.Level == 0 && state.Amount <= 0f)
+        // Restored only once the target is 0 without spores and the fade has finished.
+        if (state.Level == 0 && !state.SporesOn && state.Amount <= 0f)
         {
           Restore(state, destroyLooks: true);
           (finished ??= new List<int>()).Add(pair.Key);

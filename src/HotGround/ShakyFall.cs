@@ -282,12 +282,12 @@ namespace DontTouchTheGround.HotGround
 
         private bool OverlapsWorld()
         {
-            // The box is 90% of the collider's world bounds, so a rock that only touches the
-            // ground at its surface counts as clear. The rock's own collider and its children are
-            // ignored.
+            // The box is 90% of the collider's world bounds, world-aligned as they are, so a rock
+            // that only touches the ground at its surface counts as clear. The rock's own collider
+            // and its children are ignored.
             Bounds bounds = _collider.bounds;
             foreach (Collider hit in Physics.OverlapBox(bounds.center, bounds.extents * 0.9f,
-                transform.rotation, HelperFunctions.terrainMapMask, QueryTriggerInteraction.Ignore))
+                Quaternion.identity, HelperFunctions.terrainMapMask, QueryTriggerInteraction.Ignore))
             {
                 if (hit != _collider && !hit.transform.IsChildOf(transform))
                 {
