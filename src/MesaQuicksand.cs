@@ -1567,7 +1567,7 @@ internal static class MesaQuicksand
         // A black copy offset by 2 pixels acts as a shadow under the coloured text, which turns
         // orange above a meter of 10.
         GUI.Label(new Rect(rect.x + 2f, rect.y + 2f, rect.width, rect.height), text, _debugStyle);
-        _debugStyle.normal.textColor = _meter > 10f ? new Color(1f, 0.55f, 0.2f) : new Color(1f, 0.9f, 0.6f);
+        _debugStyle.normal.textColor = _meter > FastStage ? new Color(1f, 0.55f, 0.2f) : new Color(1f, 0.9f, 0.6f);
         GUI.Label(rect, text, _debugStyle);
     }
 
