@@ -990,7 +990,7 @@ public class Plugin : BaseUnityPlugin
         // Runs first in each frame, before any other subsystem ticks.
         PatchGate.Tick();
         ModStateSync.Tick();
-        DontTouchTheGround.HotGround.CampfireRange.Tick();
+        CampfireRange.Tick();
         Groundless.Tick();
         WorldSync.Tick();
         MesaCrumble.Tick();
