@@ -19,9 +19,7 @@ using DontTouchTheGround.Network;
 using UnityEngine;
 using UnityEngine.Rendering;
 
-namespace DontTouchTheGround
-{
-    namespace HotGround
+namespace DontTouchTheGround.HotGround
 {
 internal static class MesaQuicksand
 {
@@ -607,8 +605,8 @@ internal static class MesaQuicksand
                 {
                     // For example, with a rate of 0.5 and a fast multiplier of 2, a meter of 12
                     // rises by 1 stage per second.
-                    float ratio = _meter > FastStage ? rate * Plugin.MesaQuicksandFastMultiplier.Value : rate;
-                    _meter = Mathf.Min(MaxStage, _meter + ratio * Time.deltaTime);
+                    float riseRate = _meter > FastStage ? rate * Plugin.MesaQuicksandFastMultiplier.Value : rate;
+                    _meter = Mathf.Min(MaxStage, _meter + riseRate * Time.deltaTime);
                 }
             }
             else if (character.data.isClimbingAnything)
@@ -629,8 +627,8 @@ internal static class MesaQuicksand
                 if (Time.time - _contactSince >= Plugin.MesaQuicksandStartSeconds.Value
                     && Time.time - _lastHelp > HelpSessionGap)
                 {
-                    float ratio = _meter > FastStage ? rate * Plugin.MesaQuicksandFastMultiplier.Value : rate;
-                    _meter = Mathf.Min(MaxStage, _meter + ratio * Time.deltaTime);
+                    float riseRate = _meter > FastStage ? rate * Plugin.MesaQuicksandFastMultiplier.Value : rate;
+                    _meter = Mathf.Min(MaxStage, _meter + riseRate * Time.deltaTime);
                 }
             }
             else if (grounded && FeetAboveSand(character, GroundedAboveMargin))
@@ -1258,13 +1256,13 @@ internal static class MesaQuicksand
         }
         foreach (string name in Plugin.MesaQuicksandSwirlLoops.Value.Split(','))
         {
-            Sound clip = Resolve(name.Trim());
-            if (clip?.Clip == null)
+            Sound sound = Resolve(name.Trim());
+            if (sound?.Clip == null)
             {
                 continue;
             }
             AudioSource audio = root.AddComponent<AudioSource>();
-            Configure(audio, clip);
+            Configure(audio, sound);
             audio.loop = true;
             audio.Play();
         }
@@ -1575,5 +1573,4 @@ internal static class MesaQuicksand
 
 }
 
-}
 }
