@@ -22,7 +22,7 @@ internal static class GhostHookAimPatch
         }
 
         Ray ray = __instance.GetMiddleScreenRay();
-        Character ownOwner = __instance.item.holderCharacter;
+        Character holder = __instance.item.holderCharacter;
         RaycastHit best = default;
 
         foreach (RaycastHit hit in Physics.RaycastAll(ray, __instance.curRange, HelperFunctions.GetMask(HelperFunctions.LayerType.Climbable)))
@@ -36,13 +36,13 @@ internal static class GhostHookAimPatch
             {
                 Item item = hit.rigidbody.GetComponent<Item>();
 
-                if (item != null && item.holderCharacter == ownOwner)
+                if (item != null && item.holderCharacter == holder)
                 {
                     continue;
                 }
             }
 
-            if (CharacterRagdoll.TryGetCharacterFromCollider(hit.collider, out Character character) && character == ownOwner)
+            if (CharacterRagdoll.TryGetCharacterFromCollider(hit.collider, out Character character) && character == holder)
             {
                 continue;
             }
