@@ -80,6 +80,6 @@ internal static class GhostLineCheckPatch
 
         // The recast goes from from towards to over their distance with the same layer mask and
         // radius, but always ignores triggers whatever the caller asked.
-        __result = GroundlessGhost.RecastWithoutGhosts(new Ray(from, to - from), Vector3.Distance(from, to), (int)HelperFunctions.GetMask(layerType), radius, QueryTriggerInteraction.Ignore);
+        __result = GroundlessGhost.RecastWithoutGhosts(new Ray(from, to - from), Vector3.Distance(from, to), HelperFunctions.GetMask(layerType), radius, QueryTriggerInteraction.Ignore);
     }
 }
