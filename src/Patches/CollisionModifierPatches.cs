@@ -25,9 +25,7 @@ internal static class CollisionModifierPatches
             return true;
         }
 
-        ContactPoint thisBlockDamageContact = contactPoint;
-
-        if (marker.SafeAt is not null && marker.SafeAt(thisBlockDamageContact.point))
+        if (marker.SafeAt is not null && marker.SafeAt(contactPoint.point))
         {
             return false;
         }
@@ -37,7 +35,7 @@ internal static class CollisionModifierPatches
         // and then TryTouchGroup must return true; a false result skips the original Collide.
         bool damageThisBlock = (marker.AnyContact
                                 || !Plugin.DamageOnlyWhenStanding.Value
-                                || Vector3.Angle(Vector3.up, thisBlockDamageContact.normal) <= StandableAngle)
+                                || Vector3.Angle(Vector3.up, contactPoint.normal) <= StandableAngle)
                                && marker.TryTouchGroup(character);
 
         ApplyingHungerRock = damageThisBlock
