@@ -61,11 +61,9 @@ internal static class CustomOptionsWindowPatches
             AddRow(existing, "GroundlessToggle", GroundlessLabel, true, 2);
         }
 
-        Plugin.Log.LogInfo(Plugin.GroundlessAvailable.Value switch
-        {
-            true => "カスタムラン画面にDON'T TOUCH THE GROUND・GROUNDLESSのチェックボックスを追加しました。",
-            false => "カスタムラン画面にDON'T TOUCH THE GROUNDのチェックボックスを追加しました。"
-        });
+        Plugin.Log.LogInfo(Plugin.GroundlessAvailable.Value
+            ? "カスタムラン画面にDON'T TOUCH THE GROUND・GROUNDLESSのチェックボックスを追加しました。"
+            : "カスタムラン画面にDON'T TOUCH THE GROUNDのチェックボックスを追加しました。");
     }
 
     private static void AddRow(CustomOptionToggle template, string name, string label, bool groundless, int rowOffset)
