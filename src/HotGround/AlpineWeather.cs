@@ -337,8 +337,8 @@ internal static class AlpineWeather
         // Each second threshold is the first plus an extra; e.g. AirSeconds 2 and AirWarmSeconds 3
         // give Warm from 2 s of air and Hot from 5 s, and the shot must be no more than 2.25 s or
         // 5.25 s old, so it came at most 0.25 s before leaving the ground.
-        float hotAt = Plugin.AlpineAirSeconds.Value;
-        float warmAt = hotAt + Plugin.AlpineAirWarmSeconds.Value;
+        float warmAt = Plugin.AlpineAirSeconds.Value;
+        float hotAt = warmAt + Plugin.AlpineAirWarmSeconds.Value;
         float coldAt = Plugin.AlpineIdleSeconds.Value;
         float freezeAt = coldAt + Plugin.AlpineIdleHarderSeconds.Value;
         float hookShot = Time.time - _lastHookShot;
@@ -348,8 +348,8 @@ internal static class AlpineWeather
         // Warm outranks a Cold walk streak.
         void Consider(State candidate) { if (next == null || candidate > next.Value) next = candidate; }
 
-        if (_airTime >= warmAt && hookShot <= warmAt + HookWindowSlack) Consider(State.Hot);
-        if ((_airTime >= hotAt && hookShot <= hotAt + HookWindowSlack) || _sprintTime >= Plugin.AlpineSprintSeconds.Value) Consider(State.Warm);
+        if (_airTime >= hotAt && hookShot <= hotAt + HookWindowSlack) Consider(State.Hot);
+        if ((_airTime >= warmAt && hookShot <= warmAt + HookWindowSlack) || _sprintTime >= Plugin.AlpineSprintSeconds.Value) Consider(State.Warm);
         if (_climbTime >= Plugin.AlpineClimbSeconds.Value) Consider(State.Calm);
         // The else lets only the deeper of Freezing and Cold be considered.
         if (_walkTime >= freezeAt) Consider(State.Freezing);

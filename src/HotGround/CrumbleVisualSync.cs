@@ -26,9 +26,9 @@ namespace DontTouchTheGround.HotGround
             if (_initialSize <= 0f) return;
             // Example: X scale 4 at Init and 3 now gives 0.75, so a visual that started at (2,2,2)
             // becomes (1.5,1.5,1.5).
-            float anchor = transform.localScale.x / _initialSize;
+            float ratio = transform.localScale.x / _initialSize;
             foreach ((Transform visual, Vector3 initial) in _visuals)
-                if (visual != null) visual.localScale = initial * anchor;
+                if (visual != null) visual.localScale = initial * ratio;
         }
     }
 }

@@ -437,7 +437,7 @@ internal static class HazardGround
         }
 
         var seen = new HashSet<GameObject>();
-        var classified = 0;
+        var drowsy = 0;
         var notGreen = 0;
         var checkedCount = 0;
         // Includes inactive objects. The scene check drops assets that are not placed in a loaded
@@ -471,7 +471,7 @@ internal static class HazardGround
                 continue;
             }
 
-            classified++;
+            drowsy++;
             var modifier = CreateModifier(go, CharacterAfflictions.STATUSTYPE.Drowsy);
             _addedModifiers.Add(modifier);
             _peakModifiers.Add(modifier);
@@ -479,7 +479,7 @@ internal static class HazardGround
             // Marks every point outside the summit as safe for this surface.
             marker.SafeAt = point => !progress.IsAtPeak(point);
         }
-        Plugin.Log.LogInfo($"[HotGround] PEAKの緑の山の部分に眠気を付けました: {classified}個 (緑ではないので対象外{notGreen}個、見た目はバニラのまま)");
+        Plugin.Log.LogInfo($"[HotGround] PEAKの緑の山の部分に眠気を付けました: {drowsy}個 (緑ではないので対象外{notGreen}個、見た目はバニラのまま)");
     }
 
     private static bool LooksGreen(IEnumerable<Renderer> renderers, out string description)
@@ -1144,50 +1144,50 @@ internal static class HazardGround
         // renderers under a target collider are checked against the zone's converted-renderer rule
         // or its general rule, renderers under another foreign modifier are kept, and then the
         // zone's general rule applies.
-        foreach (var filter in root.GetComponentsInChildren<MeshRenderer>(true))
+        foreach (var renderer in root.GetComponentsInChildren<MeshRenderer>(true))
         {
-            var siblingMissing = NeverConvertedReason(filter.transform);
-            if (siblingMissing != null)
+            var neverReason = NeverConvertedReason(renderer.transform);
+            if (neverReason != null)
             {
-                Keep(filter, siblingMissing, kept);
+                Keep(renderer, neverReason, kept);
                 continue;
             }
-            var ownCollider = filter.GetComponentInParent<Collider>(true);
+            var ownCollider = renderer.GetComponentInParent<Collider>(true);
             if (ownCollider != null && converted.ContainsKey(ownCollider.gameObject))
             {
                 var check = zone?.KeepConvertedRenderer ?? zone?.KeepRenderer;
-                var ownMissing = check?.Invoke(filter.transform, filter.bounds);
-                if (ownMissing == null)
+                var ownReason = check?.Invoke(renderer.transform, renderer.bounds);
+                if (ownReason == null)
                 {
-                    (isPetrify(filter) ? petrifyInto : mainInto).Add(filter);
+                    (isPetrify(renderer) ? petrifyInto : mainInto).Add(renderer);
                     // Split candidates are queued only when the zone asks for mesh splitting.
                     if (zone != null && zone.SplitMeshes)
                     {
-                        _pendingSplits.Add((filter, zone));
+                        _pendingSplits.Add((renderer, zone));
                     }
                 }
                 else
                 {
-                    Keep(filter, ownMissing, kept);
+                    Keep(renderer, ownReason, kept);
                 }
                 continue;
             }
-            var own = filter.GetComponentInParent<CollisionModifier>(true);
+            var own = renderer.GetComponentInParent<CollisionModifier>(true);
             if (own != null && !own.TryGetComponent<HotGroundMarker>(out _))
             {
-                Keep(filter, "元から特殊な物", kept);
+                Keep(renderer, "元から特殊な物", kept);
                 continue;
             }
-            var keptReason = zone?.KeepRenderer(filter.transform, filter.bounds);
+            var keptReason = zone?.KeepRenderer(renderer.transform, renderer.bounds);
             if (keptReason != null)
             {
-                Keep(filter, keptReason, kept);
+                Keep(renderer, keptReason, kept);
                 continue;
             }
-            (isPetrify(filter) ? petrifyInto : mainInto).Add(filter);
+            (isPetrify(renderer) ? petrifyInto : mainInto).Add(renderer);
             if (zone != null && zone.SplitMeshes)
             {
-                _pendingSplits.Add((filter, zone));
+                _pendingSplits.Add((renderer, zone));
             }
         }
     }

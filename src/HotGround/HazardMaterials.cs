@@ -299,9 +299,9 @@ internal static class HazardMaterials
     /// Copies the source with new Material so the source itself is never changed. Every Color
     /// property passes through the tint function, while textures are only listed in the log.
     /// </summary>
-    private static Material CreateTinted(Material hot, string name, string label, Color statusColor, System.Func<Color, Color> tint)
+    private static Material CreateTinted(Material source, string name, string label, Color statusColor, System.Func<Color, Color> tint)
     {
-        var material = new Material(hot);
+        var material = new Material(source);
         material.name = name;
         var shader = material.shader;
         var colors = new StringBuilder();

@@ -225,13 +225,13 @@ internal static class KilnLava
     {
         // The Caldera segment's index is used; null is returned when the map has fewer segments or
         // the segment has no campfire object, and inactive children are searched too.
-        const int kilnScene = (int)Segment.Caldera;
-        if (kilnScene >= map.segments.Length)
+        const int calderaIndex = (int)Segment.Caldera;
+        if (calderaIndex >= map.segments.Length)
         {
             return null;
         }
 
-        var go = map.segments[kilnScene].segmentCampfire;
+        var go = map.segments[calderaIndex].segmentCampfire;
         return go != null ? go.GetComponentInChildren<Campfire>(true) : null;
     }
 
