@@ -321,13 +321,13 @@ internal static class AlpineShaky
                     (_pendingStand.TryGetValue(standing.Index, out float seconds) ? seconds : 0f)
                     + Time.deltaTime;
             // The rest shakes the camera, quiet at first and harder the longer it lasts.
-            float standing2 = _localStand[standing.Index] =
+            float localSeconds = _localStand[standing.Index] =
                 (_localStand.TryGetValue(standing.Index, out float s) ? s : 0f)
                 + Time.deltaTime;
             // Progress is local standing over the configured stand seconds, floored at
             // CameraShakeInterval so a zero setting cannot divide by zero; with 4 s configured, 2
             // s standing gives progress 0.5.
-            ShakeCamera(standing2 / Mathf.Max(CameraShakeInterval,
+            ShakeCamera(localSeconds / Mathf.Max(CameraShakeInterval,
                 Plugin.AlpineShakyStandSeconds.Value));
         }
         // Pending seconds are still banked between reports and go out together on the next one.

@@ -164,8 +164,8 @@ internal static class AlpineWeatherFx
     {
         // Only a HeatPack affliction whose per-second change is negative, meaning it is removing
         // cold, counts as working.
-        if (character.refs.afflictions.HasAfflictionType(Affliction.AfflictionType.HeatPack, out Affliction a) &&
-            a is Affliction_AdjustColdOverTime heat)
+        if (character.refs.afflictions.HasAfflictionType(Affliction.AfflictionType.HeatPack, out Affliction affliction) &&
+            affliction is Affliction_AdjustColdOverTime heat)
             return heat.statusPerSecond < 0f;
         return false;
     }
@@ -202,8 +202,8 @@ internal static class AlpineWeatherFx
             Color target = current;
             if (kind == Kind.Cold)
             {
-                Color.RGBToHSV(current, out _, out float sat2, out float value2);
-                target = Color.HSVToRGB(hue, Mathf.Max(sat2, sat * 0.8f), value2);
+                Color.RGBToHSV(current, out _, out float currentSat, out float currentValue);
+                target = Color.HSVToRGB(hue, Mathf.Max(currentSat, sat * 0.8f), currentValue);
             }
 
             // 色の明るさに倍率を掛ける。アルファは元のまま。
