@@ -564,7 +564,7 @@ internal static class AlpineShaky
     internal static string Key(GameObject go)
     {
         Vector3 position = go.transform.position;
-        return $"{((Object)go).name}|{Mathf.RoundToInt(position.x * 10f)}|{Mathf.RoundToInt(position.y * 10f)}|{Mathf.RoundToInt(position.z * 10f)}";
+        return $"{go.name}|{Mathf.RoundToInt(position.x * 10f)}|{Mathf.RoundToInt(position.y * 10f)}|{Mathf.RoundToInt(position.z * 10f)}";
     }
     /// <summary>
     /// A stable hash of the key, so every client picks the same Alpine rocks.

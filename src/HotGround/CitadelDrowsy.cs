@@ -209,7 +209,7 @@ namespace DontTouchTheGround.HotGround
         {
             inner = -1;
             outer = -1;
-            var mask = (int)HelperFunctions.terrainMapMask;
+            var mask = HelperFunctions.terrainMapMask;
             // 外壁として探す距離の上限は設定(CitadelOuterWallRadius)で決める。
             var maxRadius = Plugin.CitadelOuterWallRadius.Value;
             var innerDistances = new List<float>();
