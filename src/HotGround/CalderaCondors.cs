@@ -196,7 +196,7 @@ internal static class CalderaCondors
     // カルデラ (第3セグメント) にいて、そのセグメントのビオームが火山かを確認する。
     private static bool InCaldera()
     {
-        int segment = 3;
+        int segment = (int)Segment.Caldera;
         // The bounds check keeps the index inside a shorter segment list.
         return _map != null && _map.GetCurrentSegment() == Segment.Caldera
             && segment < _map.segments.Length

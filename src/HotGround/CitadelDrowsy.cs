@@ -117,7 +117,7 @@ namespace DontTouchTheGround.HotGround
         {
             // The wall is looked up as a sibling of the segment's parent object, then through its
             // Temple_Model child.
-            var segmentParent = map.segments[4].segmentParent.transform;
+            var segmentParent = map.segments[(int)Segment.TheKiln].segmentParent.transform;
             var ruins = segmentParent.parent != null ? segmentParent.parent.Find(OuterWallName) : null;
             var model = ruins != null ? ruins.Find("Temple_Model") : null;
             if (model == null || !TryGetBounds(model, out var bounds))

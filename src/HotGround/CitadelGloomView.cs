@@ -86,7 +86,7 @@ namespace DontTouchTheGround.HotGround
             // Takes the first Gloom segment that has a profile; index 4 is never considered.
             for (int i = 0; i < map.segments.Length; i++)
             {
-                if (i == 4) continue;
+                if (i == (int)Segment.TheKiln) continue;
                 if (map.segments[i].biome == Biome.BiomeType.GloomRegion && map.segments[i].dayNightProfile != null)
                 {
                     profile = map.segments[i].dayNightProfile;

@@ -220,7 +220,7 @@ internal static class HazardMaterials
     public static Material CreatePetrifyLikeKilnSlot(Material hot)
     {
         var mapHandler = Singleton<MapHandler>.Instance;
-        var kilnSlot = 4;
+        var kilnSlot = (int)Segment.TheKiln;
         var isKilnMap = mapHandler != null
             && kilnSlot < mapHandler.segments.Length
             && mapHandler.segments[kilnSlot].biome == Biome.BiomeType.Volcano;

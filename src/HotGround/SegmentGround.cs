@@ -55,7 +55,7 @@ namespace DontTouchTheGround.HotGround
         // 区間4は対象にしません。
         public static SegmentGround ForBiome(MapHandler map, Biome.BiomeType biome)
         {
-            return For(map, (i, segment) => segment.biome == biome && i != 4);
+            return For(map, (i, segment) => segment.biome == biome && i != (int)Segment.TheKiln);
         }
 
         private void Build(MapHandler map, int index)
@@ -87,7 +87,7 @@ namespace DontTouchTheGround.HotGround
                 {
                     _excluded.Add(other.segmentParent.transform);
                     // 区間4の親と並ぶ Gloom Temple も除きます。
-                    if (i == 4 && other.segmentParent.transform.parent != null)
+                    if (i == (int)Segment.TheKiln && other.segmentParent.transform.parent != null)
                     {
                         Transform temple = other.segmentParent.transform.parent.Find("Gloom Temple");
                         if (temple != null)
