@@ -123,12 +123,12 @@ namespace DontTouchTheGround.HotGround
             if (_particles == null || MainCamera.instance == null) return;
             Vector3 cam = MainCamera.instance.transform.position;
             Vector2 flat = new Vector2(cam.x - axis.x, cam.z - axis.z);
-            float r = flat.magnitude;
+            float camRadius = flat.magnitude;
             // Emits only while the camera is within 25 m above or below the volume and 15 m beyond
             // its radii, e.g. radii 10 and 30 allow horizontal distances up to 45 m; returning
             // here also keeps the debt from building up while the camera is away.
             if (cam.y < bottomY - EmitHeight || cam.y > topY + EmitHeight ||
-                r < innerRadius - NearMargin || r > outerRadius + NearMargin) return;
+                camRadius < innerRadius - NearMargin || camRadius > outerRadius + NearMargin) return;
             float density = Plugin.CitadelMistDensity.Value;
             _emitDebt += density * Time.deltaTime;
             // Example: density 20 per second at 60 fps adds about 0.33 per frame, so one particle
@@ -147,12 +147,12 @@ namespace DontTouchTheGround.HotGround
                 float y = Mathf.Clamp(cam.y + UnityEngine.Random.Range(-25f, EmitHeight), bottomY, topY);
                 // Radius is spread over the whole band between the radii and is not tied to the
                 // camera's own radius.
-                float r2 = UnityEngine.Random.Range(innerRadius, outerRadius);
+                float radius = UnityEngine.Random.Range(innerRadius, outerRadius);
                 // EmitArc is a length along the ring, so dividing by the radius gives radians: at
                 // radius 30, ±45 m becomes ±1.5 rad; the Max keeps small radii from producing huge
                 // angles.
-                float a = angle + UnityEngine.Random.Range(-EmitArc, EmitArc) / Mathf.Max(1f, r2);
-                var pos = new Vector3(axis.x + Mathf.Cos(a) * r2, y, axis.z + Mathf.Sin(a) * r2);
+                float particleAngle = angle + UnityEngine.Random.Range(-EmitArc, EmitArc) / Mathf.Max(1f, radius);
+                var pos = new Vector3(axis.x + Mathf.Cos(particleAngle) * radius, y, axis.z + Mathf.Sin(particleAngle) * radius);
                 // The caller's height weight maps to 0.35–1, so mist never drops below 35% of the
                 // opacity setting; Mathf.Lerp clamps the weight to 0–1 first.
                 float factor = Mathf.Lerp(0.35f, 1f, heightFactor(y));

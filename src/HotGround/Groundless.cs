@@ -288,10 +288,10 @@ namespace DontTouchTheGround.HotGround
                     case CapsuleCollider cap: local = new Bounds(cap.center, Vector3.one * cap.height); break;
                     default: continue;
                 }
-                Matrix4x4 m2 = toLocal * c.transform.localToWorldMatrix;
+                Matrix4x4 colliderToPrefab = toLocal * c.transform.localToWorldMatrix;
                 foreach (Vector3 corner in Corners(local))
                 {
-                    Vector3 point = m2.MultiplyPoint3x4(corner);
+                    Vector3 point = colliderToPrefab.MultiplyPoint3x4(corner);
                     // The first corner seeds the box. Encapsulating into the default Bounds would
                     // wrongly pull in the origin.
                     if (!any)

@@ -87,11 +87,11 @@ internal static class SoundDump
         // ----- AudioSource -----
         csv.Clear();
         Row(csv, "object_path", "scene", "clip", "clip_length_s", "loop", "play_on_awake", "volume", "spatial_blend", "playing_now");
-        // Sorted by full hierarchy path. Path_ is computed again for each row's first cell.
-        foreach (var s in Resources.FindObjectsOfTypeAll<AudioSource>().OrderBy(s => Path_(s.transform)))
+        // Sorted by full hierarchy path. HierarchyPath is computed again for each row's first cell.
+        foreach (var s in Resources.FindObjectsOfTypeAll<AudioSource>().OrderBy(s => HierarchyPath(s.transform)))
         {
             var c = s.clip;
-            Row(csv, Path_(s.transform), SceneName(s.gameObject), c != null ? c.name : "", c != null ? c.length.ToString("F2") : "",
+            Row(csv, HierarchyPath(s.transform), SceneName(s.gameObject), c != null ? c.name : "", c != null ? c.length.ToString("F2") : "",
                 s.loop.ToString(), s.playOnAwake.ToString(), s.volume.ToString("F2"), s.spatialBlend.ToString("F2"), s.isPlaying.ToString());
         }
         Write(folder, "audio_sources.csv", csv);
@@ -114,8 +114,8 @@ internal static class SoundDump
         var allClips = Resources.FindObjectsOfTypeAll<AudioClip>().OrderBy(c => c.name).ToArray();
         foreach (var c in allClips)
             Row(csv, c.name, c.length.ToString("F2"),
-                clipOwners.TryGetValue(c, out var owners2) ? string.Join(" | ", owners2) : "",
-                clipUsers.TryGetValue(c, out var aus) ? string.Join(" | ", aus) : "");
+                clipOwners.TryGetValue(c, out var owners) ? string.Join(" | ", owners) : "",
+                clipUsers.TryGetValue(c, out var sources) ? string.Join(" | ", sources) : "");
         Write(folder, "audio_clips.csv", csv);
 
         // The AudioSource count is queried again here rather than reused from the earlier loop.
@@ -164,7 +164,7 @@ internal static class SoundDump
                 // The label combines type, field, hierarchy path, scene and, for SFX_PlayOneShot,
                 // its play flags. Because of the Contains check below, the same label is stored
                 // once per instance, even when a collection field repeats that instance.
-                var who = $"{type.Name}.{field.Name} @ {Path_(behaviour.transform)} [{SceneName(behaviour.gameObject)}]{PlayFlags(behaviour)}";
+                var who = $"{type.Name}.{field.Name} @ {HierarchyPath(behaviour.transform)} [{SceneName(behaviour.gameObject)}]{PlayFlags(behaviour)}";
                 foreach (var sfx in referenced)
                 {
                     if (sfx == null) continue;
@@ -180,7 +180,7 @@ internal static class SoundDump
         {
             if (source.clip == null) continue;
             if (!clipUsers.TryGetValue(source.clip, out var list)) clipUsers[source.clip] = list = new List<string>();
-            list.Add($"{Path_(source.transform)} [{SceneName(source.gameObject)}]");
+            list.Add($"{HierarchyPath(source.transform)} [{SceneName(source.gameObject)}]");
         }
         return usersOf;
     }
@@ -222,7 +222,7 @@ internal static class SoundDump
     /// Builds a path from the root down. For example, "Mouth" under "Head" under "Player" becomes
     /// "Player/Head/Mouth".
     /// </summary>
-    private static string Path_(Transform t)
+    private static string HierarchyPath(Transform t)
     {
         var parts = new List<string>();
         for (Transform? cur = t; cur != null; cur = cur.parent)
