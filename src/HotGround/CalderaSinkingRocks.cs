@@ -303,16 +303,16 @@ namespace DontTouchTheGround.HotGround
             foreach (var pair in _rocks)
             {
                 var rock = pair.Value;
-                var now = perSecond > 0f && Time.time - rock.LastContact <= ContactGrace && rock.Depth < MaxDepth(rock);
+                var sinksNow = perSecond > 0f && Time.time - rock.LastContact <= ContactGrace && rock.Depth < MaxDepth(rock);
                 // A rock is sent while sinking, and once more on the tick it stops (SentSinking
                 // still true) so clients learn it stopped. On resend ticks it is also sent if it
                 // rests below its start.
-                if (now || rock.SentSinking || (refresh && rock.Depth > 0f))
+                if (sinksNow || rock.SentSinking || (refresh && rock.Depth > 0f))
                 {
-                    rock.SentSinking = now;
+                    rock.SentSinking = sinksNow;
                     keys.Add(pair.Key);
                     depths.Add(rock.Depth);
-                    sinking.Add(now);
+                    sinking.Add(sinksNow);
                 }
             }
             _nextBroadcast = Time.time + BroadcastInterval;

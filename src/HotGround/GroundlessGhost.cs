@@ -109,14 +109,14 @@ internal static class GroundlessGhost
             }
         }
 
-        var hid = new List<Collider>();
+        var ghostsBackOn = new List<Collider>();
         foreach (var ghost in _ghostList)
         {
             if (ghost == null) continue;
             var on = IsOn(ghost);
             // A ghost that changed from off to on is re-paired with every tracked collider at the
             // end of Tick.
-            if (on && !_ghostOn[ghost]) hid.Add(ghost);
+            if (on && !_ghostOn[ghost]) ghostsBackOn.Add(ghost);
             _ghostOn[ghost] = on;
         }
 
@@ -143,7 +143,7 @@ internal static class GroundlessGhost
 
         foreach (var collider in newColliders) PairWithAllGhosts(collider);
         foreach (var collider in appeared) PairWithAllGhosts(collider);
-        foreach (var collider in hid)
+        foreach (var collider in ghostsBackOn)
         {
             foreach (var prop in _tracked.Keys)
             {

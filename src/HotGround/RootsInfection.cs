@@ -190,7 +190,7 @@ namespace DontTouchTheGround.HotGround
       {
         // Renderers of the old map do not get their original materials back; only the clones are
         // destroyed and the claims dropped.
-        ResetAll(destroyLooks: false);
+        ResetAll(restoreOriginals: false);
         _map = current;
       }
       // When the mod or the feature is off, everything tinted is restored with its original
@@ -198,7 +198,7 @@ namespace DontTouchTheGround.HotGround
       if (_map == null || !ModState.Active || !Plugin.RootsInfectionEnabled.Value)
       {
         if (_infected.Count > 0 || _meters.Count > 0)
-          ResetAll(destroyLooks: true);
+          ResetAll(restoreOriginals: true);
         return;
       }
       // Built once per map and kept until ResetAll.
@@ -217,10 +217,10 @@ namespace DontTouchTheGround.HotGround
     /// <summary>
     /// Clears every table; resetting _indexed makes the next EnsureIndex walk the new hierarchy.
     /// </summary>
-    private static void ResetAll(bool destroyLooks)
+    private static void ResetAll(bool restoreOriginals)
     {
       foreach (Infected state in _infected.Values)
-        Restore(state, destroyLooks);
+        Restore(state, restoreOriginals);
       _infected.Clear();
       _claimed.Clear();
       _groups.Clear();
@@ -259,7 +259,7 @@ namespace DontTouchTheGround.HotGround
       _indexed = true;
 
       // Keys where two different tops hashed or named the same.
-      HashSet<int> merged = new HashSet<int>();
+      HashSet<int> clashing = new HashSet<int>();
       foreach (Transform biome in HazardGround.GetBiomeRoots(_map, Biome.BiomeType.Roots))
       {
         foreach (Collider collider in biome.GetComponentsInChildren<Collider>(true))
@@ -278,7 +278,7 @@ namespace DontTouchTheGround.HotGround
           else if (group.Top != top)
           {
             // Two things sharing one key cannot be told apart; both are left out.
-            merged.Add(key);
+            clashing.Add(key);
             continue;
           }
           group.Colliders.Add(collider);
@@ -297,7 +297,7 @@ namespace DontTouchTheGround.HotGround
       }
       // Removed only after the walk, so a clashing key loses the colliders that were added before
       // the clash too.
-      foreach (int key in merged)
+      foreach (int key in clashing)
         _groups.Remove(key);
 
       // The reverse map is built after the removal, so colliders of removed groups never map to a
@@ -311,7 +311,7 @@ namespace DontTouchTheGround.HotGround
         }
       Plugin.Log.LogInfo(
         $"[RootsInfection] 胞子化しうる物: {_groups.Count}個 (当たり判定{colliders}個, " +
-        $"同じ名前・位置で見分けられず対象外: {merged.Count}個)");
+        $"同じ名前・位置で見分けられず対象外: {clashing.Count}個)");
     }
 
     /// <summary>
@@ -821,7 +821,7 @@ namespace DontTouchTheGround.HotGround
         if (state.Group.Top == null)
         {
           // The object was unloaded.
-          Restore(state, destroyLooks: true);
+          Restore(state, restoreOriginals: true);
           (finished ??= new List<int>()).Add(pair.Key);
           continue;
         }
@@ -839,7 +839,7 @@ namespace DontTouchTheGround.HotGround
         // Restored only once the target is 0 without spores and the fade has finished.
         if (state.Level == 0 && !state.SporesOn && state.Amount <= 0f)
         {
-          Restore(state, destroyLooks: true);
+          Restore(state, restoreOriginals: true);
           (finished ??= new List<int>()).Add(pair.Key);
         }
       }
@@ -851,7 +851,7 @@ namespace DontTouchTheGround.HotGround
     /// <summary>
     /// Removes the spore components, drops the renderer claims, and destroys the cloned materials.
     /// </summary>
-    private static void Restore(Infected state, bool destroyLooks)
+    private static void Restore(Infected state, bool restoreOriginals)
     {
       RemoveEffects(state);
       // Destroyed renderers are skipped, but their clones are still destroyed.
@@ -861,11 +861,11 @@ namespace DontTouchTheGround.HotGround
         {
           // The original materials are only put back when asked; the claim is
           // dropped either way.
-          if (destroyLooks)
+          if (restoreOriginals)
             renderer.sharedMaterials = originals;
           _claimed.Remove(renderer);
         }
-        // The clones are destroyed in both cases; destroyLooks only decides whether the originals
+        // The clones are destroyed in both cases; restoreOriginals only decides whether the originals
         // go back on.
         foreach (Material looked in looks)
           if (looked != null)
