@@ -144,7 +144,7 @@ namespace DontTouchTheGround.HotGround
             {
                 // Picks a height from 25 m below to 25 m above the camera, clamped into the
                 // volume's height.
-                float y = Mathf.Clamp(cam.y + UnityEngine.Random.Range(-25f, EmitHeight), bottomY, topY);
+                float y = Mathf.Clamp(cam.y + UnityEngine.Random.Range(-EmitHeight, EmitHeight), bottomY, topY);
                 // Radius is spread over the whole band between the radii and is not tied to the
                 // camera's own radius.
                 float radius = UnityEngine.Random.Range(innerRadius, outerRadius);

@@ -656,7 +656,7 @@ namespace DontTouchTheGround.HotGround
             for (int i = 0; i < map.segments.Length; i++)
             {
                 if (map.segments[i].biome == Biome.BiomeType.Volcano &&
-                    i != 4 && map.segments[i].segmentCampfire != null)
+                    i != (int)Segment.TheKiln && map.segments[i].segmentCampfire != null)
                 {
                     campfire = map.segments[i].segmentCampfire.GetComponentInChildren<Campfire>(true);
                 }
