@@ -454,10 +454,9 @@ namespace DontTouchTheGround.HotGround
             {
                 if (modifier == null || !modifier.applyPetrify) continue;
                 var scene = modifier.gameObject.scene;
-                HotGroundMarker _;
                 // An invalid scene excludes prefab and asset objects that are not placed on the
                 // map; a HotGroundMarker excludes this mod's own hot stones.
-                if (!scene.IsValid() || modifier.TryGetComponent(out _)) continue;
+                if (!scene.IsValid() || modifier.TryGetComponent(out HotGroundMarker _)) continue;
                 sources++;
                 CountMaterials(modifier.transform, counts);
             }

@@ -498,7 +498,7 @@ namespace DontTouchTheGround.HotGround
         return -1;
       BreakableBridge bridge = vine.GetComponentInParent<BreakableBridge>(true);
       // Keyed like ObjectTop: the bridge first, else the vine.
-      int key = KeyOf((bridge != null ? bridge.gameObject : vine.gameObject));
+      int key = KeyOf(bridge != null ? bridge.gameObject : vine.gameObject);
       return _groups.ContainsKey(key) ? key : -1;
     }
 
