@@ -9,7 +9,6 @@
 using System.Collections.Generic;
 using Photon.Pun;
 using UnityEngine;
-#pragma warning disable CS0108, CS0114
 
 namespace DontTouchTheGround.HotGround
 {
