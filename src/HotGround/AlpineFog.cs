@@ -250,8 +250,8 @@ internal static class AlpineFog
         // minus Margin.
         var min = new Vector3(box.min.x - Margin, box.min.y - Margin, zMin);
         Plugin.Log.LogInfo($"[AlpineFog] 霧はAlpineの岩が始まる z={zMin:F0} から(Alpineの地面は z={box.min.z:F0} から" + (float.IsPositiveInfinity(rockMinZ) ? "、岩が見つからないため地面に合わせます)" : ")"));
-        // The top is the highest campfire y minus TopBelowCampfire (a campfire at y=800 gives 790), and the
-        // far z end reaches Margin past the ground.
+        // The top is the highest campfire y minus TopBelowCampfire (a campfire at y=800 gives 790),
+        // and the far z end reaches Margin past the ground.
         var max = new Vector3(box.max.x + Margin, campfireY.Value - TopBelowCampfire, box.max.z + Margin);
         // Replaces the measured ground bounds with the final fog box.
         box.SetMinMax(min, max);

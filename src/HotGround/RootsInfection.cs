@@ -865,8 +865,8 @@ namespace DontTouchTheGround.HotGround
             renderer.sharedMaterials = originals;
           _claimed.Remove(renderer);
         }
-        // The clones are destroyed in both cases; restoreOriginals only decides whether the originals
-        // go back on.
+        // The clones are destroyed in both cases; restoreOriginals only decides whether the
+        // originals go back on.
         foreach (Material looked in looks)
           if (looked != null)
             UnityEngine.Object.Destroy(looked);
